@@ -1,0 +1,32 @@
+using System;
+using System.Threading;
+
+namespace DraraTix.TransPort
+{
+    internal class CompatibilityUtils
+    {
+        #region IAsyncResult weirdness
+
+        /// <summary>
+        /// Use to set the SafeWaitHandle Handle property without actually exposing the objects public members to the public API.
+        /// </summary>
+        internal static void SetWaitHandleHandle(ref WaitHandle waitHandle, IntPtr handle)
+        {
+            waitHandle.Handle = handle;
+        }
+
+        internal static IntPtr GetWaitHandleHandle(WaitHandle waitHandle)
+        {
+            return waitHandle.Handle;
+        }
+
+        /// <summary>
+        /// Narrows the handle to int for the NativeOverlapped event field.
+        /// </summary>
+        internal static void SetEventHandleHandle(ref NativeOverlapped ol, WaitHandle waitHandle)
+        {
+            ol.EventHandle = (int)waitHandle.Handle;
+        }
+#endregion
+}
+}

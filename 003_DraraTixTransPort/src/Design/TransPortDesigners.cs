@@ -1,0 +1,8 @@
+#region TTYTerminalDesigner
+
+#endregion
+
+#region ControlTabEditor class
+namespace DraraTix.TransPort.Design {
+}
+#endregion
