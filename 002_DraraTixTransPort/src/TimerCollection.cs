@@ -133,9 +133,8 @@ namespace DraraTix.TransPort
 					{
 						((ILoggable)_Port).Log.AddDebugEntry(DebugLogType.Timer, DebugLogSubType.Expired, timer.Handle);
 
-						// Disarm the timer if not auto reenabling
-						if (!timer.AutoReenable)
-							timer.Enabled = false;
+						// Disarm the timer, or re-arm it when auto reenabling
+						timer.Enabled = timer.AutoReenable;
 										
 						// Fire the event
 						TimerExpiredEventArgs te = new TimerExpiredEventArgs( ref timer );

@@ -680,14 +680,13 @@ namespace DraraTix.TransPort {
 
 	///<summary>Provides miscellaneous useful functions.</summary>
 	public sealed class Misc {
-		private static DateTime DT70;
+		private static DateTime DT70 = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 		///<summary>Use any of the public members of this read-only class, no instantiation provided.</summary>
 		private Misc(){ }
 		///<summary>Translates a DateTime into an Octal string.</summary>
 		public static string DateTimeToOctalString(DateTime dt) {
 			// A zero or negative second count, meaning a time at or before DT70, yields an empty
-			// string rather than "0". DT70 is never assigned here, so it holds DateTime.MinValue
-			// unless set elsewhere.
+			// string rather than "0".
 			TimeSpan ts = (dt.ToUniversalTime() - DT70);
 			long s = Convert.ToInt64(ts.TotalSeconds);
 			if(s <= 0) return String.Empty;
@@ -756,6 +755,16 @@ namespace DraraTix.TransPort {
 				}
 				return str;
 			}
+		}
+
+		///<summary>Returns the first IPort among the container's components, or null.</summary>
+		public static IPort FindPort(System.ComponentModel.IContainer container)
+		{
+			foreach (System.ComponentModel.IComponent component in container.Components)
+			{
+				if (component is IPort) return (IPort)component;
+			}
+			return null;
 		}
 
 		public static bool HasValue(string value)
@@ -1210,8 +1219,8 @@ namespace DraraTix.TransPort {
 		}
 		///<summary>Creates an IPEndPointHelper from an IPEndPoint.</summary>
 		public IPEndPointHelper(IPEndPoint ipEndPoint){
-			// Only the address is taken; Port stays at its default of 23, not the endpoint's port.
 			this.Address = ipEndPoint.Address.ToString();
+			this._port = ipEndPoint.Port;
 		}
 		///<summary>Gets or sets the address portion of the IPEndPoint, either an IP address or a host name.</summary>
 		public string Address {

@@ -13,12 +13,10 @@ namespace DraraTix.TransPort
 	using System.Drawing.Design;
 	using System.Text.RegularExpressions;
 	using System.Xml.Serialization;
-	using DraraTix.TransPort.Configuration;
 	using DraraTix.TransPort.Design;
 	using DraraTix.TransPort.Structs;
-	using DraraTix.TransPort.Structs.Constants;
+	using static DraraTix.TransPort.Structs.Constants;
 	using DraraTix.TransPort.Platform;
-	using DraraTix.TransPort.Exceptions;
 
 	/// <summary>
 	/// Encapsulates a serial port.
@@ -31,6 +29,23 @@ namespace DraraTix.TransPort
 	public class ComPort : TransPortBaseComponent, IPort, ILoggable, IDisposable
 	{
 		#region data
+		// Win32 error codes
+		private const int ERROR_ACCESS_DENIED = 5;
+		private const int ERROR_INVALID_HANDLE = 6;
+
+		// DCB flags
+		private const int DCB_fBinary = 0x0001;
+		private const int DCB_fParity = 0x0002;
+		private const int DCB_fbOutxCtsFlow = 0x0004;
+		private const int DCB_fbOutxDsrFlow = 0x0008;
+		private const int DCB_fDtrControl_Enable = 0x0010;
+		private const int DCB_fDtrControl_Handshake = 0x0020;
+		private const int DCB_fTXContinueOnXoff = 0x0080;
+		private const int DCB_fOutX = 0x0100;
+		private const int DCB_fInX = 0x0200;
+		private const int DCB_fRtsControl_Enable = 0x1000;
+		private const int DCB_fRtsControl_Handshake = 0x2000;
+
 		private System.ComponentModel.Container components = null;
 
 		private bool disposed = false;

@@ -21,11 +21,11 @@ namespace DraraTix.TransPort
         }
 
         /// <summary>
-        /// Narrows the handle to int for the NativeOverlapped event field.
+        /// Stores the handle in the NativeOverlapped event field.
         /// </summary>
         internal static void SetEventHandleHandle(ref NativeOverlapped ol, WaitHandle waitHandle)
         {
-            ol.EventHandle = (int)waitHandle.Handle;
+            ol.EventHandle = waitHandle.Handle;
         }
 #endregion
 }

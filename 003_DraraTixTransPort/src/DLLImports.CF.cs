@@ -16,6 +16,11 @@ namespace DraraTix.TransPort
         internal const string RasDlgDll = "rasdlg.dll";
         internal const string Tapi32Dll = "Tapi32.dll";
 
+        /// <summary>
+        /// LocalAlloc flags: fixed memory, zero-filled.
+        /// </summary>
+        internal const int LPTR = 0x40;
+
         private DLLImports() { }
 
         [DllImport(Kernel32, SetLastError = true)]

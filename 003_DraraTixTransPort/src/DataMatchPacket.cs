@@ -863,7 +863,7 @@ namespace DraraTix.TransPort
 		//been enabled, may be a good idea to clone the collection prior to the first Packet.Enable() 
 		public object Clone()
 		{
-			// The clone shares the same port.
+			// The clone starts on the same port; a cloned port moves it to itself with SetPort.
 			DataMatchPacket n = new DataMatchPacket(_Port);
 			Packet toCopy;
 			foreach (Packet p in dataPackets)
@@ -911,7 +911,7 @@ namespace DraraTix.TransPort
 
 		}
 
-		private void SetPort(IPort port)
+		internal void SetPort(IPort port)
 		{
 			_Port=port;
 		}

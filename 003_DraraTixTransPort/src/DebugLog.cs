@@ -157,6 +157,21 @@ namespace DraraTix.TransPort
 		}
 
 		/// <summary>
+		/// Constructor for a protocol status entry
+		/// </summary>
+		/// <param name="s">The text of the entry</param>
+		public DebugLogRecord(string s) : this(s, DebugLogType.Protocol, DebugLogSubType.Status)
+		{
+		}
+
+		/// <summary>
+		/// Constructor for a text entry of the given type and subtype
+		/// </summary>
+		public DebugLogRecord(string s, DebugLogType type, DebugLogSubType subType) : this(s, type, subType, 0)
+		{
+		}
+
+		/// <summary>
 		/// Get/Set the operation type
 		/// </summary>
 		public DebugLogType Type

@@ -13,7 +13,6 @@ namespace DraraTix.TransPort
 	/// The designer allows you to define options and they are used when transferring using designer actions.
 	/// </summary>
 	[Serializable]
-	[ToolboxItemFilter( "NETCF", ToolboxItemFilterType.Require )]
 	[ToolboxItemFilter( "System.CF.Windows.Forms", ToolboxItemFilterType.Custom )]
 	[Designer( typeof( DraraTix.TransPort.Design.ProtocolEditor ) )]
 	[DefaultEvent( "ProtocolComplete")]
@@ -101,6 +100,15 @@ namespace DraraTix.TransPort
 			//
 			// Required for Windows.Forms Class Composition Designer support
 			//
+			InitializeComponent();
+		}
+
+		/// <summary>
+		/// Creates a Protocol component and adds it to the given container.
+		/// </summary>
+		public Protocol(IContainer container)
+		{
+			container.Add(this);
 			InitializeComponent();
 		}
 

@@ -187,6 +187,7 @@ namespace DraraTix.TransPort
 		{
 			if(_DataAvail != null)
 				_DataAvail(this, e);
+			DoCapture(e);
 		}
 
 		[Description("Occurs when data is being sent to the output buffer.")]
@@ -864,10 +865,10 @@ namespace DraraTix.TransPort
 		{
 			try
 			{
-				_utilityEvent.Set();
-				// The backlog is 1. The starter has already been released by _utilityEvent, so
-				// Listen can return before the socket is actually listening.
+				// The backlog is 1. The starter is released by _utilityEvent only once the socket
+				// listens.
 				_socket.Listen(1);
+				_utilityEvent.Set();
 				bool accepted = false;
 
 				while (!accepted)
@@ -909,7 +910,7 @@ namespace DraraTix.TransPort
 							client.Close();
 							// After a rejected client, the loop ends only when _killThreads has
 							// been set. Otherwise it keeps accepting.
-							accepted = !_killThreads;
+							accepted = _killThreads;
 						}
 					}
 				}
@@ -1458,6 +1459,7 @@ namespace DraraTix.TransPort
 			w._DebugLog		= (DebugLog) _DebugLog.Clone(w);
 			w._DebugLog.ClearLog();
 			w._DataPacket	= (DataMatchPacket) _DataPacket.Clone();
+			w._DataPacket.SetPort(w);
 			w._Timers		= (TimerCollection) _Timers.Clone();
 
 			return w;

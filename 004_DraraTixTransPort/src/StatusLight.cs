@@ -8,21 +8,6 @@ using System.Drawing;
 namespace DraraTix.TransPort
 {
 
-	public enum StatusLightType
-	{
-		None,
-		Break,
-		CTS,
-		DCD,
-		DSR,
-		DTR,
-		Error,
-		Ring,
-		RTS,
-		RX,
-		TX
-	};
-
 
 	public class StatusLight : TransPortBaseControl
 	{

@@ -14,6 +14,29 @@ namespace DraraTix.TransPort
         public const uint BLOCKSIZE_1024 = 1024;
         public const uint OVERHEAD_XMODEM = 4;
         public const uint OVERHEAD_YMODEM = 5;
+        protected const byte SOH = CpmControlCodes.SOH;
+        protected const byte STX = CpmControlCodes.STX;
+        protected const byte EOT = CpmControlCodes.EOT;
+        protected const byte ACK = CpmControlCodes.ACK;
+        protected const byte NAK = CpmControlCodes.NAK;
+        protected const byte CAN = CpmControlCodes.CAN;
+        protected const int SOH_BLOCK_SIZE = 128;
+        protected const int STX_BLOCK_SIZE = 1024;
+
+        /// <summary>
+        /// The CP/M control codes the XModem family frames its blocks with.
+        /// </summary>
+        internal static class CpmControlCodes
+        {
+            public const byte SOH = 0x01;
+            public const byte STX = 0x02;
+            public const byte EOT = 0x04;
+            public const byte ACK = 0x06;
+            public const byte BS = 0x08;
+            public const byte NAK = 0x15;
+            public const byte CAN = 0x18;
+            public const byte EOF = 0x1A;
+        }
 
         #region Private Variables
         private XModemReceiveState _ReceiveState;
@@ -38,11 +61,11 @@ namespace DraraTix.TransPort
         private bool _Sending1KBlocks = false;
         private int _HandshakeTimer = 0;
         private int _CommTimer = 0;
-        private ProtocolError LastError = ProtocolError.None;
+        protected ProtocolError LastError = ProtocolError.None;
         private int NumErrors = 0;
         private int _MaxErrors = 20;
         private bool _GMode = false;
-        private bool TransferFailed = false;
+        protected bool TransferFailed = false;
         private bool _SupressEvents = false;
         private string _ReceiveFile = "";
         #endregion
@@ -482,9 +505,7 @@ namespace DraraTix.TransPort
                             Directory.CreateDirectory(s);
                     }
                     Port.Log.AddDebugEntry(new DebugLogRecord("Receiving to " + ReceiveFile, DebugLogType.Protocol, DebugLogSubType.Status, 0));
-                    // OpenOrCreate does not truncate, so a shorter download over an existing
-                    // larger file leaves old bytes at the end.
-                    _TransferStream = new FileStream(ReceiveFile, pe.Append ? FileMode.Append : FileMode.OpenOrCreate,
+                    _TransferStream = new FileStream(ReceiveFile, pe.Append ? FileMode.Append : FileMode.Create,
                         FileAccess.Write, FileShare.Read);
                 }
             }
@@ -758,7 +779,7 @@ namespace DraraTix.TransPort
                     if (c == CpmControlCodes.ACK)
                     {
                         Port.Log.AddDebugEntry(new DebugLogRecord("GMode transmit successful", DebugLogType.Protocol, DebugLogSubType.Status, 0));
-                        _TransmitState = XModemTransmitState.WaitForHandshake;
+                        _TransmitState = XModemTransmitState.None;
                     }
                     else if (c == CpmControlCodes.NAK)
                     {
@@ -940,6 +961,11 @@ namespace DraraTix.TransPort
             if (!e.Open && _InProgress)
             {
                 Port.Log.AddDebugEntry(new DebugLogRecord("Port closed", DebugLogType.Protocol, DebugLogSubType.Verbose, 0));
+                if (_TransmitState != XModemTransmitState.None || _ReceiveState != XModemReceiveState.None)
+                {
+                    TransferFailed = true;
+                    LastError = ProtocolError.PortClosed;
+                }
                 _TransmitState = XModemTransmitState.None;
                 _ReceiveState = XModemReceiveState.None;
             }

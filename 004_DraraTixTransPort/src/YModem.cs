@@ -415,6 +415,10 @@ namespace DraraTix.TransPort
 		{
 			receiveFileLen = 0;
 			base.FinishFileDownload();
+			if (receiveFileDate != DateTime.MinValue && File.Exists(ReceiveFile))
+			{
+				File.SetLastWriteTimeUtc(ReceiveFile, receiveFileDate);
+			}
 		}
 
 		/// <summary>
@@ -688,7 +692,12 @@ namespace DraraTix.TransPort
 		/// <param name="e"></param>
 		protected override void PortOpenClose(object sender, PortOpenCloseEventArgs e)
 		{
-			   base.PortOpenClose(sender, e);
+			if (!e.Open && (YTransmitState != YModemTransmitState.None || YReceiveState != YModemReceiveState.None))
+			{
+				TransferFailed = true;
+				LastError = ProtocolError.PortClosed;
+			}
+			base.PortOpenClose(sender, e);
 			if (!e.Open)
 			{
 				YTransmitState = YModemTransmitState.None;
@@ -716,6 +725,7 @@ namespace DraraTix.TransPort
 					{
 						Port.Log.AddDebugEntry(new DebugLogRecord("Received block start"));
 						Port.Timers[HandshakeTimer].Enabled = false;
+						Port.Timers[yModemEndTimer].Enabled = false;
 						ClearBlock((uint)((c == SOH) ? SOH_BLOCK_SIZE : STX_BLOCK_SIZE));
 						DataBlock.AddCharacterToDataBlock(c);
 						Mode = XModemMode.XModem1K;
@@ -755,27 +765,6 @@ namespace DraraTix.TransPort
 				{
 					DataBlock.AddCharacterToDataBlock(c);
 
-					if (DataBlock.Position == 50)
-					{
-						// is the data block all zeros?
-						bool allZeros = true;
-						for (int x = 3; x < 50 && allZeros != false; x++)
-						{
-							if (DataBlock.FullBlock[x] != 0)
-							{
-								allZeros = false;
-							}
-						}
-
-						if (allZeros)
-						{
-							Port.Log.AddDebugEntry(new DebugLogRecord("Last file"));
-							YReceiveState = YModemReceiveState.None;
-						}
-						break;
-					}
-
-
 					if (DataBlock.HaveCompleteBlock)
 					{
 						Port.Log.AddDebugEntry(new DebugLogRecord("Received block"));
@@ -787,7 +776,9 @@ namespace DraraTix.TransPort
 								Port.Log.AddDebugEntry(new DebugLogRecord("File information block"));
 
 								SendAck();
-								ProcessReceiveBlockZero(DataBlock);
+								ReceiveFile = string.Empty;
+								if (DataBlock.Data[0] != 0)
+									ProcessReceiveBlockZero(DataBlock);
 
 								if (ReceiveFile.Length == 0)
 								{
@@ -1006,7 +997,8 @@ namespace DraraTix.TransPort
 			}
 			else
 			{
-				fileList = Directory.GetFiles(Path.GetDirectoryName(Filename), Path.GetFileName(Filename));
+				string dir = Path.GetDirectoryName(Filename);
+				fileList = Directory.GetFiles(string.IsNullOrEmpty(dir) ? "." : dir, Path.GetFileName(Filename));
 				fileNumber = 0;
 			}
 		}

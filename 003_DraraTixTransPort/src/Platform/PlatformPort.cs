@@ -1,6 +1,8 @@
 using System;
 using System.Threading;
 using System.Runtime.InteropServices;
+using DraraTix.TransPort.Structs;
+using SerialConstants = DraraTix.TransPort.Structs.Constants;
 
 namespace DraraTix.TransPort.Platform
 {

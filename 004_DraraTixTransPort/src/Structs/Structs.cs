@@ -385,7 +385,7 @@ namespace DraraTix.TransPort.Structs
 	/// e.g. Voice | Data = 0x9.
 	/// </summary>
 	[Flags]
-	internal enum LineBearerModes
+	public enum LineBearerModes
 	{
 		Voice = 0x00000001,
 		Speech = 0x00000002,
@@ -394,7 +394,15 @@ namespace DraraTix.TransPort.Structs
 		AltSpeechData = 0x00000010,
 		NonCallSignalling = 0x00000020,
 		Passthrough = 0x00000040,
-		RestrictedData = 0x00000080
+		/// <summary>
+		/// The same bit as Passthrough: the call gives direct access to the device.
+		/// </summary>
+		PassThrough = 0x00000040,
+		RestrictedData = 0x00000080,
+		/// <summary>
+		/// Voice | Data, the bearer asked for by a dialled modem call.
+		/// </summary>
+		DataAndVoice = 0x00000009
 	}
 
 	/// <summary>
@@ -402,7 +410,7 @@ namespace DraraTix.TransPort.Structs
 	/// Display = 0x108000.
 	/// </summary>
 	[Flags]
-	internal enum LineCallInfoStates
+	public enum LineCallInfoStates
 	{
 		Other = 0x00000001,
 		DevSpecific = 0x00000002,
@@ -420,6 +428,10 @@ namespace DraraTix.TransPort.Structs
 		NumMonitors = 0x00002000,
 		Trunk = 0x00004000,
 		CallerID = 0x00008000,
+		/// <summary>
+		/// The same bit as CallerID.
+		/// </summary>
+		CallerId = 0x00008000,
 		CalledID = 0x00010000,
 		ConnectedID = 0x00020000,
 		RedirectionID = 0x00040000,
@@ -437,7 +449,7 @@ namespace DraraTix.TransPort.Structs
 		CallData = 0x40000000,
 	}
 
-	internal enum LineCallOrigin
+	public enum LineCallOrigin
 	{
 		Outbound = 0x00000001,
 		Internal = 0x00000002,
@@ -449,7 +461,7 @@ namespace DraraTix.TransPort.Structs
 	}
 
 	[Flags]
-	internal enum LineCallParameterFlags
+	public enum LineCallParameterFlags
 	{
 		Secure = 0x00000001,
 		Idle = 0x00000002,
@@ -462,7 +474,7 @@ namespace DraraTix.TransPort.Structs
 	}
 
 	[Flags]
-	internal enum LineCallPartyId
+	public enum LineCallPartyId
 	{
 		Blocked = 0x00000001,
 		OutOfArea = 0x00000002,
@@ -474,7 +486,7 @@ namespace DraraTix.TransPort.Structs
 	}
 
 	[Flags]
-	internal enum LineCallReasons
+	public enum LineCallReasons
 	{
 		Direct = 0x00000001,
 		ForwardBusy = 0x00000002,
@@ -499,7 +511,7 @@ namespace DraraTix.TransPort.Structs
 	/// Disconnected = 0x4100.
 	/// </summary>
 	[Flags]
-	internal enum LineCallState
+	public enum LineCallState
 	{
 		Idle = 0x00000001,
 		Offering = 0x00000002,
@@ -520,7 +532,7 @@ namespace DraraTix.TransPort.Structs
 	}
 
 	[Flags]
-	internal enum LineDigitModes
+	public enum LineDigitModes
 	{
 		Pulse = 0x00000001,
 		Dtmf = 0x00000002,
@@ -528,7 +540,7 @@ namespace DraraTix.TransPort.Structs
 	}
 
 	[Flags]
-	internal enum LineDisconnectMode
+	public enum LineDisconnectMode
 	{
 		Normal = 0x00000001,
 		Unknown = 0x00000002,
@@ -549,11 +561,15 @@ namespace DraraTix.TransPort.Structs
 		QualityOfServiceUnavailable = 0x00010000,
 		Blocked = 0x00020000,
 		DoNotDisturb = 0x00040000,
-		Cancelled = 0x00080000
+		Cancelled = 0x00080000,
+		/// <summary>
+		/// Not a TAPI reason: the library's own, for a manual modem that failed its init commands.
+		/// </summary>
+		InvalidModemInit = 0x40000000
 	}
 
 	[Flags]
-	internal enum LineFeatures
+	public enum LineFeatures
 	{
 		DeviceSpecific = 0x00000001,
 		DeviceSpecificFeature = 0x00000002,
@@ -570,10 +586,14 @@ namespace DraraTix.TransPort.Structs
 	/// Media modes combine by OR; InteractiveVoice | DataModem is 0x14.
 	/// </summary>
 	[Flags]
-	internal enum LineMediaModes
+	public enum LineMediaModes
 	{
 		Unknown = 0x00000002,
 		InteractiveVoice = 0x00000004,
+		/// <summary>
+		/// The same bit as InteractiveVoice.
+		/// </summary>
+		Voice = 0x00000004,
 		AutomatedVoice = 0x00000008,
 		DataModem = 0x00000010,
 		G3Fax = 0x00000020,

@@ -1,0 +1,205 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using DraraTix.TransPort;
+using Xunit;
+
+namespace DraraTix.TransPort.Tests
+{
+	/// <summary>
+	/// X/Y/ZModem transfers through a WinsockPort against Debian's lrzsz, run by socat on 127.0.0.1.
+	/// </summary>
+	public class TransferTests : IDisposable
+	{
+		readonly string _Dir = Path.Combine(Path.GetTempPath(), "xfer" + Guid.NewGuid().ToString("N"));
+		readonly List<IDisposable> _Open = new List<IDisposable>();
+		Process _Peer;
+
+		public TransferTests()
+		{
+			Directory.CreateDirectory(Path.Combine(_Dir, "in"));
+			Directory.CreateDirectory(Path.Combine(_Dir, "out"));
+		}
+
+		public void Dispose()
+		{
+			foreach (var d in _Open) d.Dispose();
+			if (_Peer != null && !_Peer.HasExited) _Peer.Kill();
+			Directory.Delete(_Dir, true);
+		}
+
+		string In(string name) { return Path.Combine(_Dir, "in", name); }
+		string Out(string name) { return Path.Combine(_Dir, "out", name); }
+
+		byte[] MakeFile(string path, int length, int seed)
+		{
+			var data = new byte[length];
+			new Random(seed).NextBytes(data);
+			File.WriteAllBytes(path, data);
+			File.SetLastWriteTimeUtc(path, new DateTime(2001, 2, 3, 4, 5, 6, DateTimeKind.Utc));
+			return data;
+		}
+
+		/// <summary>
+		/// Starts the lrzsz command (in the "out" directory) behind socat and returns a Protocol
+		/// whose WinsockPort is connected to it.
+		/// </summary>
+		Protocol Connect(string command, Protocol.ProtocolType type)
+		{
+			var l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			int port = ((IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop();
+			_Peer = Process.Start(new ProcessStartInfo("socat", "TCP-LISTEN:" + port + ",bind=127.0.0.1,reuseaddr \"SYSTEM:cd " + Out("") + " && sleep 0.3 && exec " + command + " 2>/dev/null\"") { UseShellExecute = false });
+			var wp = new WinsockPort();
+			_Open.Add(wp);
+			wp.RemoteAddress.Address = "127.0.0.1";
+			wp.RemoteAddress.Port = port;
+			for (int i = 0; i < 100 && !wp.Connected; i++) { Thread.Sleep(50); wp.Connect(); }
+			Assert.True(wp.Connected);
+			var p = new Protocol { Port = wp, TransferProtocol = type, ReplyTimeout = 3, HandshakeTimeout = 5 };
+			_Open.Add(p);
+			return p;
+		}
+
+		/// <summary>
+		/// Runs the transfer and returns the one Completed result; the peer must exit at once.
+		/// </summary>
+		ProtocolError Run(Protocol p, bool send, Action<ProgressEventArgs> progress = null)
+		{
+			var results = new List<ProtocolError>();
+			var done = new ManualResetEvent(false);
+			p.Completed += (s, e) => { lock (results) results.Add(e.Error); done.Set(); };
+			if (progress != null) p.Progress += (s, e) => progress(e);
+			Assert.True(send ? p.Transmit() : p.Receive());
+			Assert.True(done.WaitOne(30000), "no Completed");
+			Assert.True(_Peer.WaitForExit(5000), "peer still running");
+			Thread.Sleep(200);
+			Assert.Single(results);
+			return results[0];
+		}
+
+		static void AssertPadded(byte[] expected, string path)
+		{
+			byte[] got = File.ReadAllBytes(path);
+			Assert.Equal(expected, got.Take(expected.Length));
+			Assert.All(got.Skip(expected.Length), b => Assert.Equal(0x1A, b));
+		}
+
+		[Theory]
+		[InlineData(XModemMode.XModem, "")]
+		[InlineData(XModemMode.XModemCrc, "-c")]
+		[InlineData(XModemMode.XModem1K, "-c")]
+		public void XModemSendsAndReceives(XModemMode mode, string crc)
+		{
+			byte[] data = MakeFile(In("x.bin"), 3000, 1);
+			var p = Connect("rx " + crc + " x.bin", Protocol.ProtocolType.XModem);
+			p.XModem.Mode = mode;
+			p.Filename = In("x.bin");
+			Assert.Equal(ProtocolError.None, Run(p, true));
+			AssertPadded(data, Out("x.bin"));
+
+			p = Connect(mode == XModemMode.XModem1K ? "sx -k ../in/x.bin" : "sx ../in/x.bin", Protocol.ProtocolType.XModem);
+			p.XModem.Mode = mode;
+			p.Filename = Out("back.bin");
+			Assert.Equal(ProtocolError.None, Run(p, false));
+			AssertPadded(data, Out("back.bin"));
+		}
+
+		[Fact]
+		public void YModemSendsBatchByWildcard()
+		{
+			byte[] a = MakeFile(In("a.txt"), 2000, 2), b = MakeFile(In("b.txt"), 100, 3);
+			var p = Connect("rb", Protocol.ProtocolType.YModem);
+			p.Filename = In("*.txt");
+			Assert.Equal(ProtocolError.None, Run(p, true));
+			Assert.Equal(a, File.ReadAllBytes(Out("a.txt")));
+			Assert.Equal(b, File.ReadAllBytes(Out("b.txt")));
+		}
+
+		[Theory]
+		[InlineData(YModemMode.YModem)]
+		[InlineData(YModemMode.YModemG)]
+		public void YModemReceivesBatch(YModemMode mode)
+		{
+			byte[] a = MakeFile(Out("a.txt"), 5000, 4), b = MakeFile(Out("b.txt"), 10, 5);
+			var p = Connect("sb a.txt b.txt", Protocol.ProtocolType.YModem);
+			p.YModem.Mode = mode;
+			p.YModem.ReceiveDirectory = Path.Combine(_Dir, "in");
+			Assert.Equal(ProtocolError.None, Run(p, false));
+			Assert.Equal(a, File.ReadAllBytes(In("a.txt")));
+			Assert.Equal(b, File.ReadAllBytes(In("b.txt")));
+			Assert.Equal(File.GetLastWriteTimeUtc(Out("a.txt")), File.GetLastWriteTimeUtc(In("a.txt")));
+		}
+
+		[Fact]
+		public void ZModemSendsFiles()
+		{
+			byte[] a = MakeFile(In("a.bin"), 70000, 6), b = MakeFile(In("b.bin"), 1, 7);
+			var p = Connect("rz", Protocol.ProtocolType.ZModem);
+			p.Filename = In("*.bin");
+			var sent = new List<int>();
+			Assert.Equal(ProtocolError.None, Run(p, true, e => { if (e.CurrentState == TransferState.SendingData) sent.Add(e.BytesTransferred); }));
+			Assert.Equal(a, File.ReadAllBytes(Out("a.bin")));
+			Assert.Equal(b, File.ReadAllBytes(Out("b.bin")));
+			Assert.True(p.ZModem.UsingCRC32);
+			Assert.True(sent.Count > 10 && sent.Take(sent.Count - 1).SequenceEqual(sent.Take(sent.Count - 1).OrderBy(n => n)));
+		}
+
+		[Theory]
+		[InlineData("", true)]
+		[InlineData("-o", false)]
+		public void ZModemReceivesFiles(string options, bool crc32)
+		{
+			byte[] a = MakeFile(Out("a.bin"), 50000, 8), b = MakeFile(Out("b.bin"), 0, 9);
+			var p = Connect("sz " + options + " a.bin b.bin", Protocol.ProtocolType.ZModem);
+			p.ZModem.ReceiveDirectory = Path.Combine(_Dir, "in");
+			var names = new List<string>();
+			p.FileDownloaded += (s, e) => names.Add(Path.GetFileName(e.ReceiveFilename));
+			Assert.Equal(ProtocolError.None, Run(p, false));
+			Assert.Equal(new[] { "a.bin", "b.bin" }, names);
+			Assert.Equal(a, File.ReadAllBytes(In("a.bin")));
+			Assert.Empty(File.ReadAllBytes(In("b.bin")));
+			Assert.Equal(crc32, p.ZModem.UsingCRC32);
+			Assert.Equal(File.GetLastWriteTimeUtc(Out("a.bin")), File.GetLastWriteTimeUtc(In("a.bin")));
+		}
+
+		[Fact]
+		public void ZModemResumesPartialFileAndRecoversFromBadData()
+		{
+			byte[] a = MakeFile(Out("a.bin"), 60000, 10);
+			File.WriteAllBytes(In("a.bin"), Enumerable.Repeat((byte)'X', 10000).ToArray());
+			var p = Connect("sz a.bin", Protocol.ProtocolType.ZModem);
+			p.ZModem.ReceiveDirectory = Path.Combine(_Dir, "in");
+			p.ZModem.ResumeTransfer = true;
+			int total = 0, errors = 0;
+			((WinsockPort)p.Port).ReadDataFilter += (s, e) =>
+			{
+				// damage one byte in the middle of the data once: the receiver must ask again (ZRPOS)
+				byte[] d = e.UnfilteredData;
+				if (total < 30000 && (total += d.Length) >= 30000) { d = (byte[])d.Clone(); d[d.Length - 1] ^= 0x55; e.FilteredData = d; }
+			};
+			Assert.Equal(ProtocolError.None, Run(p, false, e => errors = Math.Max(errors, e.NumErrors)));
+			Assert.Equal(Enumerable.Repeat((byte)'X', 10000).Concat(a.Skip(10000)), File.ReadAllBytes(In("a.bin")));
+			Assert.True(errors > 0);
+		}
+
+		[Fact]
+		public void ZModemCancelAndVanishingPeerEndWithErrors()
+		{
+			MakeFile(In("big.bin"), 4000000, 11);
+			var p = Connect("rz", Protocol.ProtocolType.ZModem);
+			p.Filename = In("big.bin");
+			Assert.Equal(ProtocolError.Cancelled, Run(p, true, e => { if (e.BytesTransferred > 100000) p.Cancel(); }));
+			Assert.False(File.Exists(Out("big.bin")) && new FileInfo(Out("big.bin")).Length == 4000000);
+
+			p = Connect("sleep 1", Protocol.ProtocolType.ZModem);
+			Assert.Equal(ProtocolError.PortClosed, Run(p, false));
+		}
+	}
+}
