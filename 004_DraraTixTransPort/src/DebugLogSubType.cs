@@ -4,8 +4,9 @@ namespace DraraTix.TransPort
 {
 	/// <summary>
 	/// The kind of a debug log entry. DebugLogRecord formats an entry through two tables indexed
-	/// by this value, so it stays below 39; the text-carrying kinds stand where the tables print
-	/// spaces (25, 32, 35 and 36).
+	/// by this value, so it stays below 39. The kinds that carry the most text stand where the
+	/// tables print spaces: Status and Verbose (25, 32), and the long Header and Footer lines of a
+	/// shared server log (35, 36).
 	/// </summary>
 	public enum DebugLogSubType
 	{
@@ -34,17 +35,17 @@ namespace DraraTix.TransPort
 		Answer,
 		Hangup,
 		Command,
-		Error = 25,
+		Status = 25,
 		SelectDevice,
 		Cancel,
-		Header,
-		Footer,
-		User,
+		Error,
 		Info,
-		Status = 32,
+		User,
 		Warning,
+		Verbose = 32,
+		VerboseAlt,
 		LineStatus,
-		Verbose = 35,
-		VerboseAlt = 36
+		Header = 35,
+		Footer = 36
 	}
 }
