@@ -282,8 +282,7 @@ BOOL SetCommState(intptr_t h, const DCB *d)
 			t.c_cc[VSTART] = d->XonChar;
 			t.c_cc[VSTOP] = d->XoffChar;
 		}
-		if (tcsetattr(s->fd, TCSANOW, &t) < 0)
-			return put(s, 0, ERROR_INVALID_PARAMETER);
+		tcsetattr(s->fd, TCSANOW, &t); /* a pty refuses data bits and parity: best effort */
 	}
 	s->dcb = *d;
 	s->dtr = (d->Flags & 0x30) != 0;

@@ -86,7 +86,7 @@ typedef struct { LINEMESSAGE m; long long due; } qmsg_t;
 typedef struct { intptr_t h, ev; qmsg_t q[QMAX]; int head, n; long long last_due; } app_t;
 
 static app_t *apps[MAXAPPS];
-static struct { intptr_t h; app_t *app; int fd, blen; uint32_t states; char buf[128], num[64], name[64]; } line;
+static struct { intptr_t h; app_t *app; int fd, blen, hup; uint32_t states; char buf[128], num[64], name[64]; } line;
 static struct { intptr_t h; int state, inbound, passthrough, rings; char num[64], name[64], called[64]; } call;
 static int next_request = 1, worker_started;
 
@@ -219,42 +219,46 @@ static void *worker(void *unused)
 {
 	for (;;) {
 		struct pollfd p = {-1, 0, 0};
+		long long now, next = -1;
 		intptr_t hl;
-		int listen, i;
 		pthread_mutex_lock(&w32_lock);
-		for (i = 0; i < MAXAPPS; i++)
-			if (apps[i] && apps[i]->n && apps[i]->q[apps[i]->head].due <= now_ms())
-				event_set_locked(apps[i]->ev, 1);
-		hl = line.h;
-		listen = listening();
-		if (hl) {
+		now = now_ms();
+		for (int i = 0; i < MAXAPPS; i++) {
+			app_t *a = apps[i];
+			if (a && a->n && a->q[a->head].due <= now)
+				event_set_locked(a->ev, 1);
+			else if (a && a->n && (next < 0 || a->q[a->head].due < next))
+				next = a->q[a->head].due;
+		}
+		if (!(hl = line.h)) {
+			cond_wait_until(next); /* lineOpen and lineGetMessage wake it */
+			pthread_mutex_unlock(&w32_lock);
+			continue;
+		}
+		if (!line.hup) {
 			p.fd = line.fd;
-			p.events = listen ? POLLIN : 0;
+			p.events = listening() ? POLLIN : 0;
 		}
 		pthread_mutex_unlock(&w32_lock);
-		poll(&p, 1, 10);
+		poll(&p, 1, next < 0 ? 20 : (int)(next - now));
 		pthread_mutex_lock(&w32_lock);
-		if (hl && hl == line.h) {
-			if (p.revents & (POLLHUP | POLLERR)) {
-				if (call.h && call.state != IDLE)
-					disconnect(DISCONNECT_NORMAL);
-			} else if ((p.revents & POLLIN) && listening()) {
-				ssize_t r = read(line.fd, line.buf + line.blen, sizeof line.buf - 1 - line.blen);
-				line.blen += r > 0 ? r : 0;
-				line.buf[line.blen] = 0;
-				char *s = line.buf, *e;
-				while ((e = strpbrk(s, "\r\n")) != NULL) {
-					*e = 0;
-					far_end_line(s);
-					s = e + 1;
-				}
-				line.blen = strlen(s) < sizeof line.buf - 1 ? (int)strlen(s) : 0;
-				memmove(line.buf, s, line.blen);
+		if (hl == line.h && (p.revents & (POLLHUP | POLLERR))) {
+			line.hup = 1;
+			if (call.h && call.state != IDLE)
+				disconnect(DISCONNECT_NORMAL);
+		} else if (hl == line.h && (p.revents & POLLIN) && listening()) {
+			ssize_t r = read(line.fd, line.buf + line.blen, sizeof line.buf - 1 - line.blen);
+			char *b = line.buf, *e;
+			line.blen += r > 0 ? r : 0;
+			line.buf[line.blen] = 0;
+			for (; (e = strpbrk(b, "\r\n")) != NULL; b = e + 1) {
+				*e = 0;
+				far_end_line(b);
 			}
+			line.blen = strlen(b) < sizeof line.buf - 1 ? (int)strlen(b) : 0;
+			memmove(line.buf, b, line.blen);
 		}
 		pthread_mutex_unlock(&w32_lock);
-		if (p.revents & (POLLHUP | POLLERR))
-			usleep(10000);
 	}
 	return unused;
 }
@@ -402,6 +406,7 @@ int lineOpen(intptr_t app, uint32_t device, intptr_t *hline, uint32_t version, u
 		line.fd = fd;
 		line.app = get_app(app);
 		*hline = line.h = h_new(H_LINE, &line);
+		cond_wake_all();
 	}
 	pthread_mutex_unlock(&w32_lock);
 	return r;
