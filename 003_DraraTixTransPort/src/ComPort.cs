@@ -1634,7 +1634,7 @@ namespace DraraTix.TransPort
         /// handle was open. The end event is reset before the handle closes. That way a Set left
         /// over from an earlier dispatcher run cannot satisfy the wait below. The dispatcher gets
         /// up to 2000 ms to reach its finally block, which sets the event and nulls
-        /// dispatcherThread. If the field is still non-null after that, the thread is aborted.
+        /// dispatcherThread. If the event is not set by then, the thread is aborted.
         /// </summary>
         internal bool ClosePortPrim()
         {
@@ -1662,12 +1662,13 @@ namespace DraraTix.TransPort
             {
                 debugLog.AddDebugEntry(DebugLogType.None, DebugLogSubType.Verbose, 0, "Wait for disp thread");
 
-                if (dispatcherEndResetEvent != null) dispatcherEndResetEvent.WaitOne(2000);
-
-                if (dispatcherThread != null)
+                // Only a dispatcher that has not signalled its end in time is aborted: one that
+                // has is about to clear the field itself.
+                Thread dispatcher = dispatcherThread;
+                if (dispatcher != null && !(dispatcherEndResetEvent != null && dispatcherEndResetEvent.WaitOne(2000)))
                 {
                     debugLog.AddDebugEntry(DebugLogType.Dispatch, DebugLogSubType.Verbose, "Aborting");
-                    dispatcherThread.Abort();
+                    dispatcher.Abort();
                 }
             }
 

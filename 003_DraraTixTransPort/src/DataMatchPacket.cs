@@ -794,7 +794,10 @@ namespace DraraTix.TransPort
 				else
 				{
 					DataMatchPacket.Packet p = dataPackets.GetPacketByIndex(pNum);	
-					if (p._enabled)
+					// Another thread may be enabling or disabling the packet: its regex is read
+					// once, and a packet whose regex is not compiled yet is passed over.
+					Regex regex = p._regex;
+					if (p._enabled && regex != null)
 					{
 						// Keeps the start index within the string, since Regex.Match throws past
 						// the end.
@@ -803,7 +806,7 @@ namespace DraraTix.TransPort
 							p._lastMatch = str.Length -1;
 						}
 						
-						Match theMatch = p._regex.Match(str, p._lastMatch);
+						Match theMatch = regex.Match(str, p._lastMatch);
 
 						if (theMatch.Success)
 						{
