@@ -12,7 +12,6 @@ namespace DraraTix.TransPort
 	using DraraTix.TransPort.Design;
 	using DraraTix.TransPort.Platform;
 
-    [ToolboxItemFilter("NETCF", ToolboxItemFilterType.Require)]
     [ToolboxItemFilter("System.CF.Windows.Forms", ToolboxItemFilterType.Allow)]
     [Designer(typeof(IPortDesigner))]
 	public class WinsockPort : TransPortBaseComponent, IPort, ILoggable, IDisposable, ICloneable
