@@ -126,9 +126,10 @@ namespace DraraTix.TransPort
 				// computed value and the thread wakes again at that interval.
 				ts = TimeSpan.MaxValue;  //Reset
 				// Check for any expired timers...
-				for (int i=0; i<List.Count; i++)
+				// A snapshot, since timers may be added or removed on other threads meanwhile.
+				foreach (TimerTrigger listed in InnerList.ToArray())
 				{
-					TimerTrigger timer = (TimerTrigger)List[i];
+					TimerTrigger timer = listed;
 					if (timer.Enabled && timer._Timeout <= DateTime.Now  )
 					{
 						((ILoggable)_Port).Log.AddDebugEntry(DebugLogType.Timer, DebugLogSubType.Expired, timer.Handle);
@@ -149,7 +150,7 @@ namespace DraraTix.TransPort
 					if (timer.Enabled && timer._Timeout.Subtract(DateTime.Now).Ticks < ts.Ticks)
 					{
 						ts = timer._Timeout.Subtract(DateTime.Now);
-						timeout = (int)(ts.Ticks / 10 / 1000);
+						timeout = (int)Math.Max(0, ts.Ticks / 10 / 1000);
 					}
 				}
 			}

@@ -53,10 +53,10 @@ namespace DraraTix.TransPort
 			get { return _Enabled; }
 			set
 			{
+				// Re-enabling restarts the countdown from now, before the timer thread can see it
+				// enabled. Disabling keeps the old Timeout value.
+				if (value) _Timeout = DateTime.Now.Add(_duration);
 				_Enabled = value;
-				// Re-enabling restarts the countdown from now. Disabling keeps the old Timeout
-				// value.
-				if (_Enabled) _Timeout = DateTime.Now.Add(_duration);
 				DoTimerTriggerEnabledChanged();
 			}
 		}

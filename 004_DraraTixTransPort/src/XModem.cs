@@ -543,8 +543,8 @@ namespace DraraTix.TransPort
                         {
                             FinishFileDownload();
                             HandleEOTReceived();
-                            _ReceiveState = XModemReceiveState.None;
                             _Port.Timers[CommTimer].Enabled = true;
+                            _ReceiveState = XModemReceiveState.None;
                         }
                         else
                             Port.Log.AddDebugEntry(new DebugLogRecord("Port closed during FileDownloaded event", DebugLogType.Protocol, DebugLogSubType.Status, 0));
@@ -616,8 +616,8 @@ namespace DraraTix.TransPort
                     Port.Log.AddDebugEntry(new DebugLogRecord("XModem Transfer Complete", DebugLogType.Protocol, DebugLogSubType.Status, 0));
                     SendAck();
                     DoProgress(TransferState.CleaningUp);
-                    _ReceiveState = XModemReceiveState.None;
                     _Port.Timers[CommTimer].Enabled = true;
+                    _ReceiveState = XModemReceiveState.None;
                     break;
                 // A single CAN only starts a cancel; the transfer is abandoned only when a second
                 // CAN follows directly. Any other byte is treated as line noise, NAKed and counted

@@ -792,8 +792,8 @@ namespace DraraTix.TransPort
 									Port.Log.AddDebugEntry(new DebugLogRecord("Starting XModem receive"));
 									SendHandshake();
 									ReceiveState = XModemReceiveState.WaitForBlock;
+									Port.Timers[CommTimer].Enabled = true;
 								}
-								Port.Timers[CommTimer].Enabled = true;
 							}
 							else
 							{
@@ -1090,13 +1090,13 @@ namespace DraraTix.TransPort
 		/// <param name="e"></param>
 		protected override void TimerExpired(object sender, TimerExpiredEventArgs e)
 		{
+			base.TimerExpired(sender, e);
 			if (e.Handle == yModemEndTimer)
 			{
 				Port.Log.AddDebugEntry(new DebugLogRecord("YModem end timeout", DebugLogType.Protocol, DebugLogSubType.Timeout));
 				YReceiveState = YModemReceiveState.None;
 				YTransmitState = YModemTransmitState.None;
 			}
-			base.TimerExpired(sender, e);
 		}
 	}
 

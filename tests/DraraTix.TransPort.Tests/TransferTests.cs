@@ -120,6 +120,7 @@ namespace DraraTix.TransPort.Tests
 			Assert.Equal(ProtocolError.None, Run(p, true));
 			Assert.Equal(a, File.ReadAllBytes(Out("a.txt")));
 			Assert.Equal(b, File.ReadAllBytes(Out("b.txt")));
+			Assert.Equal(File.GetLastWriteTimeUtc(In("a.txt")), File.GetLastWriteTimeUtc(Out("a.txt")));
 		}
 
 		[Theory]
@@ -148,6 +149,7 @@ namespace DraraTix.TransPort.Tests
 			Assert.Equal(a, File.ReadAllBytes(Out("a.bin")));
 			Assert.Equal(b, File.ReadAllBytes(Out("b.bin")));
 			Assert.True(p.ZModem.UsingCRC32);
+			Assert.Equal(File.GetLastWriteTimeUtc(In("a.bin")), File.GetLastWriteTimeUtc(Out("a.bin")));
 			Assert.True(sent.Count > 10 && sent.Take(sent.Count - 1).SequenceEqual(sent.Take(sent.Count - 1).OrderBy(n => n)));
 		}
 
