@@ -203,5 +203,22 @@ namespace DraraTix.TransPort.Tests
 			p = Connect("sleep 1", Protocol.ProtocolType.ZModem);
 			Assert.Equal(ProtocolError.PortClosed, Run(p, false));
 		}
+
+		[Fact]
+		public void ZModemSendsOverComPort()
+		{
+			byte[] a = MakeFile(In("c.bin"), 20000, 12);
+			string pty = Path.Combine(_Dir, "com40");
+			_Peer = Process.Start(new ProcessStartInfo("socat", "pty,link=" + pty + ",raw,echo=0,wait-slave \"SYSTEM:cd " + Out("") + " && sleep 0.3 && exec rz 2>/dev/null\"") { UseShellExecute = false });
+			Assert.True(WinsockTests.WaitUntil(() => File.Exists(pty)));
+			Environment.SetEnvironmentVariable("TRANSPORT_COM40", pty);
+			var port = new ComPort { ComNumber = 40 };
+			_Open.Add(port);
+			port.Open = true;
+			var p = new Protocol { Port = port, TransferProtocol = Protocol.ProtocolType.ZModem, Filename = In("c.bin") };
+			_Open.Add(p);
+			Assert.Equal(ProtocolError.None, Run(p, true));
+			Assert.Equal(a, File.ReadAllBytes(Out("c.bin")));
+		}
 	}
 }
