@@ -1683,10 +1683,10 @@ namespace DraraTix.TransPort
 				if (e.ErrorCode == 10054)	// Remote host forcibly closed connection.
 				{
 					// Error 10054 is handled as a normal remote close, and the port is
-					// disconnected. Every other error except 995 is raised through DoWinsockError.
+					// disconnected. Every other error except 995 and 10004 is raised through DoWinsockError.
 					state.Port.Disconnect();
 				}
-				else if (e.ErrorCode != 995)		// Intentional trapping: I/O operation aborted :(
+				else if (e.ErrorCode != 995 && e.ErrorCode != 10004)	// I/O aborted; 10004: Mono's receive cut short by our own Close
 				{
 					state.Port.DoWinsockError(e);
 				}
