@@ -5,9 +5,10 @@ cd "$(dirname "$0")/.."
 dotnet build tests/DraraTix.TransPort.Tests -nologo -v q
 out=tests/DraraTix.TransPort.Tests/bin/Debug/net48
 rc=0
+rm -f "$out/results.xml"
 MONO_IOMAP=all xvfb-run -a -s "-screen 0 1024x768x24" mono "$out/runner/xunit.console.exe" "$out/DraraTix.TransPort.Tests.dll" \
 	-noshadow -parallel none -xml "$out/results.xml" "$@" || rc=$?
-python3 - "$out/results.xml" <<'PY'
+[ -f "$out/results.xml" ] && python3 - "$out/results.xml" <<'PY'
 import sys, xml.etree.ElementTree as ET
 a = ET.parse(sys.argv[1]).getroot().find('assembly')
 print("%s passed, %s failed, %s skipped" % (a.get('passed'), int(a.get('failed')) + int(a.get('errors')), a.get('skipped')))

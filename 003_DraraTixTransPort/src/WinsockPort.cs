@@ -1323,15 +1323,17 @@ namespace DraraTix.TransPort
 					_ReceiveEvent.Set();
 
 				// Shutdown is skipped for a listening socket, which has no connection to shut
-				// down. Close alone is used so that the blocked Accept is abandoned.
-				if (_socket != null && _socket != null)
+				// down. Close alone is used so that the blocked Accept is abandoned. The socket is
+				// read once, since a Disconnect on another thread may clear it meanwhile.
+				Socket socket = _socket;
+				if (socket != null)
 				{
                     try
                     {
                         if (!_Listening)
-                            _socket.Shutdown(SocketShutdown.Both);
+                            socket.Shutdown(SocketShutdown.Both);
 
-                        _socket.Close();
+                        socket.Close();
                     }
                     catch (ObjectDisposedException)
                     { }
@@ -1796,7 +1798,9 @@ namespace DraraTix.TransPort
 						// Any wake-up of the dispatcher after Disconnect sets _killThreads, or
 						// after the socket is gone or disconnected, ends the thread here without
 						// raising DataAvail or any further events.
-						if ((_killThreads) | (_socket == null) || (!_socket.Connected))
+						// Disconnect may clear _socket on another thread at any time: it is read once.
+						Socket socket = _socket;
+						if ((_killThreads) | (socket == null) || (!socket.Connected))
 							return;
 
 						switch (ix)
@@ -1867,9 +1871,9 @@ namespace DraraTix.TransPort
 											// Without it the thread would never read again.
 											_ReceiveCompleteEvent.Set();
 										}
-										else if (_socket != null && _socket.Connected)
+										else if (socket.Connected)
 										{
-                                            _socket.BeginReceive(state.Buffer, 0, state.Buffer.Length, 0, new AsyncCallback(ReceiveCallback), state);
+                                            socket.BeginReceive(state.Buffer, 0, state.Buffer.Length, 0, new AsyncCallback(ReceiveCallback), state);
                                         }
 									}
 								}
@@ -1896,6 +1900,10 @@ namespace DraraTix.TransPort
 						  e.ErrorCode == 10058  |				//shutdown
 						  e.ErrorCode == 10038))				//Object Disposed
 						DoWinsockError(e);
+				}
+				catch(ObjectDisposedException)
+				{
+					// The socket was closed by Disconnect while a receive was being restarted.
 				}
 				catch(Exception E)
 				{

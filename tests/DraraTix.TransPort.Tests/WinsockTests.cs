@@ -71,10 +71,10 @@ namespace DraraTix.TransPort.Tests
 					Assert.True(WaitUntil(() => received.ToString() == "pong"));
 					wp.ReleaseCapture(handle);
 					Assert.Equal("pong", Encoding.ASCII.GetString(capture.ToArray()));
+					wp.Disconnect();
+					Assert.False(wp.Connected);
+					Assert.Equal(1, closed);
 				}
-				wp.Disconnect();
-				Assert.False(wp.Connected);
-				Assert.Equal(1, closed);
 			}
 			listener.Stop();
 		}
