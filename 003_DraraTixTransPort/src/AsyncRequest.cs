@@ -106,13 +106,13 @@ namespace DraraTix.TransPort
         }
 
         /// <summary>
-        /// Created lazily and never reset. If it is first requested after Complete has run, the new
-        /// event starts unsignalled, and waiting on it directly would block.
+        /// Created lazily and never reset; one first requested after Complete has run starts
+        /// signalled.
         /// </summary>
         public WaitHandle AsyncWaitHandle {
             get {
                 if (_WaitHandle == null) {
-                    _WaitHandle = new ManualResetEvent(false);
+                    _WaitHandle = new ManualResetEvent(_Completed);
                 }
                 return _WaitHandle;
             }

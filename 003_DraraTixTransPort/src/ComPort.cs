@@ -1631,7 +1631,7 @@ namespace DraraTix.TransPort
 
         /// <summary>
         /// Tears down the handle and the dispatcher thread, and returns true whether or not a
-        /// handle was open. The end event is reset before the handle closes. That way a Set left
+        /// handle was open. The end event is reset when the dispatcher starts, so a Set left
         /// over from an earlier dispatcher run cannot satisfy the wait below. The dispatcher gets
         /// up to 2000 ms to reach its finally block, which sets the event and nulls
         /// dispatcherThread. If the event is not set by then, the thread is aborted.
@@ -1642,10 +1642,6 @@ namespace DraraTix.TransPort
 
             debugLog.AddDebugEntry(DebugLogType.None, DebugLogSubType.Verbose, 0, "ClosePortPrim");
             
-            // Must come before killThreads and CloseHandle, because the dispatcher may exit as
-            // soon as either happens and set the event.
-            if (dispatcherEndResetEvent != null) dispatcherEndResetEvent.Reset();
-
             this.killThreads = true;
 
             // Reset then Set leaves the auto-reset event signalled exactly once, which releases a
@@ -1663,9 +1659,10 @@ namespace DraraTix.TransPort
                 debugLog.AddDebugEntry(DebugLogType.None, DebugLogSubType.Verbose, 0, "Wait for disp thread");
 
                 // Only a dispatcher that has not signalled its end in time is aborted: one that
-                // has is about to clear the field itself.
+                // has is about to clear the field itself. A close made on the dispatcher's own
+                // thread neither waits for it nor aborts it: it ends when this returns.
                 Thread dispatcher = dispatcherThread;
-                if (dispatcher != null && !(dispatcherEndResetEvent != null && dispatcherEndResetEvent.WaitOne(2000)))
+                if (dispatcher != null && dispatcher != Thread.CurrentThread && !(dispatcherEndResetEvent != null && dispatcherEndResetEvent.WaitOne(2000)))
                 {
                     debugLog.AddDebugEntry(DebugLogType.Dispatch, DebugLogSubType.Verbose, "Aborting");
                     dispatcher.Abort();
@@ -1736,6 +1733,8 @@ namespace DraraTix.TransPort
 				this.dispatcherThread = new Thread(new ThreadStart(this.Dispatcher));
 				Platform.Threading.SetupThread(this.dispatcherThread, "Dispatcher thread");
 				this.dispatcherThread.Priority = ThreadPriority.AboveNormal;
+				// Reset before the dispatcher runs, so that only its own end sets the event.
+				dispatcherEndResetEvent.Reset();
 				this.dispatcherThread.Start();
 				Thread.Sleep(1);
 			}

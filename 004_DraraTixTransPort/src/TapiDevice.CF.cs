@@ -705,7 +705,6 @@ namespace DraraTix.TransPort {
 					if (modemOk)
 						modemOk = SendAndWait(5000, "ATH\r", "OK|CARRIER");
 				}
-				_hangingUp = false;
 			}
 			CloseComPort();
 			return TapiReply.OK;
@@ -764,7 +763,6 @@ namespace DraraTix.TransPort {
 					AddDebugEntry(DebugLogSubType.Info, "DisconnectMode:{0}", _DisconnectMode);
 					AddDebugEntry(DebugLogSubType.Info, "CallState:{0}", _callState);
 					if (!_hangingUp) {
-						CloseComPort();
 						BeginHangup();
 					}
 					break;
@@ -850,7 +848,8 @@ namespace DraraTix.TransPort {
 				// happen because the connection has terminated.
 				if (!e.CurrentModemStatus.Dcd) {
 					AddDebugEntry(DebugLogSubType.Verbose, "Hangup due to DCD drop");
-					HangupPrim();
+					// Not on this thread: the hangup closes the port, whose dispatcher raised this.
+					BeginHangup();
 				}
 			}
 		}
@@ -1160,7 +1159,7 @@ namespace DraraTix.TransPort {
 		private class HangupAsyncRequest : AsyncRequest {
 			public HangupAsyncRequest(TapiDevice owner, AsyncCallback asyncCallback, object stateObject) : base(owner, asyncCallback, stateObject) {}
 			public override void Execute() {
-				_Result = ((TapiDevice)Owner).HangupPrim();
+				InvokeCallback(false, ((TapiDevice)Owner).HangupPrim());
 			}
 			public override void ExecuteO(object o) {Execute();}
 		}
