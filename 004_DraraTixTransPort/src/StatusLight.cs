@@ -423,11 +423,15 @@ namespace DraraTix.TransPort
 		/// <summary>
 		/// Lit repaints synchronously with Update(), so it must run on the thread that owns the
 		/// control. Invoke blocks the port's event thread until the UI thread has handled the
-		/// change.
+		/// change. Before the window exists (Active set in InitializeComponent) Lit is set here.
 		/// </summary>
 		private void InvokeLit(bool lit)
 		{
-			if(lit == true)
+			if(!InvokeRequired)
+			{
+				Lit = lit;
+			}
+			else if(lit == true)
 			{
 				Invoke(new SetLitTrueDelegate(SetLitTrueHandler), null);
 			}
@@ -456,6 +460,8 @@ namespace DraraTix.TransPort
 			{
 				if(e.Open)
 				{
+					// Attaching again reads the signal state that the port opened with.
+					RemoveFromDelegateChain();
 					AddToDelegateChain();
 				}
 				else

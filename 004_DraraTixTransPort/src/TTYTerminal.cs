@@ -237,6 +237,14 @@ namespace DraraTix.TransPort
 		/// <param name="e"></param>
 		private void DataAvailHandler(object sender, DataAvailEventArgs e)
 		{
+			// Port data arrives on the port's threads; the lines and scroll bars belong to the UI
+			// thread, so the data is handed over to it in arrival order.
+			if (this.InvokeRequired)
+			{
+				this.BeginInvoke(new DataAvailEventHandler(this.DataAvailHandler), new object[] { sender, e });
+				return;
+			}
+
 			// While inactive, incoming port data and every Write overload are discarded, because
 			// all of them go through this handler.
 			if (_Active)
@@ -565,6 +573,13 @@ namespace DraraTix.TransPort
 		/// </summary>
 		private void RefreshCurrentLine()
 		{
+			// The idle and blink timers call this on pool threads.
+			if (this.InvokeRequired)
+			{
+				this.BeginInvoke(new MethodInvoker(this.RefreshCurrentLine));
+				return;
+			}
+
 			// Any explicit line refresh also cancels a pending idle refresh, since this repaint
 			// already shows the new characters.
 			this._IdleTimer.Change(Timeout.Infinite, Timeout.Infinite);
