@@ -118,13 +118,20 @@ namespace DraraTix.TransPort.Example
 		protected override void OnLoad(EventArgs e)
 		{
 			base.OnLoad(e);
-			if (_Port is ComPort)
+			try
 			{
-				((ComPort)_Port).Open = true;
+				if (_Port is ComPort)
+				{
+					((ComPort)_Port).Open = true;
+				}
+				else
+				{
+					((WinsockPort)_Port).Connect();
+				}
 			}
-			else
+			catch (TransPortException ex)
 			{
-				((WinsockPort)_Port).Connect();
+				Say(ex.Message);
 			}
 			_Terminal.Focus();
 		}
@@ -157,8 +164,7 @@ namespace DraraTix.TransPort.Example
 				if (dialog.ShowDialog(this) == DialogResult.OK)
 				{
 					_Protocol.Filename = dialog.FileName;
-					_Terminal.Active = false;
-					_Protocol.Transmit();
+					Start(_Protocol.Transmit);
 				}
 			}
 		}
@@ -176,9 +182,25 @@ namespace DraraTix.TransPort.Example
 					_Protocol.Filename = dialog.FileName;
 					_Protocol.YModem.ReceiveDirectory = Path.GetDirectoryName(dialog.FileName);
 					_Protocol.ZModem.ReceiveDirectory = Path.GetDirectoryName(dialog.FileName);
-					_Terminal.Active = false;
-					_Protocol.Receive();
+					Start(_Protocol.Receive);
 				}
+			}
+		}
+
+		/// <summary>
+		/// Starts a transfer with the terminal off; a port that is not open shows in the status line.
+		/// </summary>
+		private void Start(Func<bool> transfer)
+		{
+			_Terminal.Active = false;
+			try
+			{
+				transfer();
+			}
+			catch (TransPortException ex)
+			{
+				Say(ex.Message);
+				_Terminal.Active = true;
 			}
 		}
 

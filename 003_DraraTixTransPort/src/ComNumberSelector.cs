@@ -64,7 +64,6 @@ namespace DraraTix.TransPort
 			// 
 			// buttonOK
 			// 
-			this.buttonOK.DialogResult = System.Windows.Forms.DialogResult.OK;
 			this.buttonOK.Location = new System.Drawing.Point(38, 36);
 			this.buttonOK.Name = "buttonOK";
 			this.buttonOK.TabIndex = 2;
@@ -136,14 +135,13 @@ namespace DraraTix.TransPort
 			try
 			{
 				_comNumber = int.Parse(comboBoxComNumber.Text);
+				// The form gets OK only once the entry parses, so a bad entry keeps it open.
+				this.DialogResult = DialogResult.OK;
 			}
 			catch(FormatException)
 			{
 				MessageBox.Show("Invalid value, enter numbers only");
 				comboBoxComNumber.Text = _comNumber.ToString();
-				// None keeps the dialog open despite buttonOK's DialogResult of OK, so the user
-				// can correct the entry.
-				this.DialogResult = DialogResult.None;
 			}
 		}
 

@@ -1261,7 +1261,7 @@ namespace DraraTix.TransPort
 
                 if (handle >= 0 && handle < this.CapturedStreams.Count)
                 {
-                    this.CapturedStreams.RemoveAt(handle);
+                    this.CapturedStreams[handle] = null; // emptied, not removed, so later handles keep their streams
 
                 }
                 else
@@ -1292,6 +1292,10 @@ namespace DraraTix.TransPort
             {
                 for (int i = 0; i < this.CapturedStreams.Count; i++)
                 {
+                    if (this.CapturedStreams[i] == null)
+                    {
+                        continue;
+                    }
                     try
                     {
                         if (!StillValid())
@@ -2413,12 +2417,12 @@ namespace DraraTix.TransPort
             if (e.Open)
             {
                 this._dataPacket.PortOpening();
-                this._DispatcherThreadID = this.dispatcherThread.GetHashCode();
+                this.DispatcherThreadID = this.dispatcherThread.GetHashCode();
             }
             else
             {
                 this._dataPacket.PortClosing();
-                this._DispatcherThreadID = 0;
+                this.DispatcherThreadID = 0;
             }
             
             if (PortOpenClose != null)

@@ -919,6 +919,10 @@ namespace DraraTix.TransPort
 				if (se.ErrorCode != 10004)
 					DoWinsockError(se);
 			}
+			catch(ObjectDisposedException)
+			{
+				// Disconnect closed the socket before Accept was reached.
+			}
 		}
 
 		//-------------------------------------------
@@ -1392,10 +1396,10 @@ namespace DraraTix.TransPort
 		{
 			lock (_CapturedStreams)
 			{
-				// Handles are ArrayList indexes. Removing one shifts every later handle down by
-				// one. For example, after releasing handle 0, the stream captured as 1 becomes 0.
+				// Handles are ArrayList indexes. A released slot is emptied, not removed, so every
+				// later handle keeps naming its own stream.
 				if ((handle >= 0) && (handle < _CapturedStreams.Count))
-					_CapturedStreams.RemoveAt(handle);
+					_CapturedStreams[handle] = null;
 				else
 					throw new IndexOutOfRangeException();
 			}
@@ -1426,6 +1430,8 @@ namespace DraraTix.TransPort
 			{
 				for (int x = 0; x < _CapturedStreams.Count; x++)
 				{
+					if (_CapturedStreams[x] == null)
+						continue;
 					try
 					{
 						((Stream) _CapturedStreams[x]).Write(e.Data(), 0, e.Size);

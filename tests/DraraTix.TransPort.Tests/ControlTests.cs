@@ -22,12 +22,12 @@ namespace DraraTix.TransPort.Tests
 		}
 
 		/// <summary>Runs act on the first open form of type T once it shows (for modal dialogs).</summary>
-		internal static void WhenShown<T>(Action<T> act) where T : Form
+		internal static void WhenShown<T>(Action<T> act, Func<T, bool> which = null) where T : Form
 		{
 			var timer = new System.Windows.Forms.Timer { Interval = 100 };
 			timer.Tick += (s, e) =>
 			{
-				var f = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible);
+				var f = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible && (which == null || which(x)));
 				if (f != null) { timer.Dispose(); act(f); }
 			};
 			timer.Start();
@@ -165,8 +165,14 @@ namespace DraraTix.TransPort.Tests
 				{
 					var combo = Find<ComboBox>(f, "comboBoxComNumber");
 					listed = combo.Items.Cast<string>().ToArray();
-					combo.SelectedItem = two.ComNumber.ToString();
+					combo.Text = "abc";
+					WhenShown<Form>(box => box.Close(), box => box.Modal && box != f);
 					Find<Button>(f, "buttonOK").PerformClick();
+					WhenShown<ComNumberSelector>(open =>
+					{
+						combo.SelectedItem = two.ComNumber.ToString();
+						Find<Button>(open, "buttonOK").PerformClick();
+					});
 				});
 				Assert.Equal(two.ComNumber, ComNumberSelector.Show());
 				Assert.Contains(one.ComNumber.ToString(), listed);

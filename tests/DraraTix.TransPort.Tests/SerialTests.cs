@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using DraraTix.TransPort;
@@ -103,15 +104,16 @@ namespace DraraTix.TransPort.Tests
 			using (var peer = new SerialPeer())
 			using (var port = OpenPort(peer))
 			{
-				var capture = new MemoryStream();
-				var received = Collect(port);
-				int handle = port.Capture(capture);
+				var streams = new[] { new MemoryStream(), new MemoryStream(), new MemoryStream() };
+				int[] handles = streams.Select(port.Capture).ToArray();
 				peer.Write("kept");
-				Assert.True(WaitUntil(() => received.Length == 4));
-				port.ReleaseCapture(handle);
-				peer.Write("lost");
-				Assert.True(WaitUntil(() => received.Length == 8));
-				Assert.Equal("kept", Encoding.ASCII.GetString(capture.ToArray()));
+				Assert.True(WaitUntil(() => streams[2].Length == 4));
+				port.ReleaseCapture(handles[0]);
+				port.ReleaseCapture(handles[1]);
+				peer.Write("more");
+				Assert.True(WaitUntil(() => streams[2].Length == 8));
+				port.ReleaseCapture(handles[2]);
+				Assert.Equal("kept", Encoding.ASCII.GetString(streams[1].ToArray()));
 			}
 		}
 
@@ -135,6 +137,14 @@ namespace DraraTix.TransPort.Tests
 				new Timer(_ => peer.Write("CONNECT 9600"), null, 200, Timeout.Infinite);
 				Assert.Equal(0, port.WaitFor(5000, "CONNECT [0-9]+"));
 				Assert.Equal("CONNECT 9600", port.WaitForLastMatch.Value);
+
+				int inDispatcher = 0;
+				Exception refused = null;
+				port.PortException += (s, e) => refused = e.Exception;
+				port.DataAvail += (s, e) => inDispatcher = port.WaitFor("NEVER");
+				peer.Write("x");
+				Assert.True(WaitUntil(() => inDispatcher == -3));
+				Assert.Equal(ErrorCodes.WaitForInDispatcher, ((TransPortException)refused).ErrorCode);
 			}
 		}
 

@@ -64,7 +64,9 @@ namespace DraraTix.TransPort.Tests
 				Assert.Equal(1, opened);
 				using (var peer = listener.AcceptTcpClient())
 				{
+					int released = wp.Capture(new MemoryStream());
 					int handle = wp.Capture(capture);
+					wp.ReleaseCapture(released);
 					wp.Put("ping");
 					Assert.Equal("ping", ReadAll(peer.GetStream(), 4));
 					Write(peer.GetStream(), Encoding.ASCII.GetBytes("pong"));
@@ -103,6 +105,12 @@ namespace DraraTix.TransPort.Tests
 				int asked = 0;
 				wp.ClientAccept += (s, e) => e.Accept = ++asked > 1;
 				var received = Collect(wp);
+				for (int i = 0; i < 100; i++)
+				{
+					Assert.True(wp.Listen(new IPEndPoint(IPAddress.Loopback, port)));
+					wp.Disconnect();
+					Assert.False(wp.Listening);
+				}
 				Assert.True(wp.Listen(new IPEndPoint(IPAddress.Loopback, port)));
 				using (var first = new TcpClient("127.0.0.1", port))
 				{
