@@ -655,21 +655,17 @@ namespace DraraTix.TransPort
             switch (_TransmitState)
             {
                 case XModemTransmitState.WaitForHandshake:
-                    if (IsValidHandshake(c))
+                    if (ValidateHandshake(new byte[] { c }))
                     {
                         Port.Log.AddDebugEntry(new DebugLogRecord("Received handshake", DebugLogType.Protocol, DebugLogSubType.Status, 0));
                         _Port.Timers[_HandshakeTimer].Enabled = false;
                         // 'G' means streaming: blocks are sent on a separate thread without
                         // waiting for per-block replies.
-                        if (c == 71)
-                            _GMode = true;
-                        else
-                            _GMode = false;
                         if (GMode)
                         {
                             Port.Log.AddDebugEntry(new DebugLogRecord("GMode", DebugLogType.Protocol, DebugLogSubType.Status, 0));
-                            StartTransmitDataThread();
                             _TransmitState = XModemTransmitState.GModeDataSend;
+                            StartTransmitDataThread();
                         }
                         else
                         {
@@ -695,7 +691,7 @@ namespace DraraTix.TransPort
                         }
                         else
                             SendNextBlock();
-                        DoProgress(TransferState.ReceivingData);
+                        DoProgress(TransferState.SendingData);
                         _Port.Timers[CommTimer].Enabled = true;
                     }
                     else if (c == CpmControlCodes.CAN)
@@ -781,10 +777,11 @@ namespace DraraTix.TransPort
                         Port.Log.AddDebugEntry(new DebugLogRecord("GMode transmit successful", DebugLogType.Protocol, DebugLogSubType.Status, 0));
                         _TransmitState = XModemTransmitState.None;
                     }
-                    else if (c == CpmControlCodes.NAK)
+                    else
                     {
-                        Port.Log.AddDebugEntry(new DebugLogRecord("GMode transmit failed", DebugLogType.Protocol, DebugLogSubType.Error, 0));
-                        Cancel();
+                        // As in FinishTransfer, any other reply to EOT makes the sender repeat it.
+                        SendEot();
+                        _Port.Timers[CommTimer].Enabled = true;
                     }
                     break;
             }
@@ -802,6 +799,8 @@ namespace DraraTix.TransPort
             // in G mode.
             while (TransferStream.Position < TransferStream.Length)
                 SendNextBlock();
+            TransferStream.Close();
+            TransferStream = null;
             _TransmitState = XModemTransmitState.GModeWaitForAck;
             SendEot();
             Port.Log.AddDebugEntry(new DebugLogRecord("GMode data transmission complete", DebugLogType.Protocol, DebugLogSubType.Status, 0));
@@ -874,8 +873,8 @@ namespace DraraTix.TransPort
         }
         /// <summary>
         /// Runs on the transfer thread and spins until the port-driven state machine returns to
-        /// None. The finally block ensures completion is always reported and the handlers detached,
-        /// even if opening the source throws.
+        /// None. If opening the source throws, the transfer fails; the finally block ensures
+        /// completion is always reported and the handlers detached.
         /// </summary>
         protected virtual void TransmitThread()
         {
@@ -890,6 +889,11 @@ namespace DraraTix.TransPort
                 // transfer.
                 while (_TransmitState != XModemTransmitState.None)
                     System.Threading.Thread.Sleep(0);
+            }
+            catch (Exception ex)
+            {
+                Port.Log.AddDebugEntry(new DebugLogRecord("XModem: " + ex.Message, DebugLogType.Protocol, DebugLogSubType.Error, 0));
+                TransferFailed = true;
             }
             finally
             {
@@ -913,6 +917,11 @@ namespace DraraTix.TransPort
                 _ReceiveState = XModemReceiveState.WaitForBlock;
                 while (_ReceiveState != XModemReceiveState.None)
                     System.Threading.Thread.Sleep(0);
+            }
+            catch (Exception ex)
+            {
+                Port.Log.AddDebugEntry(new DebugLogRecord("XModem: " + ex.Message, DebugLogType.Protocol, DebugLogSubType.Error, 0));
+                TransferFailed = true;
             }
             finally
             {

@@ -95,6 +95,8 @@ namespace DraraTix.TransPort.Tests
 		[InlineData(XModemMode.XModem, "")]
 		[InlineData(XModemMode.XModemCrc, "-c")]
 		[InlineData(XModemMode.XModem1K, "-c")]
+		[InlineData(XModemMode.XModemCrc, "")] // the sender follows the receiver's handshake
+		[InlineData(XModemMode.XModem, "-c")]
 		public void XModemSendsAndReceives(XModemMode mode, string crc)
 		{
 			byte[] data = MakeFile(In("x.bin"), 3000, 1);
@@ -109,6 +111,18 @@ namespace DraraTix.TransPort.Tests
 			p.Filename = Out("back.bin");
 			Assert.Equal(ProtocolError.None, Run(p, false));
 			AssertPadded(data, Out("back.bin"));
+		}
+
+		[Fact]
+		public void XModemFailsWhenFileCannotBeOpened()
+		{
+			var p = Connect("sleep 1", Protocol.ProtocolType.XModem);
+			p.Filename = In("missing.bin");
+			Assert.Equal(ProtocolError.Cancelled, Run(p, true));
+
+			p = Connect("sleep 1", Protocol.ProtocolType.XModem);
+			p.Filename = Out("");
+			Assert.Equal(ProtocolError.Cancelled, Run(p, false));
 		}
 
 		[Fact]
@@ -136,6 +150,36 @@ namespace DraraTix.TransPort.Tests
 			Assert.Equal(a, File.ReadAllBytes(In("a.txt")));
 			Assert.Equal(b, File.ReadAllBytes(In("b.txt")));
 			Assert.Equal(File.GetLastWriteTimeUtc(Out("a.txt")), File.GetLastWriteTimeUtc(In("a.txt")));
+		}
+
+		[Fact]
+		public void YModemGSendsBatchToItselfOverComPorts()
+		{
+			byte[] a = MakeFile(In("a.dat"), 3000, 13), b = MakeFile(In("b.dat"), 100, 14);
+			string pty = Path.Combine(_Dir, "com4");
+			_Peer = Process.Start(new ProcessStartInfo("socat", "pty,link=" + pty + "1,raw,echo=0 pty,link=" + pty + "2,raw,echo=0") { UseShellExecute = false });
+			Assert.True(WinsockTests.WaitUntil(() => File.Exists(pty + "1") && File.Exists(pty + "2")));
+			var results = new List<ProtocolError>();
+			var ps = new List<Protocol>();
+			for (int n = 1; n <= 2; n++)
+			{
+				Environment.SetEnvironmentVariable("TRANSPORT_COM4" + n, pty + n);
+				var port = new ComPort { ComNumber = 40 + n };
+				_Open.Add(port);
+				port.Open = true;
+				var p = new Protocol { Port = port, TransferProtocol = Protocol.ProtocolType.YModem, HandshakeTimeout = 2 };
+				p.YModem.Mode = YModemMode.YModemG;
+				p.Completed += (s, e) => { lock (results) results.Add(e.Error); };
+				_Open.Add(p);
+				ps.Add(p);
+			}
+			ps[0].YModem.ReceiveDirectory = Path.Combine(_Dir, "out");
+			ps[1].Filename = In("*.dat");
+			Assert.True(ps[1].Transmit() && ps[0].Receive());
+			Assert.True(WinsockTests.WaitUntil(() => results.Count == 2, 30000), "no Completed");
+			Assert.Equal(new[] { ProtocolError.None, ProtocolError.None }, results.ToArray());
+			Assert.Equal(a, File.ReadAllBytes(Out("a.dat")));
+			Assert.Equal(b, File.ReadAllBytes(Out("b.dat")));
 		}
 
 		[Fact]
