@@ -11,7 +11,7 @@ namespace DraraTix.TransPort {
 		private const uint _tapiLoVersion = 0x00010003;
 		private const uint _tapiHiVersion = 0x00020002;
 		private const string modemResponseExpression = @"(?<Connect>CONNECT.*)\r|(?<Busy>BUSY.*\r)|(?<Fail>NO.*(ANSWER|CARRIER).*)\r|(?<Dialtone>NO.*DIAL.*TONE).*\r";
-		private const string modemAnswerResponse = @"(?<Ring>RING).*\r|NMBR(?<Number>.*)\r|NAME(?<Name>.*)\r";
+		private const string modemAnswerResponse = @"(?<Ring>RING).*\r|NMBR *= *(?<Number>[^\r]*)\r|NAME *= *(?<Name>[^\r]*)\r";
 		private System.ComponentModel.Container components = null;
 		private LineCallState _callState = LineCallState.Idle;
 		private ComPort _port;
@@ -584,8 +584,11 @@ namespace DraraTix.TransPort {
 			}
 			if (_port == null)
 				throw new TapiException(ErrorCodes.NoPort);
-			// Cleared so the next manual call runs the modem init again.
+			// Cleared so the next manual call runs the modem init again, and so each call reports
+			// its own disconnect reason and caller id.
 			_ManualInitialized = false;
+			_DisconnectMode = LineDisconnectMode.Normal;
+			_callerIDName = _callerIDNumber = "";
 		}
 
 		protected void AddDebugEntry(DebugLogSubType subType) {
@@ -828,11 +831,11 @@ namespace DraraTix.TransPort {
 					return;
 				}
 				if (e.Match.Groups["Number"].Length > 0) {
-					OnCallerId(LineCallPartyId.Address, e.Match.Groups["Number"].Value, string.Empty);
+					OnCallerId(LineCallPartyId.Address, e.Match.Groups["Number"].Value, _callerIDName);
 					return;
 				}
 				if (e.Match.Groups["Name"].Length > 0) {
-					OnCallerId(LineCallPartyId.Name, string.Empty, e.Match.Groups["Name"].Value);
+					OnCallerId(LineCallPartyId.Name, _callerIDNumber, e.Match.Groups["Name"].Value);
 					return;
 				}
 				// If we reach here, then we must have received an error from the modem.
@@ -1047,10 +1050,10 @@ namespace DraraTix.TransPort {
 
 		protected virtual void OnCallerId(LineCallPartyId callFlags, string callerIdNumber, string callerIdName) {
 			AddDebugEntry(DebugLogSubType.Event, "CallerIdReceived");
+			_callerIDName = callerIdName;
+			_callerIDNumber = callerIdNumber;
 			if (CallerIdReceived != null) {
 				try {
-					_callerIDName = callerIdName;
-					_callerIDNumber = callerIdNumber;
 					CallerIdReceived(this, new CallerIdReceivedEventArgs(callFlags, callerIdNumber, callerIdName));
 				}
 				catch (Exception e) {

@@ -22,6 +22,7 @@ namespace DraraTix.TransPort.Tests
 			public readonly TapiDevice Tapi;
 			readonly StringBuilder _states = new StringBuilder(), _received = new StringBuilder();
 			public int Connected, Disconnected;
+			public LineDisconnectMode Reason;
 
 			public Modem()
 			{
@@ -31,7 +32,7 @@ namespace DraraTix.TransPort.Tests
 				Tapi.Port = Port;
 				Tapi.CallStateChanged += (s, e) => { lock (_states) _states.Append(e.LineCallState + ","); };
 				Tapi.Connected += (s, e) => Interlocked.Increment(ref Connected);
-				Tapi.Disconnected += (s, e) => Interlocked.Increment(ref Disconnected);
+				Tapi.Disconnected += (s, e) => { Reason = e.DisconnectReason; Interlocked.Increment(ref Disconnected); };
 				Port.DataAvail += (s, e) => { lock (_received) _received.Append(Encoding.ASCII.GetString(e.Data(), 0, e.Size)); };
 			}
 
@@ -79,12 +80,11 @@ namespace DraraTix.TransPort.Tests
 		{
 			using (var m = new Modem())
 			{
-				string number = null, name = null;
-				m.Tapi.CallerIdReceived += (s, e) => { if (e.CallerIdName == "Bob") { number = e.CallerIdNumber; name = e.CallerIdName; } };
+				// No CallerIdReceived handler: the properties still take the caller id.
 				Assert.Equal(TapiReply.OK, m.Tapi.Answer(2));
 				m.Peer.Write("RING\r\nNMBR = 5551234\r\nNAME = Bob\r\n");
-				Assert.True(WaitUntil(() => name != null));
-				Assert.Equal("5551234", number);
+				Assert.True(WaitUntil(() => m.Tapi.CallerIDName == "Bob"));
+				Assert.Equal("5551234", m.Tapi.CallerIDNumber);
 				Thread.Sleep(200);
 				Assert.Equal(0, m.Connected);
 				m.Peer.Write("RING\r\n");
@@ -96,7 +96,7 @@ namespace DraraTix.TransPort.Tests
 			}
 		}
 
-		/// <summary>Plays a Hayes modem on the far end: OK to AT commands, CONNECT to ATD.</summary>
+		/// <summary>Plays a Hayes modem on the far end: OK to AT commands, CONNECT to ATD and ATA, BUSY to ATDT5550000.</summary>
 		static void AnswerAsModem(SerialPeer peer, StringBuilder commands)
 		{
 			var line = new StringBuilder();
@@ -105,8 +105,9 @@ namespace DraraTix.TransPort.Tests
 				for (int c; (c = peer.Stream.ReadByte()) >= 0; )
 				{
 					if (c != '\r') { line.Append((char)c); continue; }
-					lock (commands) commands.Append(line + ";");
-					peer.Write(line.ToString().StartsWith("ATD") ? "\r\nCONNECT 9600\r\n" : "\r\nOK\r\n");
+					string s = line.ToString();
+					lock (commands) commands.Append(s + ";");
+					peer.Write(s == "ATDT5550000" ? "\r\nBUSY\r\n" : s.StartsWith("ATD") || s == "ATA" ? "\r\nCONNECT 9600\r\n" : "\r\nOK\r\n");
 					line.Length = 0;
 				}
 			}
@@ -122,12 +123,44 @@ namespace DraraTix.TransPort.Tests
 				m.Peer.Stream.ReadTimeout = Timeout.Infinite;
 				new Thread(() => AnswerAsModem(m.Peer, commands)) { IsBackground = true }.Start();
 				m.Tapi.ModemInit = "Z|&C1\r";
-				Assert.Equal(TapiReply.OK, m.Tapi.Dial("5551234"));
-				Assert.True(WaitUntil(() => m.States == "Dialing,Proceeding,Connected," && m.Connected == 1));
-				lock (commands) Assert.Equal("ATQ0V1;ATZ;AT&C1;ATDT5551234;", commands.ToString());
-				// The far end hanging up drops DCD: the hangup must not run on the port's own thread.
-				m.Peer.Far.Close();
+				Assert.Equal(TapiReply.OK, m.Tapi.Dial("5550000"));
 				Assert.True(WaitUntil(() => m.Disconnected == 1 && !m.Port.Open));
+				Assert.Equal(LineDisconnectMode.Busy, m.Reason);
+				Assert.Equal(TapiReply.OK, m.Tapi.Dial("5551234"));
+				Assert.True(WaitUntil(() => m.States.EndsWith("Dialing,Proceeding,Connected,") && m.Connected == 1));
+				lock (commands) Assert.Equal("ATQ0V1;ATZ;AT&C1;ATDT5550000;ATQ0V1;ATZ;AT&C1;ATDT5551234;", commands.ToString());
+				// The far end hanging up drops DCD: the hangup must not run on the port's own thread.
+				// The busy of the call before is not this call's reason.
+				m.Peer.Far.Close();
+				Assert.True(WaitUntil(() => m.Disconnected == 2 && !m.Port.Open));
+				Assert.Equal(LineDisconnectMode.Normal, m.Reason);
+			}
+		}
+
+		[Fact]
+		public void ManualModeAnswersWithPlainCallerId()
+		{
+			using (var m = new Modem())
+			{
+				var commands = new StringBuilder();
+				string number = null, name = null;
+				m.Tapi.CallerIdReceived += (s, e) => { number = e.CallerIdNumber; name = e.CallerIdName; };
+				m.Peer.Stream.ReadTimeout = Timeout.Infinite;
+				new Thread(() => AnswerAsModem(m.Peer, commands)) { IsBackground = true }.Start();
+				m.Tapi.ModemInit = "Z";
+				Assert.Equal(TapiReply.OK, m.Tapi.Answer(2));
+				Assert.True(WaitUntil(() => { lock (commands) return commands.ToString() == "ATQ0V1;ATZ;"; }));
+				Thread.Sleep(300); // the answer packet is set up after the OK
+				m.Peer.Write("RING\r\n");
+				Assert.True(WaitUntil(() => m.Tapi.RingCount == 1));
+				m.Peer.Write("NMBR = 5551234\r\nNAME = CAROL\r\n");
+				Assert.True(WaitUntil(() => name == "CAROL"));
+				m.Peer.Write("RING\r\n");
+				Assert.True(WaitUntil(() => m.Connected == 1));
+				lock (commands) Assert.Equal("ATQ0V1;ATZ;ATA;", commands.ToString());
+				Assert.Equal("5551234", number);
+				Assert.Equal("5551234", m.Tapi.CallerIDNumber);
+				Assert.Equal("CAROL", m.Tapi.CallerIDName);
 			}
 		}
 	}
