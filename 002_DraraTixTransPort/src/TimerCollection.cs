@@ -126,8 +126,12 @@ namespace DraraTix.TransPort
 				// computed value and the thread wakes again at that interval.
 				ts = TimeSpan.MaxValue;  //Reset
 				// Check for any expired timers...
-				// A snapshot, since timers may be added or removed on other threads meanwhile.
-				foreach (TimerTrigger listed in InnerList.ToArray())
+				// A snapshot, taken under the lock that Add and Remove hold, since timers may be
+				// added or removed on other threads meanwhile.
+				object[] timers;
+				lock (InnerList.SyncRoot)
+					timers = InnerList.ToArray();
+				foreach (TimerTrigger listed in timers)
 				{
 					TimerTrigger timer = listed;
 					if (timer.Enabled && timer._Timeout <= DateTime.Now  )
@@ -180,7 +184,8 @@ namespace DraraTix.TransPort
 			TimeSpan duration = timerTrigger.Duration;
 			if (duration.Ticks <= 0)
 				timerTrigger._Enabled = false;
-			List.Add(timerTrigger as object);
+			lock (InnerList.SyncRoot)
+				List.Add(timerTrigger as object);
 			timerTrigger.TimerTriggerEnabledChanged += new TimerTrigger.TimerTriggerEnabledChangedHandler(timerTrigger_TimerTriggerEnabledChanged);
 			timerTrigger.TimerTriggerDurationChanged += new TimerTrigger.TimerTriggerDurationChangedHandler(timerTrigger_TimerTriggerDurationChanged);
 			if (timerTrigger.Enabled)
@@ -206,6 +211,7 @@ namespace DraraTix.TransPort
 
 		public void Remove(int handle)
 		{
+			lock (InnerList.SyncRoot)
 			for (int i=0; i<Count; i++)
 			{
 				if ( List[i]!=null && ((TimerTrigger)List[i]).Handle == handle )

@@ -362,9 +362,14 @@ namespace DraraTix.TransPort
 			}
 			
 
+			/// <summary>
+			/// Gives null past the end: WaitFor may remove a packet on another thread while
+			/// CheckBuffer scans.
+			/// </summary>
 			internal DataMatchPacket.Packet GetPacketByIndex(int index)
 			{
-				return (DataMatchPacket.Packet) this.List[index];
+				lock (InnerList.SyncRoot)
+					return index < Count ? (DataMatchPacket.Packet) this.List[index] : null;
 			}
 
 			/// <summary>Will return a unused packet name</summary>
@@ -514,7 +519,8 @@ namespace DraraTix.TransPort
 							((ILoggable)_owner._Port).Log.AddDebugEntry(DebugLogType.DataPacket, DebugLogSubType.Remove, handle);
 						}
 
-						this.List.RemoveAt(i);
+						lock (InnerList.SyncRoot)
+							this.List.RemoveAt(i);
 						return;
 					}
 				}
@@ -788,12 +794,12 @@ namespace DraraTix.TransPort
 			int pNum = 0;
 			while (pNum < dataPackets.Count)
 			{
-				if (dataPackets.GetPacketByIndex(pNum) == null)
+				DataMatchPacket.Packet p = dataPackets.GetPacketByIndex(pNum);
+				if (p == null)
 				{
 				}
 				else
 				{
-					DataMatchPacket.Packet p = dataPackets.GetPacketByIndex(pNum);	
 					// Another thread may be enabling or disabling the packet: its regex is read
 					// once, and a packet whose regex is not compiled yet is passed over.
 					Regex regex = p._regex;

@@ -865,8 +865,10 @@ namespace DraraTix.TransPort
 			try
 			{
 				// The backlog is 1. The starter is released by _utilityEvent only once the socket
-				// listens.
-				_socket.Listen(1);
+				// listens. The socket is read once, since after a Disconnect a new Listen may
+				// replace it before this thread ends.
+				Socket listener = _socket;
+				listener.Listen(1);
 				_utilityEvent.Set();
 				bool accepted = false;
 
@@ -878,7 +880,7 @@ namespace DraraTix.TransPort
 					// Accept blocks until a client arrives or the socket is closed. When
 					// Disconnect closes the socket, error 10004 results, and that error is
 					// swallowed below.
-					Socket client = _socket.Accept();
+					Socket client = listener.Accept();
 
 					if (client != null)
 					{
@@ -887,7 +889,7 @@ namespace DraraTix.TransPort
 						if (DoClientAccept(client.RemoteEndPoint))
 						{
 							// It's this easy :)
-							_socket.Close();
+							listener.Close();
 							_socket = client;
 
 							// Tell the world
