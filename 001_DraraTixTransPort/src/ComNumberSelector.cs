@@ -153,7 +153,7 @@ namespace DraraTix.TransPort
 				// text when this runs.
 				_comNumber = int.Parse(comboBoxComNumber.Text);
 			}
-			catch(FormatException)
+			catch(Exception)
 			{
 				MessageBox.Show("Invalid value, enter numbers only");
 				comboBoxComNumber.Text = _comNumber.ToString();
