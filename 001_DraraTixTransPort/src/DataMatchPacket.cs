@@ -95,7 +95,7 @@ namespace DraraTix.TransPort
 					{
 						_enabled = value;
 					
-						if(_owner != null)
+						if(_owner != null || Misc.HasValue(_expression))
 							ToggleEnabled();
 					}
 				}
@@ -247,6 +247,8 @@ namespace DraraTix.TransPort
 					{
 						if (((Packet)List[i]).Handle == handle)
 						{
+							value.Owner = _owner;
+							value._handle = handle;
 							List[i] = value;
 							return;
 						}
@@ -455,7 +457,7 @@ namespace DraraTix.TransPort
 			{
 				Packet packet = new Packet(_owner);
 
-				packet.Name		   = name;
+				packet.SetName(name);
 				packet._expression = expression;
 				// Enabled only after Add so the regex is built and logged with the handle Add
 				// assigns; ToggleEnabled then replaces the start position Add set.
@@ -805,7 +807,7 @@ namespace DraraTix.TransPort
 		}
         protected bool ShouldSerializeBufferSize()
         {
-            return (!(this.BufferSize == 2048));
+            return (!(this.BufferSize == 1024));
         }
 		/// <summary>
 		/// The collection of DataPackets associated with this DataMatchPacket object
@@ -904,6 +906,9 @@ namespace DraraTix.TransPort
 							// reported twice.
 							packet._lastMatch = m.Index + m.Length;		
 
+							if (m.Length == 0 && m.Index < buffer.Length)
+								packet._lastMatch++;
+
 							((ILoggable)_Port).Log.AddDebugEntry(DebugLogType.DataPacket, DebugLogSubType.Match, packet.Handle, Misc.StringToBytes(m.Value));
 
 							// While the event runs, _NextMatchPos marks the end of the current
@@ -912,6 +917,9 @@ namespace DraraTix.TransPort
 							BeginDataPacketMatch(m);
 							_Port.DoDataPacketMatch(new DataMatchEventArgs(ref packet, packet.Handle, m));
 							EndDataPacketMatch();
+
+							if (m.Length == 0 && m.Index >= buffer.Length)
+								i++;
 						}
 						else
 							i++;
@@ -970,6 +978,7 @@ namespace DraraTix.TransPort
 				packet = new Packet(dmp);
 				packet._expression = string.Copy(item._expression);
 				packet._options    = item._options;
+				packet.SetName(item._name);
 				packet.Enabled	   = item._enabled;
 
 				dmp.dataPackets.Add(packet);
@@ -977,6 +986,7 @@ namespace DraraTix.TransPort
                 // handle counter still advances by one per packet.
                 packet._handle     = item._handle;
             }
+			dmp.dataPackets._nextHandle = dataPackets._nextHandle;
 			// Set last; this also empties the copy's buffer and rewinds its packets.
 			dmp.BufferSize = this.BufferSize;
 			
