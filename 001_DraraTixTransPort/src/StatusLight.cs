@@ -170,9 +170,12 @@ namespace DraraTix.TransPort
                 {
                     return;
                 }
-                // The handlers subscribed for the previous type stay attached while _Active is
-                // true. Only Lit is refreshed here.
+                // Active is turned off and then restored, so the handlers for the previous type
+                // come off and the ones for the new type are attached.
+                bool wasActive = _Active;
+                Active = false;
                 _StatusLightType = value;
+                Active = wasActive;
                 ComPort comPort = _Port as ComPort;
                 // Only a ComPort has line-state properties. Lit is synced at once so the LED does
                 // not show the previous type's state until the next modem event.
@@ -443,11 +446,16 @@ namespace DraraTix.TransPort
         }
 
         /// <summary>
-        /// Invoke blocks the calling port thread until the UI thread runs the setter. If the handle
-        /// has not been created yet, Invoke throws.
+        /// Invoke blocks the calling port thread until the UI thread runs the setter. When no
+        /// invoke is required, such as before the handle exists, Lit is set directly.
         /// </summary>
         private void InvokeLit(bool lit)
         {
+            if (!InvokeRequired)
+            {
+                Lit = lit;
+                return;
+            }
             if (lit)
             {
                 Invoke(new SetLitTrueDelegate(SetLitTrueHandler));
@@ -620,7 +628,10 @@ namespace DraraTix.TransPort
 
         private void SetText()
         {
-            Text = _StatusLightType.ToString();
+            if (_AutoText)
+            {
+                Text = _StatusLightType.ToString();
+            }
             Invalidate();
         }
 
