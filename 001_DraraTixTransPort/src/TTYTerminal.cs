@@ -148,8 +148,20 @@ namespace DraraTix.TransPort
 					buffer.Clear();
 					buffer = null;
 				}
+
+				//	stop receiving port data
+				if (_Port != null)
+					_Port.DataAvail -= new DataAvailEventHandler(DataAvailHandler);
 			}
 			base.Dispose(disposing);
+			if (disposing)
+			{
+				//	stop the blink and idle timers
+				if (_BlinkTimer != null)
+					_BlinkTimer.Dispose();
+				if (_IdleTimer != null)
+					_IdleTimer.Dispose();
+			}
 		}
 		~TTYTerminal()
 		{
@@ -617,6 +629,8 @@ namespace DraraTix.TransPort
 
 				//	sb.Append removes null chars and changes them to ' ', so
 				//	we cannot cheat and just substitute the character when y==l.Length
+				if (y >= s.Length)
+					s.Append(' ', y - s.Length + 1);
 				s[y] = value;
 
 				//	invalidate the control to ensure the new char is displayed
@@ -627,11 +641,17 @@ namespace DraraTix.TransPort
 
 		#region Private Methods
 		/// <summary>
-		/// Runs on a thread-pool thread because System.Threading.Timer is used, not the UI thread.
-		/// It only clears the flag and invalidates one line rectangle.
+		/// The System.Threading.Timer fires on a thread-pool thread, so the work is passed to the
+		/// UI thread. It only clears the flag and invalidates one line rectangle.
 		/// </summary>
 		private void IdleTimer_Trigger(object state)
 		{
+			if (InvokeRequired)
+			{
+				if (IsHandleCreated && !IsDisposed)
+					BeginInvoke(new TimerCallback(IdleTimer_Trigger), new object[] { state });
+				return;
+			}
 			//	reset timer state var
 			_IdleTimerOn = false;
 			//	update line on the screen
@@ -643,6 +663,12 @@ namespace DraraTix.TransPort
 		/// </summary>
 		private void BlinkTimer_Trigger(object state)
 		{
+			if (InvokeRequired)
+			{
+				if (IsHandleCreated && !IsDisposed)
+					BeginInvoke(new TimerCallback(BlinkTimer_Trigger), new object[] { state });
+				return;
+			}
 			if (Active)
 			{
 				_BlinkOn = !_BlinkOn;
@@ -789,7 +815,7 @@ namespace DraraTix.TransPort
 		}	
 		/// <summary>
 		/// At column 0 this steps back to the previous line's last character (Length-1). On an
-		/// empty line that gives -1.
+		/// empty line it stays at column 0.
 		/// </summary>
 		private void ProcessBS()
 		{
@@ -801,7 +827,7 @@ namespace DraraTix.TransPort
 				InvalidateLine (_Row);
 				_Row--;
 				//	move to last column on the new line
-				_Column = (buffer[_Row] as StringBuilder).Length-1;
+				_Column = Math.Max(0, (buffer[_Row] as StringBuilder).Length-1);
 			}
 			OnCursorMoved();
 		}
@@ -1215,7 +1241,7 @@ namespace DraraTix.TransPort
 									if (!RowInView(Row))
 										_TopIndex--;
 									//	if this line is exhausted, bounce back one
-									Column = (buffer[Row] as StringBuilder).Length-1;
+									Column = Math.Max(0, (buffer[Row] as StringBuilder).Length-1);
 								}
 							}
 							return true;
