@@ -113,11 +113,32 @@ namespace DraraTix.TransPort
                             telnetCommandState = TelnetCommandState.IACCommand;
                             _TelnetCommand = current;
                         }
-                        else if (current != (byte)TelnetCommands.SB)
+                        else if (current == (byte)TelnetCommands.SB)
+                        {
+                            // Subnegotiation runs until IAC SE. Its parameters are not data.
+                            telnetCommandState = TelnetCommandState.IACSubCommand;
+                            _TelnetCommand = 0;
+                        }
+                        else
                         {
                             buffer[length++] = 255;
                             buffer[length++] = current;
                             telnetCommandState = TelnetCommandState.Normal;
+                        }
+                        break;
+                    case TelnetCommandState.IACSubCommand:
+                        // Parameters are dropped. IAC IAC is an escaped 255 and IAC SE ends it.
+                        if (_TelnetCommand == (byte)TelnetCommands.IAC)
+                        {
+                            _TelnetCommand = 0;
+                            if (current == (byte)TelnetCommands.SE)
+                            {
+                                telnetCommandState = TelnetCommandState.Normal;
+                            }
+                        }
+                        else if (current == (byte)TelnetCommands.IAC)
+                        {
+                            _TelnetCommand = current;
                         }
                         break;
                     case TelnetCommandState.IACCommand:
