@@ -14,6 +14,7 @@ namespace DraraTix.TransPort
 		private AsyncCallback _AsyncCallback;
 		private object _StateObject;
 		private WaitHandle _WaitHandle;
+		private readonly object _WaitHandleLock = new object();
 
 		internal object _Result = null;
 		internal bool _CompletedAsynchronously = false;
@@ -38,9 +39,9 @@ namespace DraraTix.TransPort
 		{
 			if (!IsCompleted)
 			{
-				// The wait handle is created lazily. A completion that runs between the
-				// IsCompleted check and this call finds no event to set, so the new event stays
-				// unsignaled.
+				// The wait handle is created lazily, already signaled if the request has
+				// completed, so a completion between the IsCompleted check and this call
+				// is not missed.
 				AsyncWaitHandle.WaitOne();
 			}
 			return _Result;
@@ -56,11 +57,14 @@ namespace DraraTix.TransPort
 			_CompletedAsynchronously = asyncCompletion;
 			// The flag is set before the event is signaled, so a waiter that wakes up sees
 			// IsCompleted as true.
-			_Completed = true;
-			_Result = result;
-			if (_WaitHandle != null)
+			lock (_WaitHandleLock)
 			{
-				((ManualResetEvent)_WaitHandle).Set();
+				_Completed = true;
+				_Result = result;
+				if (_WaitHandle != null)
+				{
+					((ManualResetEvent)_WaitHandle).Set();
+				}
 			}
 		}
 
@@ -107,9 +111,12 @@ namespace DraraTix.TransPort
 		{
 			get
 			{
-				if (_WaitHandle == null)
+				lock (_WaitHandleLock)
 				{
-					_WaitHandle = new ManualResetEvent(false);
+					if (_WaitHandle == null)
+					{
+						_WaitHandle = new ManualResetEvent(_Completed);
+					}
 				}
 				return (WaitHandle)_WaitHandle;
 			}
