@@ -331,7 +331,10 @@ namespace DraraTix.TransPort
 					// Setting RTS by hand switches off RTS handshake so the driver does not
 					// override the level.
 					if(_UseRTS)
+					{
 						_UseRTS = false;
+						this.SetDCB();
+					}
 					if(this.Open == true)
 					{
 						if(!EscapeCommFunction(_RTS?TransPortConstants.SETRTS:TransPortConstants.CLRRTS))
@@ -357,7 +360,10 @@ namespace DraraTix.TransPort
 				// Setting DTR by hand switches off DTR handshake so the driver does not override
 				// the level.
 				if(_UseDTR)
+				{
 					_UseDTR = false;
+					this.SetDCB();
+				}
 				if(this.Open == true)
 				{
 					if(!EscapeCommFunction(_DTR?TransPortConstants.SETDTR:TransPortConstants.CLRDTR))
@@ -426,6 +432,7 @@ namespace DraraTix.TransPort
 				// Hardware flow control is switched off before RS485 mode changes.
 				HardwareFlowControl.AllOff();
 				_RS485Mode = value;
+				this.SetDCB();
 			}
 
 		}
@@ -535,6 +542,7 @@ namespace DraraTix.TransPort
 					if(this.Open == false)
 						return;
 					_XOffLimit = (short)((_BufferResumeThreshold * _InputBufferSize) / 100);
+					this.SetDCB();
 				}
 			}
 		}
@@ -1015,7 +1023,10 @@ namespace DraraTix.TransPort
 			{
 				// A half-opened port is closed before the exception is rethrown to the caller.
 				if(_PortHandle != IntPtr.Zero) //if opened, then close
+				{
 					this.ClosePort();
+					this.ClosePortPrim();
+				}
 				throw E;
 			}
         
@@ -1058,6 +1069,8 @@ namespace DraraTix.TransPort
 			{
 				_PortHandle = IntPtr.Zero;
 				lRet = Marshal.GetLastWin32Error();
+				if(hasConfig)
+					PlatformPort.SetDefaultConfig(_ComNumber, config);
 				return lRet;
 			}
             
@@ -1289,7 +1302,7 @@ namespace DraraTix.TransPort
                             // port is closed only if no close is already under way.
                             if (error == ERROR_INVALID_HANDLE || error == ERROR_GEN_FAILURE)
                             {
-                                if (StillValid() == false)
+                                if (StillValid())
                                     this.ClosePort();
                             }
                             else
@@ -1339,7 +1352,7 @@ namespace DraraTix.TransPort
                         {
                             // Break and error events get a fresh error read so that the LineError
                             // event fires with the current error bits.
-                            this.ClearCommError(out dwErrorsOut);
+                            DLLImports.ClearCommError(_PortHandle, out dwErrorsOut, IntPtr.Zero);
                             this.Log.AddDebugEntry(DebugLogType.Dispatch, DebugLogSubType.Verbose, "LineError {0}", dwErrorsOut);
 							if(dwErrorsOut != 0)
 								this.DoLineError(new LineErrorEventArgs((int)dwErrorsOut));
