@@ -231,6 +231,9 @@ namespace DraraTix.TransPort
                 // never given out again before that.
                 packet._handle = this._nextHandle;
                 _nextHandle++;
+                // A packet enabled before it had an owner has no compiled regex yet.
+                if (packet._enabled && packet._regex == null)
+                    packet.ToggleEnabled();
                 // A new packet starts matching at the current end of the buffer and ignores text
                 // already held.
                 packet._lastMatch = _buffer.Length;
@@ -746,6 +749,8 @@ namespace DraraTix.TransPort
                             // Advancing past the matched text stops the next pass from finding the
                             // same match again.
                             packet._lastMatch = m.Index + m.Length;
+                            if (m.Length == 0 && packet._lastMatch < ssBuf.Length)
+                                packet._lastMatch++;   //step past an empty match
 
                             ((ILoggable)_Port).Log.AddDebugEntry(DebugLogType.DataPacket, DebugLogSubType.Match, packet.Handle, Misc.StringToBytes(m.Value));
 
@@ -755,6 +760,8 @@ namespace DraraTix.TransPort
                             BeginDataPacketMatch(m);   //track the end of the previous match
                             this._Port.DoDataPacketMatch(new DataMatchEventArgs(ref packet, packet.Handle, m));
                             EndDataPacketMatch();   //stop tracking the end of the previous match (match processing is finished)
+                            if (m.Length == 0 && m.Index >= ssBuf.Length)
+                                i++;   //an empty match at the end of the buffer: move on to the next packet
                         }
                         else
                         {
@@ -824,6 +831,7 @@ namespace DraraTix.TransPort
                 newPacket = new DataMatchPacket.Packet(tmp);
                 newPacket._expression = String.Copy(packet._expression);
                 newPacket._options = packet._options;
+                newPacket.SetName(packet._name);
                 // Setting Enabled builds the regex before Add. Add then moves the match pointer to
                 // the end of the clone's buffer.
                 newPacket.Enabled = packet._enabled;
@@ -832,6 +840,7 @@ namespace DraraTix.TransPort
                 // handle.
                 newPacket._handle = packet._handle;
             }
+            tmp.dataPackets._nextHandle = this.dataPackets._nextHandle;
             // Done last because setting BufferSize clears the clone's buffer and resets every
             // pointer to 0.
             tmp.BufferSize = this.BufferSize;
@@ -926,7 +935,17 @@ namespace DraraTix.TransPort
                     {
                         _enabled = value;
                         if (_owner != null)
-                            ToggleEnabled();
+                        {
+                            try
+                            {
+                                ToggleEnabled();
+                            }
+                            catch
+                            {
+                                _enabled = false;
+                                throw;
+                            }
+                        }
                     }
                 }
             }
