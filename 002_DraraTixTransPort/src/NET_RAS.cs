@@ -378,7 +378,9 @@ namespace DraraTix.TransPort
     private Int32 _CrcErrors;
     private Int32 _TimeoutErrors;
     private Int32 _AlignmentErrors;
+    private Int32 _HardwareOverrunErrors;
     private Int32 _FramingErrors;
+    private Int32 _BufferOverrunErrors;
     private Int32 _CompressionRatioIn;
     private Int32 _CompressionRatioOut;
     private Int32 _Bps;
