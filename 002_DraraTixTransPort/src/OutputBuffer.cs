@@ -109,9 +109,10 @@ namespace DraraTix.TransPort {
 		}
 
 		/// <summary>
-		/// Not synchronized, and discarded blocks never have their results signalled, so their
+		/// Synchronized like Read, and discarded blocks never have their results signalled, so their
 		/// waiters are not woken.
 		/// </summary>
+		[MethodImplAttribute(MethodImplOptions.Synchronized)]
 		public void Flush() {
             if (outQueue != null)
                 outQueue.Clear();
