@@ -59,6 +59,7 @@ namespace DraraTix.TransPort
 			{
 				//Remove event handler hooks.
 				RemoveFromDelegateChain();
+				if (_Port != null) _Port.PortOpenClose -= new PortOpenCloseEventHandler(StatusLight_PortOpenClose);
 				if(_Timer != null)
 				{
 					_Timer.Dispose();
@@ -159,11 +160,14 @@ namespace DraraTix.TransPort
             {
                 if (value != _StatusLightType)
                 {
+                    // Deactivating first unhooks the handlers of the old type; reapplying the saved
+                    // flag then hooks those of the new type.
+                    bool tmpActive = _Active;
+                    Active = false;
                     _StatusLightType = value;
+                    Active = tmpActive;
                     // Refreshes the light from the current line state. RX, TX, Break, Error and
-                    // Ring have no steady state and keep their previous Lit value. Handlers
-                    // already hooked stay those of the old type, because the chain is not rebuilt
-                    // here.
+                    // Ring have no steady state and keep their previous Lit value.
                     if (_Active && _Port is ComPort)
                     {
                         if (!((ComPort)_Port).Open) Lit = false;
@@ -346,11 +350,16 @@ namespace DraraTix.TransPort
         private void SetLitTrueHandler() { Lit = true; }
         private void SetLitFalseHandler() { Lit = false; }
         /// <summary>
-        /// Invoke blocks the port thread until the UI thread has set Lit. It throws if the control
-        /// handle has not been created.
+        /// Invoke blocks the port thread until the UI thread has set Lit. When no invoke is
+        /// required, such as before the handle exists, Lit is set directly.
         /// </summary>
         private void InvokeLit(bool lit)
         {
+            if (!InvokeRequired)
+            {
+                Lit = lit;
+                return;
+            }
             if (lit) Invoke(new SetLitTrueDelegate(SetLitTrueHandler));
             else Invoke(new SetLitFalseDelegate(SetLitFalseHandler));
         }
