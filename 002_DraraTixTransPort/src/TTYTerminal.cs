@@ -131,7 +131,7 @@ namespace DraraTix.TransPort
 
 		~TTYTerminal()
 		{
-			Dispose();
+			Dispose(false);
 		}
 
 		internal void CreateScrollBars()
@@ -228,12 +228,22 @@ namespace DraraTix.TransPort
 		// called to refresh the last line
 		private void IdleTimer_Trigger(Object state)
 		{
+			if (InvokeRequired)
+			{
+				BeginInvoke(new TimerCallback(IdleTimer_Trigger), state);
+				return;
+			}
 			_IdleTimerOn = false;
 			RefreshCurrentLine();
 		}
 
 		private void BlinkTimer_Trigger(Object state)
 		{
+			if (InvokeRequired)
+			{
+				BeginInvoke(new TimerCallback(BlinkTimer_Trigger), state);
+				return;
+			}
 			if (_Active)
 			{
 				_BlinkOn = !_BlinkOn;
@@ -362,8 +372,8 @@ namespace DraraTix.TransPort
 				InvalidateLine(_Row);
 				_Row -= 1;
 				// Backspace at column 0 moves to the last character of the line above, not past
-				// its end; on an empty line above the column becomes -1.
-				_Column = ((StringBuilder)buffer[_Row]).Length - 1;
+				// its end; on an empty line above the column stays at 0.
+				_Column = Math.Max(0, ((StringBuilder)buffer[_Row]).Length - 1);
 			}
 
 			OnCursorMoved();
@@ -403,6 +413,7 @@ namespace DraraTix.TransPort
 		private void RefreshCurrentLine()
 		{
 			_IdleTimer.Change(Timeout.Infinite, Timeout.Infinite);
+			_IdleTimerOn = false;
 			// The rectangle is placed relative to the top of the view; when the cursor row is
 			// scrolled out of view it falls outside the client area.
 			Rectangle rect = new Rectangle(0, (_Row - _TopIndex) * _CharSize.Height, Width, _CharSize.Height);
