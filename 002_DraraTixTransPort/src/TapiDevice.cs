@@ -838,6 +838,7 @@ namespace DraraTix.TransPort
 			// if carrier persists are the escape sequence and ATH sent.
 			if (_port.Dcd)
 			{
+				bool wasHangingUp = _hangingUp;
 				_hangingUp = true;
 				_port.Dtr = false;
 				int timeoutCount = 0;
@@ -853,7 +854,7 @@ namespace DraraTix.TransPort
 					if (b)
 						b = SendAndWait(5000, "ATH\r", @"OK|CARRIER");
 				}
-				_hangingUp = false;
+				_hangingUp = wasHangingUp;
 			}
 			CloseComPort();
 			return TapiReply.Success;
