@@ -19,6 +19,7 @@ namespace DraraTix.TransPort
 		}
 		private		TelnetCommandState		telnetCommandState = TelnetCommandState.Normal;
 		private byte _TelnetCommand = 0;
+		private bool _SubIAC = false;
 		private bool _Active = false;
 
 		public TelnetManager()
@@ -210,7 +211,9 @@ namespace DraraTix.TransPort
 						}
 						else if(bytes[i] == (byte)TelnetCommands.SB)
 						{
-							//ignore this
+							//ignore this until IAC SE
+							_SubIAC = false;
+							telnetCommandState = TelnetCommandState.IACSubCommand;
 						}
 						else //Unimplemented..let the app deal with it
 						{
@@ -222,6 +225,17 @@ namespace DraraTix.TransPort
 					case TelnetCommandState.IACCommand:
 						ProcessTelnetCommand(_TelnetCommand, bytes[i]);
 						telnetCommandState = TelnetCommandState.Normal;
+						break;
+					case TelnetCommandState.IACSubCommand:
+						//discard subnegotiation parameters up to IAC SE; IAC IAC is an escaped 255
+						if(_SubIAC)
+						{
+							_SubIAC = false;
+							if(bytes[i] == (byte)TelnetCommands.SE)
+								telnetCommandState = TelnetCommandState.Normal;
+						}
+						else if(bytes[i] == (byte)TelnetCommands.IAC)
+							_SubIAC = true;
 						break;
 					case TelnetCommandState.HaveCR:
 						//ignore the NUL following the CR
