@@ -979,10 +979,9 @@ namespace DraraTix.TransPort
 						{
 							receiveSocket.Shutdown(SocketShutdown.Both);
 							receiveSocket.Close();
-							// A rejected client ends the accept loop unless the port is being torn
-							// down. As written, this stops listening after a rejection while
-							// _killThreads is false.
-							accepted = !_killThreads;
+							// A rejected client ends the accept loop only if the port is being torn
+							// down. Otherwise listening continues for the next client.
+							accepted = _killThreads;
 						}
 					}
 				}
@@ -1511,7 +1510,7 @@ namespace DraraTix.TransPort
 						byte[] b = _outputBuffer.Read(_OutputBufferSize);
 						if (b.Length > 0 && _socket != null)
 						{
-							if (_InterCharDelay == 0)
+							if (_InterCharDelay <= 0)
 							{
 								_socket.Send(b);
 								_DebugLog.AddDebugEntry(DebugLogType.Dispatch, DebugLogSubType.WriteCom, b.GetLength(0), b);
@@ -1679,8 +1678,8 @@ namespace DraraTix.TransPort
 			{
 				try
 				{
-					// A return of 0 means the peer closed the connection. The loop then retries
-					// until the socket reports it is no longer connected or _killThreads is set.
+					// A return of 0 means the peer closed the connection, so the port disconnects
+					// unless a close is already under way, and the loop ends.
 					int bytesRead = _socket.Receive(_InputBuffer, InputBufferSize, 0);
 					if (bytesRead > 0)
 					{
@@ -1690,6 +1689,12 @@ namespace DraraTix.TransPort
 						this._InputBufferUsed = bytesRead;
 						_ReceiveEvent.Set();
 						_ReceiveCompleteEvent.WaitOne();
+					}
+					else
+					{
+						if (!_portClosing)
+							Disconnect();
+						break;
 					}
 				}
 				catch (SocketException E)
@@ -1780,6 +1785,7 @@ namespace DraraTix.TransPort
 								}
 								_DebugLog.AddDebugEntry(DebugLogType.Dispatch, DebugLogSubType.ReadCom, data.Length, data);
 								DataAvailEventArgs E = new DataAvailEventArgs(data, data.Length); 
+								DoCapture(E);
 								DoDataAvail(E);
 								if (!_killThreads)
 								{
