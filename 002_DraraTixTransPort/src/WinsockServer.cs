@@ -199,9 +199,9 @@ namespace DraraTix.TransPort
 				{
 					if (_ConnectionLimit != value)
 					{
-						// The stack is adjusted only while connections are open. Otherwise the
-						// next Listen call rebuilds the stack from _ConnectionLimit anyway.
-						if (_ConnectionCount > 0)
+						// The stack is adjusted whenever it exists. A later Listen call rebuilds
+						// the stack from _ConnectionLimit anyway.
+						if (_ConnectionStack != null)
 						{
 							// Raising the limit
 							if (_ConnectionLimit < value)
@@ -494,6 +494,7 @@ namespace DraraTix.TransPort
 			}
 			private void ListenThread() 
 			{
+				while (_Listening)
 				try {
 
 					while(_Listening) 
@@ -550,7 +551,9 @@ namespace DraraTix.TransPort
 								}
 								
 								// ...then we tell it all about itself...
-								newPort.SetOwner(this, _LogOptions.Shared, (int)_ConnectionStack.Pop());
+								int index;
+								lock (_TemplateCollection) index = (int)_ConnectionStack.Pop();
+								newPort.SetOwner(this, _LogOptions.Shared, index);
 
 								if (_TemplateProtocol != null) 
 								{
@@ -572,7 +575,7 @@ namespace DraraTix.TransPort
 								newPort.PortOpenClose += new PortOpenCloseEventHandler(this.ClientOpenClose); 
 								
 								// We know how many connections are using the WinsockServer, so increment the counter.
-								_ConnectionCount++;
+								lock (_TemplateCollection) _ConnectionCount++;
 
 								if (ClientAccepted != null)	
 									ClientAccepted(this, new ClientAcceptedEventArgs(newPort.ServerIndex, (IPEndPoint)s.RemoteEndPoint, newPort)); 
@@ -589,6 +592,8 @@ namespace DraraTix.TransPort
 					{
 						DoWinsockError(se.ErrorCode);
 					}
+					else
+						return;
 					// trap exception 10004, which is a Socket.Close while the socket is in the _ListenSocket.Accept() call
 				}
 			} // ListenThread method
@@ -637,9 +642,12 @@ namespace DraraTix.TransPort
 				// Release the listen thread only if this close takes the count from the limit to
 				// below it. The thread waits only while _ConnectionCount >= _ConnectionLimit, so
 				// fewer Sets are needed.
-				if (_ConnectionCount >= _ConnectionLimit)
-					_ListenResetEvent.Set();
-				_ConnectionCount--;
+				lock (_TemplateCollection)
+				{
+					if (_ConnectionCount >= _ConnectionLimit)
+						_ListenResetEvent.Set();
+					_ConnectionCount--;
+				}
 
 				// Fire the event for the user
 				if (ClientDisconnected != null) ClientDisconnected(this, new ClientDisconnectedEventArgs(port, port.ServerIndex, port.RemoteAddress.ToIPEndPoint()));
@@ -650,7 +658,7 @@ namespace DraraTix.TransPort
 				_TemplateCollection.RemoveAt(i);
 
 				// Finally, make the index available once more.
-				_ConnectionStack.Push(i);
+				lock (_TemplateCollection) _ConnectionStack.Push(i);
 			}
 
 			private void DoWinsockError(int errorCode)
