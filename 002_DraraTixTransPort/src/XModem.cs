@@ -917,6 +917,7 @@ namespace DraraTix.TransPort
 					{
 						Port.Log.AddDebugEntry(new DebugLogRecord("XModem Erroneous Cancel", DebugLogType.Protocol, DebugLogSubType.Status, 0));
 						SendNak();
+						_ReceiveState = XModemReceiveState.WaitForBlock;
 						SetError(ProtocolError.BadCrc, TransferState.ReceivingData);
 						_Port.Timers[_CommTimer].Enabled = true;
 					}
@@ -949,8 +950,8 @@ namespace DraraTix.TransPort
 						if(GMode)
 						{
 							Port.Log.AddDebugEntry(new DebugLogRecord("GMode", DebugLogType.Protocol, DebugLogSubType.Status, 0));
-							StartTransmitDataThread();
 							_TransmitState = XModemTransmitState.GModeDataSend;
+							StartTransmitDataThread();
 						}
 						else
 						{
@@ -988,7 +989,10 @@ namespace DraraTix.TransPort
 					else if(c == (byte)ASCII.NAK)
 					{
 						Port.Log.AddDebugEntry(new DebugLogRecord("Block transmission error. Resending", DebugLogType.Protocol, DebugLogSubType.Error, 0));
-						ResendThisBlock();
+						// The resend goes before SetError, which may cancel the transfer. When this NAK
+						// brings the drop to 128-byte blocks below, only that drop sends the data again.
+						if(!(NumErrors >= 5 && _Sending1KBlocks))
+							ResendThisBlock();
 						SetError(ProtocolError.BadCrc, TransferState.SendingData);
 						// NumErrors counts every error in the transfer, not just the errors on
 						// this block. Once more than five have occurred, any further NAK while
@@ -1054,7 +1058,7 @@ namespace DraraTix.TransPort
 					if(c == (byte)ASCII.ACK)
 					{
 						Port.Log.AddDebugEntry(new DebugLogRecord("GMode transmit successful", DebugLogType.Protocol, DebugLogSubType.Status, 0));
-						_TransmitState = XModemTransmitState.WaitForHandshake;
+						_TransmitState = XModemTransmitState.None;
 					}
 					else if(c == (byte)ASCII.NAK)
 					{
@@ -1175,9 +1179,12 @@ namespace DraraTix.TransPort
 			try
 			{
 				GetReceiveFile();
-				SendHandshake();
-				_Port.Timers[_HandshakeTimer].Enabled = true;
-				_ReceiveState = XModemReceiveState.WaitForBlock;
+				if(_ReceiveState != XModemReceiveState.CancelTransfer)
+				{
+					SendHandshake();
+					_Port.Timers[_HandshakeTimer].Enabled = true;
+					_ReceiveState = XModemReceiveState.WaitForBlock;
+				}
 				while(_ReceiveState != XModemReceiveState.None)
 					Thread.Sleep(0);
 			}
