@@ -22,6 +22,7 @@ namespace DraraTix.TransPort
 		private DateTime ReceiveFileDate = DateTime.MinValue;
 		private string[] FileList = null;
 		private int FileNumber = 0;
+		private bool BlockZeroFromList = false;
 		private bool UseCRC = true;
 		private string TransmitFilename = "";
 		private int YModemEndTimer = 0;
@@ -301,6 +302,7 @@ namespace DraraTix.TransPort
 			int flLen = 0;
 			DateTime flDate = DateTime.MinValue;
 			TransmitFilename = "";
+			BlockZeroFromList = false;
 			// Once the list is used up, the name stays empty and GetTransmitFile is left to supply
 			// a file or to end the batch.
 			if (FileNumber<FileList.Length)
@@ -314,6 +316,7 @@ namespace DraraTix.TransPort
 					flDate = fi.LastWriteTime;
 				}
 				FileNumber++;
+				BlockZeroFromList = true;
 			}
 			if ( GetTransmitFile( TransmitFilename))
 			{
@@ -348,6 +351,7 @@ namespace DraraTix.TransPort
 					{
 						Port.Log.AddDebugEntry( new DebugLogRecord("Received block start", DebugLogType.Protocol, DebugLogSubType.Status, 0));
 						Port.Timers[HandshakeTimer].Enabled = false;
+						Port.Timers[YModemEndTimer].Enabled = false;
 						// The block size is taken from the start byte: SOH means 128 bytes, STX
 						// means 1024.
 						ClearBlock((uint)((c == XModemDataBlock.Soh) ? 128 : 1024));
@@ -402,6 +406,7 @@ namespace DraraTix.TransPort
 						if (isLast)
 						{
 							Port.Log.AddDebugEntry( new DebugLogRecord("Last file", DebugLogType.Protocol, DebugLogSubType.Status, 0));
+							SendAck();
 							YReceiveState = YModemReceiveState.None;
 						}
 					}
@@ -447,8 +452,8 @@ namespace DraraTix.TransPort
 							Port.Log.AddDebugEntry( new DebugLogRecord("Bad block", DebugLogType.Protocol, DebugLogSubType.Error, 0));
 							SendNak();
 							// At this point c is the last byte of the block, not the start byte,
-							// so the new block size comes from that byte's value.
-							ClearBlock((uint)((c == XModemDataBlock.Soh) ? 128 : 1024));
+							// so the new block size comes from the bad block's start byte.
+							ClearBlock((uint)((DataBlock.FullBlock[0] == XModemDataBlock.Soh) ? 128 : 1024));
 							SetError(DataBlock.LastError, TransferState.ReceivingData);
 							Port.Timers[CommTimer].Enabled = true;
 						}
@@ -556,6 +561,7 @@ namespace DraraTix.TransPort
 					else if (c == XModemDataBlock.Nak)
 					{
 						Port.Log.AddDebugEntry( new DebugLogRecord("Block zero NAKed", DebugLogType.Protocol, DebugLogSubType.Error, 0));
+						if (BlockZeroFromList) FileNumber--;
 						SendBlockZero();
 						Mode = XModemMode.XModem1K;
 						Port.Timers[CommTimer].Enabled = true;
@@ -619,7 +625,8 @@ namespace DraraTix.TransPort
 			{
 				// Filename may contain wildcards in its last part, which select the files in its
 				// directory; an empty Filename gives an empty list.
-				FileList = Directory.GetFiles(Path.GetDirectoryName(Filename), Path.GetFileName(Filename));
+				string dir = Path.GetDirectoryName(Filename);
+				FileList = Directory.GetFiles(string.IsNullOrEmpty(dir) ? "." : dir, Path.GetFileName(Filename));
 				FileNumber = 0;
 			}
 		}
