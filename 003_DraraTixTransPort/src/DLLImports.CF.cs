@@ -147,7 +147,7 @@ namespace DraraTix.TransPort
         /// COMMCONFIG is passed as a class, so it is marshalled by reference and filled in place.
         /// </summary>
         [DllImport(Kernel32, CharSet = CharSet.Auto, SetLastError = true)]
-        internal static extern bool GetDefaultCommConfig([In] string name, [Out] COMMCONFIG cc, [In, Out] uint size);
+        internal static extern bool GetDefaultCommConfig([In] string name, [Out] COMMCONFIG cc, [In, Out] ref uint size);
 
         [DllImport(Kernel32, CharSet = CharSet.Auto, SetLastError = true)]
         internal static extern bool SetDefaultCommConfig([In] string name, [In] COMMCONFIG cc, [In] uint size);
@@ -227,7 +227,7 @@ namespace DraraTix.TransPort
 		internal static extern uint RasSetEntryDialParams(
 			[In] string lpszPhonebook,
 			[In] RASDIALPARAMS lprasdialparams,
-			out bool fRemovePassword);
+			bool fRemovePassword);
 
 		[DllImport(RasDll, CharSet=CharSet.Auto)]
 		internal static extern uint RasGetEntryDialParams(

@@ -305,7 +305,7 @@ BOOL SetCommTimeouts(intptr_t h, const void *timeouts)
 }
 
 /* There is no stored default configuration for a port. */
-BOOL GetDefaultCommConfig(const char *name, void *cc, uint32_t size)
+BOOL GetDefaultCommConfig(const char *name, void *cc, uint32_t *size)
 {
 	return fail(ERROR_NOT_SUPPORTED);
 }

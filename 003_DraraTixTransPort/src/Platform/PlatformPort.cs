@@ -41,7 +41,7 @@ namespace DraraTix.TransPort.Platform
 			// The size passed is the marshalled size of the managed class, so the native call sees
 			// a buffer exactly as large as the marshalled layout.
 			uint size = (uint)Marshal.SizeOf(config);
-			bool success = DLLImports.GetDefaultCommConfig(commName, config, size);
+			bool success = DLLImports.GetDefaultCommConfig(commName, config, ref size);
 			return success;
 		}
 
