@@ -411,6 +411,11 @@ namespace DraraTix.TransPort
 				packet._handle = _nextHandle;
 				_nextHandle++;
 
+				if (packet._enabled && packet._regex == null)
+				{
+					packet.ToggleEnabled();
+				}
+
 				// A new packet only scans data that arrives after it is added.
 				packet._lastMatch = _buffer.Length;
 				this.List.Add(packet);
@@ -789,8 +794,8 @@ namespace DraraTix.TransPort
 			bool AnyMatch=false;
 
 			string str = dataPackets._buffer.ToString();
-			// pNum advances only when a packet finds no match, so one packet can fire several
-			// times on one chunk, each scan starting after its previous match.
+			// pNum advances when a packet finds no match or an empty one at the end, so one packet
+			// can fire several times on one chunk, each scan starting after its previous match.
 			int pNum = 0;
 			while (pNum < dataPackets.Count)
 			{
@@ -818,12 +823,20 @@ namespace DraraTix.TransPort
 						{
 							AnyMatch = true;
 							p._lastMatch = theMatch.Index + theMatch.Length;
+							if (theMatch.Length == 0 && theMatch.Index < str.Length)
+							{
+								p._lastMatch++;
+							}
 							((ILoggable)_Port).Log.AddDebugEntry(DebugLogType.DataPacket, DebugLogSubType.Match, p.Handle, Misc.StringToBytes (theMatch.Value));
 							// _NextMatchPos is non-negative only while the handler runs, so
 							// packets enabled inside it start after this match.
 							BeginDataPacketMatch (theMatch);
 							_Port.DoDataPacketMatch (new DataMatchEventArgs( ref p, p.Handle, theMatch));
 							EndDataPacketMatch();
+							if (theMatch.Length == 0 && theMatch.Index >= str.Length)
+							{
+								pNum++;
+							}
 
 						}
 						else
@@ -853,7 +866,7 @@ namespace DraraTix.TransPort
 			//when our buffer throws above bufferSize, we copy the last 1024 bytes to the new buffer
 			//and we adjust the indicies (the start of the buffer index)
 			// _buffer.Length should never be greater than  _BufferSize, since we copy old buffer first.
-			if (dataPackets._buffer.Length > _BufferSize)
+			while (dataPackets._buffer.Length > _BufferSize)
 			{
 				
 				// Drops the first 1024 chars. With _BufferSize 2048 and length 2100, 1076 chars
@@ -887,6 +900,7 @@ namespace DraraTix.TransPort
 				//copy the handle afterwards to ensure its not overwritten by Add()
 				toCopy._handle = p._handle;
 			}
+			n.dataPackets._nextHandle = dataPackets._nextHandle;
 			// The BufferSize setter also clears the clone's buffer and resets every packet's start
 			// position.
 			n.BufferSize = BufferSize;
