@@ -634,16 +634,16 @@ namespace DraraTix.TransPort.Design
 				if (curpage == DelimitedStringPage)
 				{
 					// Start and end text go into the pattern unescaped, so any regex
-					// metacharacters in them act as pattern syntax. The greedy .* runs from the
-					// first start marker to the last end marker in the input. With start "S",
-					// group "d" and end "E", this gives "S(?'d'.*)E".
+					// metacharacters in them act as pattern syntax. The lazy .*? stops at the
+					// first end marker after each start marker in the input. With start "S",
+					// group "d" and end "E", this gives "S(?'d'.*?)E".
 					if (checkBoxDelimitedStringGroup.Checked)
-						exp		= string.Format("{0}(?'{1}'.*){2}", 
+						exp		= string.Format("{0}(?'{1}'.*?){2}", 
 							textBoxDelimitedStringStart.Text,
 							textBoxDelimitedStringGroupName.Text,
 							textBoxDelimitedStringEnd.Text);
 					else
-						exp		= string.Format("{0}.*{1}",
+						exp		= string.Format("{0}.*?{1}",
 							textBoxDelimitedStringStart.Text,
 							textBoxDelimitedStringEnd.Text);
 				}
