@@ -70,17 +70,19 @@ namespace DraraTix.TransPort
 				// Only a fully read block leaves the queue and is signalled; a partly read one
 				// stays at the head with its position advanced.
 				DynamicByteArray array = (DynamicByteArray) outQueue.Dequeue();
-				_Size -= bytes.Length;
 				array.NotifySent();
 			}
+			_Size -= bytes.Length;
 			
 			return bytes;
 		}
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public void Flush()
 		{
 			if (outQueue != null)
 				outQueue.Clear();
+			_Size = 0;
 		}
 		#region DynamicByteArray
 
