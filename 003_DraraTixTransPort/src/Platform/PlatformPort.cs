@@ -89,8 +89,8 @@ namespace DraraTix.TransPort.Platform
 		}
 
 		/// <summary>
-		/// On entry readCount is the number of bytes to ask for; on return it holds the bytes read
-		/// by a synchronous completion, or 0 when the read went pending.
+		/// On entry readCount is the number of bytes to ask for; on return it holds the bytes read,
+		/// whether the read completed at once or went pending.
 		/// </summary>
 		internal static int ReadFile(IntPtr portHandle, 
 			ref int readCount, byte[] buffer, 
@@ -123,9 +123,9 @@ namespace DraraTix.TransPort.Platform
 						// Blocks with no timeout until the event is signalled, so this call does
 						// not return while the read is still outstanding.
 						overlapResetEvent.WaitOne();
-						// After a pending read the byte count is not fetched, so the caller always
-						// sees 0 bytes for that path.
-						readCount = 0;
+						// After a pending read the byte count is taken from the InternalHigh field
+						// of the native overlapped structure, which follows the pointer-sized Internal.
+						readCount = Marshal.ReadIntPtr(pOverlap, IntPtr.Size).ToInt32();
 						lastResult = 0;
 					}
 				}
