@@ -174,8 +174,14 @@ namespace DraraTix.TransPort
       {
         if (value != _StatusLightType)
         {
+          // Handlers are detached under the old type and attached again under the new one.
+          bool a = _Active;
+          this.Active = false;
+
           //Store new type
           _StatusLightType = value;
+
+          this.Active = a;
 
           // Only a ComPort is read here. The light is seeded from the current line state so it
           // does not wait for the next change event.
@@ -778,7 +784,8 @@ namespace DraraTix.TransPort
     private void SetText()
     {
       // The caption is the enum name, for example "CTS" or "RX".
-      this.Text = _StatusLightType.ToString();
+      if (_AutoText)
+        this.Text = _StatusLightType.ToString();
       Invalidate();
     }
     #endregion
@@ -896,6 +903,8 @@ namespace DraraTix.TransPort
         // Handlers are detached before the timer is disposed, so the port can no longer call into
         // this control or re-arm a disposed timer.
         RemoveFromDelegateChain();
+        if (_Port != null)
+          _Port.PortOpenClose -= new PortOpenCloseEventHandler(StatusLight_PortOpenClose);
         if (_Timer != null)
           _Timer.Dispose();
         if (components != null)
