@@ -255,6 +255,8 @@ namespace DraraTix.TransPort
 			{
 				_TopIndex++;
 			}
+			if (_VScroll == null || _HScroll == null)
+				return;
 			// Maximum only grows here; TrimRows keeps buffer.Count at or below _MaxRows, so
 			// Maximum levels off at _MaxRows.
 			if (buffer.Count > _VScroll.Maximum)
@@ -363,7 +365,7 @@ namespace DraraTix.TransPort
                 InvalidateLine(_Row); // Redraw the old line
                 --_Row; // Move up to the last row
                 // Move to the end of the row
-                _Column = (buffer[_Row] as StringBuilder).Length - 1;
+                _Column = Math.Max(0, (buffer[_Row] as StringBuilder).Length - 1);
 	        }
 			//IMPORTANT: Should always be the last thing done in this method
 			OnCursorMoved();
@@ -406,6 +408,7 @@ namespace DraraTix.TransPort
 		{
 			// Stop the update from occuring
 			_IdleTimer.Change(Timeout.Infinite, Timeout.Infinite);
+			_IdleTimerOn = false;
 			// Get the updated rectangle region to repaint
 			Rectangle r = new Rectangle(0, (_Row - _TopIndex) * _CharSize.Height, Width, _CharSize.Height);
 			Invalidate(r);
@@ -496,11 +499,11 @@ namespace DraraTix.TransPort
 			{
 				c = (buffer[_Row] as StringBuilder)[_Column];
 				// invert foreground/background;
-				g.DrawImage(_CharMap.Invert(c), (_Column * _CharSize.Width) + 2, (_Row - _TopIndex) * _CharSize.Height);
+				g.DrawImage(_CharMap.Invert(c), ((_Column - _LeftIndex) * _CharSize.Width) + 2, (_Row - _TopIndex) * _CharSize.Height);
 			}
 			else
 			{
-				Rectangle r = new Rectangle(_Column * _CharSize.Width + 2, (_Row - _TopIndex) * _CharSize.Height, _CharSize.Width,_CharSize.Height);
+				Rectangle r = new Rectangle((_Column - _LeftIndex) * _CharSize.Width + 2, (_Row - _TopIndex) * _CharSize.Height, _CharSize.Width,_CharSize.Height);
 				g.FillRectangle(_ForeBrush, r);
 			}
 		}
@@ -1245,8 +1248,11 @@ namespace DraraTix.TransPort
                     {
                         Width = _Columns * _CharSize.Width;
                     }
-                    _HScroll.Visible = (_MaxCols > _Columns);
-                    _HScroll.LargeChange = _Columns;
+                    if (_HScroll != null)
+                    {
+                        _HScroll.Visible = (_MaxCols > _Columns);
+                        _HScroll.LargeChange = _Columns;
+                    }
                     Invalidate();
                 }
             }
@@ -1273,7 +1279,8 @@ namespace DraraTix.TransPort
                     {
                         Height = _Rows * _CharSize.Height;
                     }
-                    _VScroll.LargeChange = _Rows;
+                    if (_VScroll != null)
+                        _VScroll.LargeChange = _Rows;
                     Invalidate();
                 }
             }
@@ -1440,8 +1447,11 @@ namespace DraraTix.TransPort
             _Row = 0;
             _Column = 0;
             // Value is reset before Maximum, so it never lies above the new maximum of 1.
-            _VScroll.Value = 0;
-			_VScroll.Maximum = buffer.Count;
+            if (_VScroll != null)
+            {
+                _VScroll.Value = 0;
+                _VScroll.Maximum = buffer.Count;
+            }
             OnCursorMoved();
             Invalidate(); // refresh region
         }
@@ -1622,7 +1632,7 @@ namespace DraraTix.TransPort
 		public bool RowInView(int row)
 		{
 			// Get out the easy answer (visible)
-			if ((row >= _TopIndex) && (!(row > _TopIndex + _Rows)))
+			if ((row >= _TopIndex) && (!(row >= _TopIndex + _Rows)))
 				return true;
 			return false;
 		}
