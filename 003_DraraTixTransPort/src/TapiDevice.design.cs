@@ -752,6 +752,7 @@ namespace DraraTix.TransPort
 		{
 			// Prevent re-entrance (i.e. from LineClose or LINE_DISCONNECT events)
 			TapiReply result;
+			bool entered = false;
 			try
 			{
 				AddDebugEntry(DebugLogSubType.Verbose, "HangupPrim");
@@ -763,6 +764,7 @@ namespace DraraTix.TransPort
 					return TapiReply.ReEntrance;
 				}
 				_hangingUp = true;
+				entered = true;
 
 				AddDebugEntry(DebugLogSubType.Hangup);
 
@@ -824,7 +826,8 @@ namespace DraraTix.TransPort
 				GC.KeepAlive(this);
 				// Cleared in finally so an exception during hangup does not leave every later
 				// hangup reporting ReEntrance.
-				_hangingUp = false;
+				if(entered)
+					_hangingUp = false;
 			}
 		}
 		
@@ -1036,6 +1039,7 @@ namespace DraraTix.TransPort
 				bool success;
 
 				// Perform hangup sequence if device supports it
+				bool wasHangingUp = _hangingUp;
 				_hangingUp = true;
 				// Dropping DTR asks the modem to hang up; the loop then polls DCD every 100 ms for
 				// roughly 2 seconds before falling back to the escape sequence.
@@ -1058,6 +1062,7 @@ namespace DraraTix.TransPort
 					// We might not need to do it if the manually-initiated hangup
 					// is caused after receiving the '+++' sequence from the
 					// remote station.  It is OK to always do it.
+					SetupPacketHandler();
 					success = SendAndWait(5000, "+++", @"OK|CARRIER");
 
 					if(success)
@@ -1065,8 +1070,9 @@ namespace DraraTix.TransPort
 						// Turn on hangup
 						success = SendAndWait(5000, "ATH\r", @"OK|CARRIER");
 					}
+					RemovePacketHandler();
 				}
-				_hangingUp = false;
+				_hangingUp = wasHangingUp;
 			}
 
 			CloseComPort();
@@ -1404,7 +1410,8 @@ namespace DraraTix.TransPort
 					if(message.Param1 == (int)LineCallInfoStates.CallID)
 					{
 						CallInfo c = GetCallInfo();
-						OnCallerId(c.CallerIdFlags, c.CallerIdNumber, c.CallerIdName);
+						if(c != null)
+							OnCallerId(c.CallerIdFlags, c.CallerIdNumber, c.CallerIdName);
 					}
 					DoLineCallInfo((LineCallInfoStates)message.Param1);
 					break;
