@@ -192,10 +192,10 @@ namespace DraraTix.TransPort {
             get { return _ConnectionLimit; }
             set {
                 if (_ConnectionLimit != value) {
-                    // The stack only exists after Listen, so it is adjusted only while connections
-                    // are active. Otherwise the new limit takes effect at the next Listen, which
+                    // The stack only exists after Listen, so it is adjusted only once it exists.
+                    // Otherwise the new limit takes effect at the next Listen, which
                     // rebuilds the stack.
-                    if (_ConnectionCount > 0)
+                    if (_ConnectionStack != null)
                     {
                         // Adjust the connection stack to parallel the listen socket
                         if (_ConnectionLimit < value)
@@ -483,9 +483,11 @@ namespace DraraTix.TransPort {
         /// <summary>
         /// Runs on its own thread until _Listening goes false. Accept blocks, so StopListening
         /// closes the socket to end the wait. The resulting SocketException leaves the loop: code
-        /// 10004 passes silently, and any other code goes to DoWinsockError.
+        /// 10004 passes silently, and any other code goes to DoWinsockError, after which accepting
+        /// resumes while _Listening is still true.
         /// </summary>
         private void ListenThread() {
+            restart:
             try {
                 while (_Listening) {
                     // If we have reached the connection limit, wait for a port to close
@@ -532,7 +534,11 @@ namespace DraraTix.TransPort {
                         // Takes a free index off the stack. It identifies this port in
                         // _TemplateCollection and in the events, and goes back on the stack when
                         // the port closes.
-                        wp.SetOwner(this, _LogOptions.Shared, (int)_ConnectionStack.Pop());
+                        int index;
+                        lock (_ConnectionStack) {
+                            index = (int)_ConnectionStack.Pop();
+                        }
+                        wp.SetOwner(this, _LogOptions.Shared, index);
 
                         // With a template protocol, the clone is bound to this port and given the
                         // same server index, so Ports(i) and Protocols(i) refer to one client.
@@ -549,7 +555,7 @@ namespace DraraTix.TransPort {
                         // Hand off the opened socket to the winsock port.
                         wp.ServerHandoff(s);
                         wp.PortOpenClose += new PortOpenCloseEventHandler(ClientOpenClose);
-                        _ConnectionCount++;
+                        Interlocked.Increment(ref _ConnectionCount);
 
                         // Let the client know about the accepted connection.
                         if (ClientAccepted != null) {
@@ -565,6 +571,12 @@ namespace DraraTix.TransPort {
                 if (se.ErrorCode != 10004) {
                     DoWinsockError(se.ErrorCode);
                 }
+                if (se.ErrorCode != 10004 && _Listening) {
+                    goto restart;
+                }
+            }
+            catch (ObjectDisposedException) {
+                // The listen socket was closed by StopListening.
             }
         }
 
@@ -620,7 +632,7 @@ namespace DraraTix.TransPort {
                 // Also signals when ConnectionLimit was lowered below the current count.
                 _ListenResetEvent.Set();
             }
-            _ConnectionCount--;
+            Interlocked.Decrement(ref _ConnectionCount);
             if (ClientDisconnected != null) {
                 ClientDisconnected(this, new ClientDisconnectedEventArgs(
                     wp, wp.ServerIndex, wp.RemoteAddress.ToIPEndPoint()));
@@ -629,7 +641,9 @@ namespace DraraTix.TransPort {
             // The slot is cleared and its index returned to the stack only after
             // ClientDisconnected is raised, so handlers still see the port at its index.
             _TemplateCollection.RemoveAt(index);
-            _ConnectionStack.Push(index);
+            lock (_ConnectionStack) {
+                _ConnectionStack.Push(index);
+            }
         }
 
         // Raises WinsockError, or throws when no handler is attached.
