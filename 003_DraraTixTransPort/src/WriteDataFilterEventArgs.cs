@@ -29,11 +29,12 @@ namespace DraraTix.TransPort
 		}
 
 		/// <summary>
-		/// Read-only property used to get the data after it has been filtered by the event handler.
+		/// Property used to get or set the data after it has been filtered by the event handler.
 		/// </summary>
 		public byte [] FilteredData
 		{
 			get{ return _FilteredData; }
+			set{ _FilteredData = value; }
 		}
 	}
 
