@@ -463,6 +463,7 @@ namespace DraraTix.TransPort
 							// Setting the line by hand turns RTS handshake off, so the level set
 							// here stays.
 							_UseRTS = false;
+							SetDCB();
 						}
 						if (Open)
 						{
@@ -497,6 +498,7 @@ namespace DraraTix.TransPort
 				if (_UseDTR)
 				{
 					_UseDTR = false;
+					SetDCB();
 				}
 				if (Open)
 				{
@@ -598,6 +600,7 @@ namespace DraraTix.TransPort
 				// is open.
 				HardwareFlowControl.AllOff();
 				_RS485Mode = value;
+				SetDCB();
 			}
 		}
 
@@ -1289,6 +1292,7 @@ namespace DraraTix.TransPort
 				if (_PortHandle != nint.Zero)
 				{
 					ClosePort();
+					ClosePortPrim();
 				}
 
 				throw e;
@@ -1610,7 +1614,7 @@ namespace DraraTix.TransPort
 							// instead of raising ApiFailure.
 							if ((error == ERROR_INVALID_HANDLE) || (error == ERROR_GEN_FAILURE))
 							{
-								if (!StillValid())
+								if (StillValid())
 								{
 									ClosePort();
 								}
