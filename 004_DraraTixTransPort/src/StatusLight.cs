@@ -57,6 +57,8 @@ namespace DraraTix.TransPort
 				// Detach from the port before the timer is disposed, so that no late event tries
 				// to restart a disposed timer.
 				RemoveFromDelegateChain();
+				if(_Port != null)
+					_Port.PortOpenClose -= new PortOpenCloseEventHandler(StatusLight_PortOpenClose);
 				if(_Timer != null)
 				{
 					_Timer.Dispose();
@@ -165,10 +167,21 @@ namespace DraraTix.TransPort
 			{
 				if(value != _StatusLightType)
 				{
+					// The handlers of the previous type are detached under that type, and those of
+					// the new type are attached if the light was attached before. A type that a
+					// WinsockPort cannot show leaves the light inactive, as Active does.
+					bool added = _AddedToDelegateChain;
+					RemoveFromDelegateChain();
 					_StatusLightType = value;
-					// Changing the type while active does not move the event subscriptions, which
-					// still belong to the previous type. It only refreshes the light from the
-					// current ComPort signal state.
+					if(_Port is WinsockPort &&
+						_StatusLightType != StatusLightType.DCD &&
+						_StatusLightType != StatusLightType.RX &&
+						_StatusLightType != StatusLightType.TX &&
+						_StatusLightType != StatusLightType.None)
+						_Active = false;
+					else if(added)
+						AddToDelegateChain();
+					// The light is then refreshed from the current ComPort signal state.
 					if(_Active && _Port is ComPort)
 					{
 						if(((ComPort)_Port).Open == false)
