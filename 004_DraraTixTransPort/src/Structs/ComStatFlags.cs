@@ -13,7 +13,7 @@ namespace DraraTix.TransPort.Structs
 		RlsdHold = 0x4,
 		XOffHold = 0x8,
 		XOffSent = 0x10,
-		Eof = 0x10,
-		Txim = 0x20
+		Eof = 0x20,
+		Txim = 0x40
 	}
 }
