@@ -227,7 +227,7 @@ namespace DraraTix.TransPort
 		/// </summary>
 		~TTYTerminal()
 		{
-			this.Dispose();
+			this.Dispose(false);
 		}
 
 		/// <summary>
@@ -517,8 +517,8 @@ namespace DraraTix.TransPort
 					this._Row--;
 					// After backing onto the previous line, the column becomes that line's length
 					// minus one, which is the last character. If that line is empty, the column
-					// becomes -1.
-					this._Column = (this.buffer[this._Row] as StringBuilder).Length - 1;
+					// becomes 0.
+					this._Column = Math.Max(0, (this.buffer[this._Row] as StringBuilder).Length - 1);
 				}
 			}
 
@@ -583,6 +583,7 @@ namespace DraraTix.TransPort
 			// Any explicit line refresh also cancels a pending idle refresh, since this repaint
 			// already shows the new characters.
 			this._IdleTimer.Change(Timeout.Infinite, Timeout.Infinite);
+			this._IdleTimerOn = false;
 
 			// The rectangle is placed relative to TopIndex, so a cursor row scrolled out of view
 			// gives a y outside the client area.
@@ -1537,8 +1538,10 @@ namespace DraraTix.TransPort
 					throw new IndexOutOfRangeException();
 				}
 
-				// Setting beyond the line's current length can throw from StringBuilder, even when
-				// y is inside Columns.
+				// Setting beyond the line's current length first pads the line with spaces up to
+				// y, matching what the getter returns there.
+				if (y >= sb.Length)
+					sb.Append(' ', y - sb.Length + 1);
 				sb[y]	= value;
 
 				this.Invalidate();
