@@ -254,9 +254,9 @@ namespace DraraTix.TransPort
 						}
 						else if(bytes[i] == (byte)TelnetCommands.SB)
 						{
-							// After SB the state stays at IAC, so the subnegotiation bytes that
-							// follow are read as if each came right after IAC.
-							telnetCommandState = TelnetCommandState.IAC;
+							// After SB the subnegotiation bytes are consumed until IAC SE.
+							telnetCommandState = TelnetCommandState.IACSubCommand;
+							_TelnetCommand = bytes[i];
 						}
 						else
 						{
@@ -271,6 +271,19 @@ namespace DraraTix.TransPort
 						// DO and DONT are only logged and trigger no reply.
 						ProcessTelnetCommand(_TelnetCommand, bytes[i]);
 						telnetCommandState = TelnetCommandState.Normal;
+						break;
+					case TelnetCommandState.IACSubCommand:
+						// Subnegotiation bytes are dropped; IAC SE ends it, IAC IAC stays inside.
+						if(_TelnetCommand == (byte)TelnetCommands.IAC)
+						{
+							_TelnetCommand = (byte)TelnetCommands.SB;
+							if(bytes[i] == (byte)TelnetCommands.SE)
+								telnetCommandState = TelnetCommandState.Normal;
+						}
+						else if(bytes[i] == (byte)TelnetCommands.IAC)
+						{
+							_TelnetCommand = (byte)TelnetCommands.IAC;
+						}
 						break;
 					case TelnetCommandState.HaveCR:
 						// A NUL after CR is dropped, so CR NUL becomes a plain CR, while CR LF is
