@@ -260,10 +260,16 @@ namespace DraraTix.TransPort
 				}
 				
 				next = TimeSpan.MaxValue;
-				for(int i=0; i < this.List.Count; i ++)
+				TimerTrigger[] timers;
+				lock (this.List.SyncRoot)
+				{
+					timers = new TimerTrigger[this.List.Count];
+					this.List.CopyTo(timers, 0);
+				}
+				for(int i=0; i < timers.Length; i ++)
 				{
 					//get timer at index
-					TimerTrigger timerTrigger = (TimerTrigger)this.List[i];
+					TimerTrigger timerTrigger = timers[i];
 
 					// if this time has expired then
 					//  disable the timer
@@ -282,6 +288,10 @@ namespace DraraTix.TransPort
 						{
 							timerTrigger.Enabled = false;
 						}
+						else
+						{
+							timerTrigger._Timeout = DateTime.Now.Add(timerTrigger._duration);
+						}
 						
 						_Port.DoTimerExpired(new TimerExpiredEventArgs(ref timerTrigger));
 						if (this._PortIsOpen == false)
@@ -294,9 +304,10 @@ namespace DraraTix.TransPort
 					
 					// The earliest expiry sets the next sleep; delay keeps its last value when
 					// nothing is enabled. Example: an expiry 1.5 s away gives a delay of 1500 ms.
-					if ((timerTrigger.Enabled == true) & (timerTrigger._Timeout.Ticks < next.Ticks))
+					if ((timerTrigger.Enabled == true) & (timerTrigger._Timeout.Subtract(DateTime.Now) < next))
 					{
 						next = timerTrigger._Timeout.Subtract(DateTime.Now);
+						if (next < TimeSpan.Zero) next = TimeSpan.Zero;
 						delay = (int)(next.Ticks / TimeSpan.TicksPerMillisecond);
 					}
 				}
@@ -346,7 +357,7 @@ namespace DraraTix.TransPort
 				timerTrigger._Enabled = false;
 			}
 
-			this.List.Add(timerTrigger);
+			lock (this.List.SyncRoot) this.List.Add(timerTrigger);
 			timerTrigger.TimerTriggerEnabledChanged += new TimerTrigger.TimerTriggerEnabledChangedHandler(timerTrigger_TimerTriggerEnabledChanged);
 			timerTrigger.TimerTriggerDurationChanged += new TimerTrigger.TimerTriggerDurationChangedHandler(timerTrigger_TimerTriggerDurationChanged);
 			if (timerTrigger.Enabled == true)
@@ -393,6 +404,8 @@ namespace DraraTix.TransPort
 		/// <param name="handle">The timer handle of the timer to remove.</param>
 		public void Remove(int handle)
 		{
+			lock (this.List.SyncRoot)
+			{
 			for(int i = 0; i < Count; i++)
 			{
 				if ((List[i] != null) && (((TimerTrigger)this.List[i]).Handle == handle))
@@ -401,6 +414,7 @@ namespace DraraTix.TransPort
 						List.RemoveAt(i);
 					return;
 				}
+			}
 			}
 			// Removing an unknown handle throws rather than being ignored.
 			throw (new IndexOutOfRangeException("TimerTrigger not found"));
