@@ -173,14 +173,14 @@ namespace DraraTix.TransPort
 				}
 
 				_Port.Log.AddDebugEntry(DebugLogType.Wait, DebugLogSubType.Verbose, "Timeout={0}", _Timeout);
+				// The response event is reset before the wait thread is started; the wait
+				// thread both resets and sets it, so its signal is not lost even if it fires
+				// at once.
+				_WaitForResponseEvent.Reset();
 				_WaitThread.Start();
 
 				Thread.Sleep(0);	//force the _WaitThread to wake up
 
-				// The response event is reset before the wait thread can signal it; the wait
-				// thread both resets and sets it, so its signal is not lost even if it fires
-				// before this line.
-				_WaitForResponseEvent.Reset();
 				_WaitForResponseEvent.WaitOne();
 			}
 			finally
@@ -260,7 +260,16 @@ namespace DraraTix.TransPort
 
 				// the command is sent only after the packet triggers are set up, since the
 				//   modem may respond before they are.
-				_Port.Put(values[0]);
+				try
+				{
+					_Port.Put(values[0]);
+				}
+				catch
+				{
+					_WaitResetEvent.Set();
+					_WaitThread.Join();
+					throw;
+				}
 				_WaitForResponseEvent.WaitOne();
 			}
 			finally
