@@ -718,8 +718,9 @@ namespace DraraTix.TransPort
 					else
 					{
 						// If no subscriber handles the error, this throws. Otherwise
-						// remoteEndPoint stays null and the Connect call below receives null.
+						// the connect attempt is abandoned.
 						DoWinsockError((int)ErrorCodes.BadAddress);
+						return;
 					}
 				}
 
@@ -1204,7 +1205,7 @@ namespace DraraTix.TransPort
 		/// <summary>
 		/// Accepts a single connection. On acceptance the listening socket is closed and replaced
 		/// by the client socket, so the port becomes a connected port. A rejected client is closed,
-		/// and the loop keeps accepting only while _killThreads is set.
+		/// and the loop keeps accepting until _killThreads is set.
 		/// </summary>
 		private void ListenThread()
 		{
@@ -1237,7 +1238,7 @@ namespace DraraTix.TransPort
 						{
 							clientSocket.Shutdown(SocketShutdown.Both);
 							clientSocket.Close();
-							done = !_killThreads;
+							done = _killThreads;
 						}
 					}
 				}
@@ -1426,6 +1427,13 @@ namespace DraraTix.TransPort
 						// Without this wait, the next Receive could overwrite _InputBuffer while
 						// the dispatcher is still copying from it.
 						_ReceiveCompleteEvent.WaitOne();
+					}
+					else
+					{
+						// The remote side closed the connection.
+						if(!_killThreads)
+							Disconnect();
+						break;
 					}
 				}
 				catch(SocketException SE)
