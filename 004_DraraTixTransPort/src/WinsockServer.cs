@@ -76,9 +76,9 @@ namespace DraraTix.TransPort
 
 					if (_TemplateCollection != null)
 					{
-						// Only the first _ConnectionLimit slots are cleared; RemoveAt disconnects
+						// Every slot is cleared; RemoveAt disconnects
 						// each live port found there.
-						for (int i = 0; i < _ConnectionLimit; i++)
+						for (int i = 0; i < _TemplateCollection.Count; i++)
 						{
 							_TemplateCollection.RemoveAt(i);
 						}
@@ -219,17 +219,17 @@ namespace DraraTix.TransPort
 			{
 				if (_ConnectionLimit != value)
 				{
-					// The stack only exists after Listen, so it is adjusted only while connections
-					// are open; otherwise the next Listen rebuilds it from the new limit.
-					if (_ConnectionCount > 0)
+					// The stack only exists after Listen, so it is adjusted whenever it exists;
+					// the next Listen rebuilds it from the new limit anyway.
+					if (_ConnectionStack != null)
 					{
-						// Pose question: If we have 8 connections, and a connection limit expansion to 12, we need to Push(8), Push(9), Push(10), Push(11) (all other connections are in-use)
-						// If we have 13 connections, and a connection limit expansion to 20, we need to Push(13), Push(14), Push(15), Push(16), Push(17), Push(18), Push(19)
+						// Pose question: If we have a limit of 8, and a connection limit expansion to 12, we need to Push(9), Push(10), Push(11), Push(12) (indexes 0..8 are already known)
+						// If we have a limit of 13, and a connection limit expansion to 20, we need to Push(14), Push(15), Push(16), Push(17), Push(18), Push(19), Push(20)
 						if (_ConnectionLimit < value)
 						{
-							// Growing pushes the new indexes, e.g. going from 8 to 12 pushes 8, 9,
-							// 10 and 11.
-							for (int i = _ConnectionLimit; i < value; i++)
+							// Growing pushes the new indexes, e.g. going from 8 to 12 pushes 9, 10,
+							// 11 and 12.
+							for (int i = _ConnectionLimit + 1; i <= value; i++)
 							{
 								_ConnectionStack.Push(i);
 							}
@@ -244,9 +244,9 @@ namespace DraraTix.TransPort
 							}
 							
 							// Shrinking rebuilds the stack keeping indexes below the new limit.
-							// Walking the array backwards keeps the old order; index 0 of the
-							// array, the old top, is not revisited.
-							for (int i = values.Length - 1; i > 0; i--)
+							// Walking the array backwards keeps the old order, ending with index 0
+							// of the array, the old top.
+							for (int i = values.Length - 1; i >= 0; i--)
 							{
 								if ((int)values[i] < value)
 								{
