@@ -267,8 +267,8 @@ namespace DraraTix.TransPort
 					{
 						if (((DataMatchPacket.Packet)this.List[i]).Handle == handle)
 						{
-							// The replacement is stored as given; its handle and owner are not
-							// updated.
+							value.Owner = _owner;
+							value._handle = handle;
 							this.List[i]= value;
 							return;
 						}
