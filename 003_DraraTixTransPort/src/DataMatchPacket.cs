@@ -455,8 +455,8 @@ namespace DraraTix.TransPort
 			public int Add(string name, string expression, bool enabled)
 			{
 				Packet p = new Packet(_owner);
-				// Name checks uniqueness here through the owner, and Add checks it again.
-				p.Name = name;
+				// Add checks the name, or gives an empty one a generated name.
+				p.SetName(name);
 				p._expression = expression;
 				p._enabled = false;
 
