@@ -894,8 +894,8 @@ namespace DraraTix.TransPort
 				toCopy = new Packet(n);		
 				toCopy._expression = String.Copy(p._expression);
 				toCopy._options = p._options;
+				toCopy.SetName(p._name);
 				toCopy.Enabled = p._enabled; 
-				// Names are not copied; Add gives each copy a generated name.
 				n.dataPackets.Add(toCopy);
 				//copy the handle afterwards to ensure its not overwritten by Add()
 				toCopy._handle = p._handle;
