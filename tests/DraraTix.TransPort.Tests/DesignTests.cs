@@ -127,7 +127,7 @@ namespace DraraTix.TransPort.Tests
 				});
 				new DataPacketEditor().EditValue(grid, grid, wp.DataPacket);
 				var packet = wp.DataPacket.Packets.Cast<DataMatchPacket.Packet>().Single();
-				Assert.Equal("<(?'body'.*)>", packet.Expression);
+				Assert.Equal("<(?'body'.*?)>", packet.Expression);
 				Assert.True(packet.Enabled);
 
 				string body = null;
