@@ -138,7 +138,7 @@ namespace DraraTix.TransPort
 				// The form gets OK only once the entry parses, so a bad entry keeps it open.
 				this.DialogResult = DialogResult.OK;
 			}
-			catch(FormatException)
+			catch(Exception)
 			{
 				MessageBox.Show("Invalid value, enter numbers only");
 				comboBoxComNumber.Text = _comNumber.ToString();
