@@ -168,6 +168,9 @@ namespace DraraTix.TransPort.Tests
 					combo.Text = "abc";
 					WhenShown<Form>(box => box.Close(), box => box.Modal && box != f);
 					Find<Button>(f, "buttonOK").PerformClick();
+					combo.Text = "99999999999";
+					WhenShown<Form>(box => box.Close(), box => box.Modal && box != f);
+					Find<Button>(f, "buttonOK").PerformClick();
 					WhenShown<ComNumberSelector>(open =>
 					{
 						combo.SelectedItem = two.ComNumber.ToString();
