@@ -138,6 +138,18 @@ namespace DraraTix.TransPort.Tests
 				Assert.Equal(0, port.WaitFor(5000, "CONNECT [0-9]+"));
 				Assert.Equal("CONNECT 9600", port.WaitForLastMatch.Value);
 
+				// a packet enabled before it is added matches; a pattern that can match nothing moves on
+				port.DataPacket.Packets.Add(new DataMatchPacket.Packet { Expression = "BUSY", Enabled = true });
+				peer.Write("BUSY");
+				Assert.True(WaitUntil(() => matched == "BUSY"));
+				int fired = 0, digits = port.DataPacket.Packets.Add("[0-9]*", true);
+				string number = null;
+				port.DataPacketMatch += (s, e) => { if (e.Handle == digits && e.Match.Length > 0) number = e.Match.Value; if (e.Handle == digits && ++fired == 100) port.DataPacket.Packets.Remove(digits); };
+				peer.Write("ab12");
+				Assert.True(WaitUntil(() => number == "12"));
+				Assert.True(fired < 100);
+				port.DataPacket.Packets.Remove(digits);
+
 				int inDispatcher = 0;
 				Exception refused = null;
 				port.PortException += (s, e) => refused = e.Exception;
