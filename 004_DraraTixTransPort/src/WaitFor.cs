@@ -252,11 +252,10 @@ namespace DraraTix.TransPort
 				}
 
 				_Port.Log.AddDebugEntry(DebugLogType.Wait, DebugLogSubType.Verbose, "Timeout={0}", _Timeout);
+				_WaitForResponseEvent.Reset();
 				_WaitThread.Start();
 
 				Thread.Sleep(0);	//force the _WaitThread to wake up
-
-				_WaitForResponseEvent.Reset();
 
 				// the command is sent only after the packet triggers are set up, since the
 				//   modem may respond before they are.
