@@ -19,6 +19,7 @@ namespace DraraTix.TransPort
         // resource. If no one asks for a WaitHandle, then we don't need to
         // create one and keep it around.
         WaitHandle _WaitHandle;
+        readonly object _WaitHandleLock = new object();
 
         // Async function to be executed
         public abstract void Execute();
@@ -60,10 +61,12 @@ namespace DraraTix.TransPort
         /// </summary>
         internal void Complete(bool asyncCompletion, object result) {
             _CompletedAsynchronously = asyncCompletion;
-            _Completed = true;
-            _Result = result;
-            if (_WaitHandle != null) {
-                ((ManualResetEvent)_WaitHandle).Set();
+            lock (_WaitHandleLock) {
+                _Completed = true;
+                _Result = result;
+                if (_WaitHandle != null) {
+                    ((ManualResetEvent)_WaitHandle).Set();
+                }
             }
         }
 
@@ -111,8 +114,10 @@ namespace DraraTix.TransPort
         /// </summary>
         public WaitHandle AsyncWaitHandle {
             get {
-                if (_WaitHandle == null) {
-                    _WaitHandle = new ManualResetEvent(_Completed);
+                lock (_WaitHandleLock) {
+                    if (_WaitHandle == null) {
+                        _WaitHandle = new ManualResetEvent(_Completed);
+                    }
                 }
                 return _WaitHandle;
             }
