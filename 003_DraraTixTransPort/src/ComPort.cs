@@ -374,7 +374,7 @@ namespace DraraTix.TransPort
 						debugLog.AddDebugEntry(DebugLogType.None, DebugLogSubType.Verbose, "Setting RTS-{0}", value);
 						this._RTS = value;
 				
-						if (_UseRTS) _UseRTS = false;
+						if (_UseRTS) { _UseRTS = false; SetDCB(); }
 				
 						if (Open)
 						{
@@ -414,7 +414,7 @@ namespace DraraTix.TransPort
 				debugLog.AddDebugEntry(DebugLogType.None, DebugLogSubType.Verbose, "Setting DTR-{0}", value);
 				this._DTR = value;
 				
-				if (_UseDTR) _UseDTR = false;
+				if (_UseDTR) { _UseDTR = false; SetDCB(); }
 				
 				if (Open)
 				{
@@ -530,6 +530,7 @@ namespace DraraTix.TransPort
 						debugLog.AddDebugEntry(DebugLogType.None, DebugLogSubType.Verbose, "Setting RS485Mode-{0}", value);
 						HardwareFlowControl.AllOff();
 						this._RS485Mode = value;
+						SetDCB();
 					}
 					else
 					{
