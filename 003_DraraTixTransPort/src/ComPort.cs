@@ -1454,7 +1454,7 @@ namespace DraraTix.TransPort
             }
             catch (Exception e)
             {
-                if (this._PortHandle != IntPtr.Zero) this.ClosePort();
+                if (this._PortHandle != IntPtr.Zero) { this.ClosePort(); this.ClosePortPrim(); }
                 throw e;
             }
         }
@@ -1507,6 +1507,7 @@ namespace DraraTix.TransPort
             {
                 this._PortHandle = IntPtr.Zero;
                 retval = Marshal.GetLastWin32Error();
+                if (restoreDefault) PlatformPort.SetDefaultConfig(_ComNumber, CommConfig);
                 return retval;
             }
 
