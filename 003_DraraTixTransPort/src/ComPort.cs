@@ -1801,7 +1801,7 @@ namespace DraraTix.TransPort
 							// StillValid check below.
 							if (retval == ERROR_INVALID_HANDLE || retval == 31)
 							{
-								if (!StillValid())
+								if (StillValid())
 								{
 									ClosePort();
 								}
