@@ -1874,7 +1874,7 @@ namespace DraraTix.TransPort
 						// break or line error
 						if ((rc & 0x0040) != 0 || (rc & 0x0080) != 0)
 						{
-							ClearCommError(out eventMask);
+							DLLImports.ClearCommError(_PortHandle, out eventMask, IntPtr.Zero);
 							debugLog.AddDebugEntry(DebugLogType.Dispatch, DebugLogSubType.Verbose, "LineError {0}", eventMask);
 							if (eventMask != 0)
 							{
