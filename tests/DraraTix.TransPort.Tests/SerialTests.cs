@@ -90,6 +90,27 @@ namespace DraraTix.TransPort.Tests
 			}
 		}
 
+		[Fact]
+		public void LinesSetByHandAndRS485ModeReachTheDriver()
+		{
+			using (var peer = new SerialPeer())
+			using (var port = new ComPort())
+			{
+				port.ComNumber = peer.ComNumber;
+				port.Open = true;
+				port.RS485Mode = true;
+				Assert.False(port.Cts);
+				port.RS485Mode = false;
+				Assert.True(port.Cts);
+
+				port.HardwareFlowControl.UseRts = true;
+				Assert.Contains(" crtscts", peer.Stty());
+				port.Rts = false;
+				Assert.Contains("-crtscts", peer.Stty());
+				Assert.False(port.Cts);
+			}
+		}
+
 		static ComPort OpenPort(SerialPeer peer)
 		{
 			var port = new ComPort();
