@@ -111,6 +111,25 @@ namespace DraraTix.TransPort.Tests
 			}
 		}
 
+		[Fact]
+		public void FailedOpenReleasesThePort()
+		{
+			using (var peer = new SerialPeer())
+			using (var port = new ComPort())
+			{
+				port.ComNumber = peer.ComNumber;
+				port.InputBufferSize = -1;
+				Assert.ThrowsAny<ComPortException>(() => port.Open = true);
+				Assert.False(port.Open);
+				Assert.True(port.PortAvailable(peer.ComNumber));
+				port.InputBufferSize = 4096;
+				port.Open = true;
+				Assert.True(port.Open);
+				port.Put("up");
+				Assert.Equal("up", peer.Read(2));
+			}
+		}
+
 		static ComPort OpenPort(SerialPeer peer)
 		{
 			var port = new ComPort();
