@@ -790,7 +790,10 @@ namespace DraraTix.TransPort
 					if (ipAddrEntry.AddressList.Length > 0)
 						epRemote = new IPEndPoint(ipAddrEntry.AddressList[0], _RemoteAddress.Port);
 					else
+					{
 						DoWinsockError(11001);
+						return;
+					}
 				}
 
 				Connect(epRemote);
