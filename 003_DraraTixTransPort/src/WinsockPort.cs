@@ -1582,7 +1582,7 @@ namespace DraraTix.TransPort
 
 							if(outputBufferContent.Length > 0 && _socket != null)
 							{
-								if (_InterCharDelay == 0)
+								if (_InterCharDelay <= 0)
 								{
 									_socket.Send(outputBufferContent);
 									_DebugLog.AddDebugEntry(DebugLogType.Dispatch, DebugLogSubType.WriteCom, outputBufferContent.GetLength(0), outputBufferContent);
