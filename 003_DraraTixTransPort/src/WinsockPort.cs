@@ -1730,9 +1730,8 @@ namespace DraraTix.TransPort
 			{
 				try
 				{
-					// Receive blocks. A return of zero bytes is not signalled to the dispatcher,
-					// so a remote close on this path only ends the loop through the Connected
-					// check.
+					// Receive blocks. A return of zero bytes means the remote side closed, so the
+					// port is disconnected unless a close is already under way.
 					int bytesRead = _socket.Receive(_InputBuffer, _InputBufferSize, SocketFlags.None);
 
 					if (bytesRead > 0)
@@ -1748,6 +1747,12 @@ namespace DraraTix.TransPort
 						// This blocks until the dispatcher has copied _InputBuffer. A new Receive
 						// into the same buffer would otherwise overwrite data not yet dispatched.
 						_ReceiveCompleteEvent.WaitOne();
+					}
+					else
+					{
+						if (!_killThreads)
+							Disconnect();
+						break;
 					}
 				}
 				catch(SocketException e)
