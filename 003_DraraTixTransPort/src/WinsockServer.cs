@@ -67,9 +67,9 @@ namespace DraraTix.TransPort {
                     }
                     // dispose of all the clients on our collection
                     if (_TemplateCollection != null) {
-                        // Clears slots 0 up to the limit. RemoveAt disconnects any port still
+                        // Clears every slot. RemoveAt disconnects any port still
                         // present before dropping it.
-                        for (int i = 0; i < _ConnectionLimit; i++) {
+                        for (int i = 0; i < _TemplateCollection.Count; i++) {
                             _TemplateCollection.RemoveAt(i);
                         }
                     }
