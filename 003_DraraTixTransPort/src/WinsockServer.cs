@@ -200,9 +200,9 @@ namespace DraraTix.TransPort {
                         // Adjust the connection stack to parallel the listen socket
                         if (_ConnectionLimit < value)
                         {
-                            // Growing from 128 to 130 pushes 128 and 129, so those become the next
+                            // Growing from 128 to 130 pushes 129 and 130, so those become the next
                             // indexes handed out.
-                            for (int i = _ConnectionLimit; i < value; i++)
+                            for (int i = _ConnectionLimit + 1; i <= value; i++)
                             {
                                 _ConnectionStack.Push(i);
                             }
