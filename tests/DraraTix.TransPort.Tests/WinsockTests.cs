@@ -140,9 +140,11 @@ namespace DraraTix.TransPort.Tests
 				wp.Connect(new IPEndPoint(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port));
 				using (var peer = listener.AcceptTcpClient())
 				{
-					// IAC DO ECHO, "a", IAC IAC (a literal 255), "b", IAC WILL SGA, "c"
-					Write(peer.GetStream(), 255, 253, 1, (byte)'a', 255, 255, (byte)'b', 255, 251, 3, (byte)'c');
-					Assert.True(WaitUntil(() => received.ToString() == "a\u00ffbc"), received.ToString());
+					// IAC DO ECHO, "a", IAC IAC (a literal 255), "b", IAC WILL SGA, "c",
+					// IAC SB TERMINAL-TYPE SEND IAC SE, "d"
+					Write(peer.GetStream(), 255, 253, 1, (byte)'a', 255, 255, (byte)'b', 255, 251, 3, (byte)'c',
+						255, 250, 24, 1, 255, 240, (byte)'d');
+					Assert.True(WaitUntil(() => received.ToString() == "a\u00ffbcd"), received.ToString());
 				}
 			}
 			listener.Stop();
