@@ -151,6 +151,29 @@ namespace DraraTix.TransPort.Tests
 		}
 
 		[Fact]
+		public void ReceiveThreadDisconnectsWhenPeerCloses()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int closed = 0;
+			using (var wp = new WinsockPort())
+			{
+				wp.UseReceiveThread = true;
+				var received = Collect(wp);
+				wp.PortOpenClose += (s, e) => { if (!e.Open) closed++; };
+				wp.Connect(new IPEndPoint(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port));
+				using (var peer = listener.AcceptTcpClient())
+				{
+					Write(peer.GetStream(), Encoding.ASCII.GetBytes("bye"));
+					Assert.True(WaitUntil(() => received.ToString() == "bye"));
+				}
+				Assert.True(WaitUntil(() => !wp.Connected));
+				Assert.Equal(1, closed);
+			}
+			listener.Stop();
+		}
+
+		[Fact]
 		public void ServerServesClientsThroughTemplatePorts()
 		{
 			int port = FreePort();
