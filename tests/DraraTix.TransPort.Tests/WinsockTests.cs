@@ -174,6 +174,27 @@ namespace DraraTix.TransPort.Tests
 		}
 
 		[Fact]
+		public void NegativeInterCharDelaySendsWholeBlocks()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			using (var wp = new WinsockPort())
+			{
+				Exception error = null;
+				wp.PortException += (s, e) => error = e.Exception;
+				wp.InterCharDelay = -1;
+				wp.Connect(new IPEndPoint(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port));
+				using (var peer = listener.AcceptTcpClient())
+				{
+					wp.Put("ping");
+					Assert.Equal("ping", ReadAll(peer.GetStream(), 4));
+					Assert.Null(error);
+				}
+			}
+			listener.Stop();
+		}
+
+		[Fact]
 		public void ServerServesClientsThroughTemplatePorts()
 		{
 			int port = FreePort();
