@@ -233,5 +233,29 @@ namespace DraraTix.TransPort.Tests
 			Assert.Contains("END", log);
 			File.Delete(logFile);
 		}
+
+		[Fact]
+		public void ServerAcceptsUpToALimitRaisedWhileListening()
+		{
+			int port = FreePort();
+			int accepted = 0;
+			using (var server = new WinsockServer())
+			{
+				server.LocalAddress.Address = "127.0.0.1";
+				server.LocalAddress.Port = port;
+				server.ConnectionLimit = 1;
+				server.ClientAccepted += (s, e) => Interlocked.Increment(ref accepted);
+				Assert.True(server.Listen());
+				server.ConnectionLimit = 3;
+				using (var a = new TcpClient("127.0.0.1", port))
+				using (var b = new TcpClient("127.0.0.1", port))
+				using (var c = new TcpClient("127.0.0.1", port))
+				{
+					Assert.True(WaitUntil(() => accepted == 3));
+					server.DisconnectAll();
+				}
+				server.StopListening();
+			}
+		}
 	}
 }
