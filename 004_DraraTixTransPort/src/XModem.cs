@@ -634,6 +634,7 @@ namespace DraraTix.TransPort
                     {
                         Port.Log.AddDebugEntry(new DebugLogRecord("XModem Erroneous Cancel", DebugLogType.Protocol, DebugLogSubType.Status, 0));
                         SendNak();
+                        _ReceiveState = XModemReceiveState.WaitForBlock;
                         SetError(ProtocolError.BadCrc, TransferState.ReceivingData);
                         _Port.Timers[CommTimer].Enabled = true;
                     }
