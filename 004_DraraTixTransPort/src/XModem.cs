@@ -705,8 +705,10 @@ namespace DraraTix.TransPort
                     {
                         Port.Log.AddDebugEntry(new DebugLogRecord("Block transmission error. Resending", DebugLogType.Protocol, DebugLogSubType.Error, 0));
                         // The resend goes out before SetError, because SetError may cancel the
-                        // transfer once MaxErrors is passed.
-                        ResendThisBlock();
+                        // transfer once MaxErrors is passed. When this NAK brings the fall back
+                        // to 128-byte blocks below, only the fall back sends the data again.
+                        if (!(NumErrors >= 5 && _Sending1KBlocks))
+                            ResendThisBlock();
                         SetError(ProtocolError.BadCrc, TransferState.SendingData);
                         // After more than five errors in 1K mode the transmitter falls back to
                         // 128-byte blocks. It rewinds the stream by the bytes of the failed block
