@@ -915,9 +915,12 @@ namespace DraraTix.TransPort
             try
             {
                 GetReceiveFile();
-                SendHandshake();
-                _Port.Timers[_HandshakeTimer].Enabled = true;
-                _ReceiveState = XModemReceiveState.WaitForBlock;
+                if (_ReceiveState != XModemReceiveState.CancelTransfer)
+                {
+                    SendHandshake();
+                    _Port.Timers[_HandshakeTimer].Enabled = true;
+                    _ReceiveState = XModemReceiveState.WaitForBlock;
+                }
                 while (_ReceiveState != XModemReceiveState.None)
                     System.Threading.Thread.Sleep(0);
             }
