@@ -810,7 +810,7 @@ namespace DraraTix.TransPort
 							Port.Log.AddDebugEntry(new DebugLogRecord("Bad block", DebugLogType.Protocol, DebugLogSubType.Error));
 
 							SendNak();
-							ClearBlock((uint)((c == SOH) ? SOH_BLOCK_SIZE : STX_BLOCK_SIZE));
+							ClearBlock((uint)((DataBlock.FullBlock[0] == SOH) ? SOH_BLOCK_SIZE : STX_BLOCK_SIZE));
 							SetError(DataBlock.LastError, TransferState.ReceivingData);
 							Port.Timers[CommTimer].Enabled = true;
 						}
