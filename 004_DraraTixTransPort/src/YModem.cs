@@ -120,6 +120,7 @@ namespace DraraTix.TransPort
 		private long receiveFileLen;
 		private string[] fileList;
 		private int fileNumber;
+		private bool blockZeroFromList;
 		private int yModemEndTimer;
 		private bool _stripPathsOnReceive = true;
 		private System.Threading.AutoResetEvent yModemTransferDoneEvent;
@@ -663,6 +664,7 @@ namespace DraraTix.TransPort
 			DateTime FileDate = DateTime.MinValue;
 
 			transmitFilename = string.Empty;
+			blockZeroFromList = false;
 
 			if (fileNumber < fileList.Length)
 			{
@@ -674,6 +676,7 @@ namespace DraraTix.TransPort
 					FileDate = fi.LastWriteTime;
 				}
 				fileNumber++;
+				blockZeroFromList = true;
 			}
 
 			if (GetTransmitFile(transmitFilename))
@@ -932,6 +935,8 @@ namespace DraraTix.TransPort
 					else if (c == NAK)
 					{
 						Port.Log.AddDebugEntry(new DebugLogRecord("Block zero NAKed", DebugLogType.Protocol, DebugLogSubType.Error));
+						if (blockZeroFromList)
+							fileNumber--;
 						SendBlockZero();
 						Mode = XModemMode.XModem1K;
 						Port.Timers[CommTimer].Enabled = true;
