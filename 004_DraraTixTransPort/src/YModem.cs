@@ -856,6 +856,7 @@ namespace DraraTix.TransPort
 					{
 						Port.Log.AddDebugEntry(new DebugLogRecord("Erroneous cancel received", DebugLogType.Protocol, DebugLogSubType.Error));
 						SendNak();
+						YReceiveState = YModemReceiveState.WaitForBlockZeroStart;
 						SetError(ProtocolError.BadCrc, TransferState.ReceivingData);
 						Port.Timers[CommTimer].Enabled = true;
 					}
