@@ -511,6 +511,7 @@ namespace DraraTix.TransPort {
 		}
 		
 		private TapiReply HangupPrim () {
+			bool entered = false;
 			try {
 				AddDebugEntry(DebugLogSubType.Verbose, "HangupPrim");
 				// Guards against re-entry from the many paths that trigger a hangup: LineClose,
@@ -520,6 +521,7 @@ namespace DraraTix.TransPort {
 				  return TapiReply.ReEntrance;
 				}
 				_hangingUp = true;
+				entered = true;
 				AddDebugEntry(DebugLogSubType.Hangup);
 				TapiReply reply = TapiReply.OK;
 				// The manual modem hangup (DTR drop, then +++/ATH) runs before lineDrop while the
@@ -563,9 +565,10 @@ namespace DraraTix.TransPort {
         } finally {
           // This is an attempt to keep the finalizer from corrupting the TransPort.log file.
           GC.KeepAlive(this);
-          // Always cleared, even when an exception is thrown, so later hangups are not refused as
-          // re-entrant.
-          _hangingUp = false;
+          // Cleared by the call that set it, even when an exception is thrown, so later hangups
+          // are not refused as re-entrant.
+          if (entered)
+            _hangingUp = false;
         }
 		}
 
