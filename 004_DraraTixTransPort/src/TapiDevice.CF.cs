@@ -707,9 +707,11 @@ namespace DraraTix.TransPort {
 				if (_port.Dcd) {
 					// If carrier is still up, this falls back to the escape sequence and then ATH.
 					// ATH is sent only if the escape got a reply.
+					SetupPacketHandler();
 					bool modemOk = SendAndWait(5000, "+++", "OK|CARRIER");
 					if (modemOk)
 						modemOk = SendAndWait(5000, "ATH\r", "OK|CARRIER");
+					RemovePacketHandler();
 				}
 			}
 			CloseComPort();
