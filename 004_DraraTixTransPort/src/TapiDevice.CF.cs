@@ -976,7 +976,8 @@ namespace DraraTix.TransPort {
 				case LineCallbackMessage.LineCallInfo:
 					if (message.Param1 == (int)LineCallInfoStates.CallerId) {
 						CallInfo callInfo = GetCallInfo();
-						OnCallerId(callInfo.CallerIdFlags, callInfo.CallerIdNumber, callInfo.CallerIdName);
+						if (callInfo != null)
+							OnCallerId(callInfo.CallerIdFlags, callInfo.CallerIdNumber, callInfo.CallerIdName);
 					}
 					DoLineCallInfo((LineCallInfoStates)message.Param1);
 					break;
