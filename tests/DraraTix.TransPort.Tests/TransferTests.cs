@@ -126,6 +126,16 @@ namespace DraraTix.TransPort.Tests
 		}
 
 		[Fact]
+		public void XModemSkippedDownloadEndsCancelled()
+		{
+			var p = Connect("sleep 5", Protocol.ProtocolType.XModem);
+			p.Filename = In("x.bin");
+			p.AllowFileDownload += (s, e) => e.Skip = true;
+			Assert.Equal(ProtocolError.Cancelled, Run(p, false));
+			Assert.False(File.Exists(In("x.bin")));
+		}
+
+		[Fact]
 		public void YModemSendsBatchByWildcard()
 		{
 			byte[] a = MakeFile(In("a.txt"), 2000, 2), b = MakeFile(In("b.txt"), 100, 3);
