@@ -163,6 +163,24 @@ namespace DraraTix.TransPort.Tests
 		}
 
 		[Fact]
+		public void YModemReceivesBlockZeroAgainAfterBadCrc()
+		{
+			byte[] a = MakeFile(Out("a.txt"), 5000, 16);
+			var p = Connect("sb a.txt", Protocol.ProtocolType.YModem);
+			p.YModem.ReceiveDirectory = Path.Combine(_Dir, "in");
+			int total = 0;
+			((WinsockPort)p.Port).ReadDataFilter += (s, e) =>
+			{
+				// damage one byte of the 128-byte file name block: sb sends it again on the NAK
+				byte[] d = e.UnfilteredData;
+				if (total <= 10 && total + d.Length > 10) { d = (byte[])d.Clone(); d[10 - total] ^= 0x55; e.FilteredData = d; }
+				total += d.Length;
+			};
+			Assert.Equal(ProtocolError.None, Run(p, false));
+			Assert.Equal(a, File.ReadAllBytes(In("a.txt")));
+		}
+
+		[Fact]
 		public void YModemGSendsBatchToItselfOverComPorts()
 		{
 			byte[] a = MakeFile(In("a.dat"), 3000, 13), b = MakeFile(In("b.dat"), 100, 14);
