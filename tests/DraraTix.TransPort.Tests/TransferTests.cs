@@ -84,6 +84,51 @@ namespace DraraTix.TransPort.Tests
 			return results[0];
 		}
 
+		/// <summary>
+		/// Two WinsockPorts, each with a Protocol, joined through 127.0.0.1 by a relay that keeps
+		/// both far ends open until the ports are disposed.
+		/// </summary>
+		Protocol[] Pair(Protocol.ProtocolType type)
+		{
+			var l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			var ports = new[] { new WinsockPort(), new WinsockPort() };
+			var far = new TcpClient[2];
+			_Open.AddRange(ports);
+			for (int n = 0; n < 2; n++)
+			{
+				ports[n].RemoteAddress.Address = "127.0.0.1";
+				ports[n].RemoteAddress.Port = ((IPEndPoint)l.LocalEndpoint).Port;
+				ports[n].Connect();
+				Assert.True(ports[n].Connected);
+				far[n] = l.AcceptTcpClient();
+				_Open.Add(far[n]);
+			}
+			l.Stop();
+			for (int n = 0; n < 2; n++)
+			{
+				Stream from = far[n].GetStream(), to = far[1 - n].GetStream();
+				new Thread(() => { try { from.CopyTo(to); } catch (Exception) { } }) { IsBackground = true }.Start();
+			}
+			var ps = ports.Select(wp => new Protocol { Port = wp, TransferProtocol = type, ReplyTimeout = 3, HandshakeTimeout = 5 }).ToArray();
+			_Open.AddRange(ps);
+			return ps;
+		}
+
+		/// <summary>
+		/// Starts the sender, then the receiver, and returns their Completed results in that order.
+		/// </summary>
+		ProtocolError[] RunPair(Protocol sender, Protocol receiver)
+		{
+			var results = new List<ProtocolError>[] { new List<ProtocolError>(), new List<ProtocolError>() };
+			sender.Completed += (s, e) => { lock (results) results[0].Add(e.Error); };
+			receiver.Completed += (s, e) => { lock (results) results[1].Add(e.Error); };
+			Assert.True(sender.Transmit() && receiver.Receive());
+			Assert.True(WinsockTests.WaitUntil(() => { lock (results) return results[0].Count > 0 && results[1].Count > 0; }, 30000), "no Completed");
+			Thread.Sleep(200);
+			lock (results) return new[] { Assert.Single(results[0]), Assert.Single(results[1]) };
+		}
+
 		static void AssertPadded(byte[] expected, string path)
 		{
 			byte[] got = File.ReadAllBytes(path);
@@ -111,6 +156,30 @@ namespace DraraTix.TransPort.Tests
 			p.Filename = Out("back.bin");
 			Assert.Equal(ProtocolError.None, Run(p, false));
 			AssertPadded(data, Out("back.bin"));
+		}
+
+		[Fact]
+		public void XModemFallsBackTo128ByteBlocksWithoutRepeatingData()
+		{
+			byte[] data = MakeFile(In("x.bin"), 3000, 17);
+			Protocol[] ps = Pair(Protocol.ProtocolType.XModem);
+			ps[0].XModem.Mode = ps[1].XModem.Mode = XModemMode.XModem1K;
+			ps[0].Filename = In("x.bin");
+			ps[1].Filename = Out("x.bin");
+			int total = 0;
+			((WinsockPort)ps[1].Port).ReadDataFilter += (s, e) =>
+			{
+				// damage the first six sendings of the 1029-byte block 1: the sixth NAK drops the
+				// sender to 128-byte blocks
+				byte[] d = (byte[])e.UnfilteredData.Clone();
+				for (int i = 0; i < d.Length; i++)
+					if ((total + i) % 1029 == 500 && (total + i) < 6 * 1029)
+						d[i] ^= 0x55;
+				total += d.Length;
+				e.FilteredData = d;
+			};
+			Assert.Equal(new[] { ProtocolError.None, ProtocolError.None }, RunPair(ps[0], ps[1]));
+			AssertPadded(data, Out("x.bin"));
 		}
 
 		[Fact]
