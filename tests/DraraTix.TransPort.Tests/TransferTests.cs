@@ -250,6 +250,32 @@ namespace DraraTix.TransPort.Tests
 		}
 
 		[Fact]
+		public void YModemSendsNakedBlockZeroAgainForTheSameFile()
+		{
+			byte[] a = MakeFile(In("a.dat"), 3000, 18), b = MakeFile(In("b.dat"), 100, 19);
+			Protocol[] ps = Pair(Protocol.ProtocolType.YModem);
+			ps[0].Filename = In("*.dat");
+			ps[1].YModem.ReceiveDirectory = Path.Combine(_Dir, "out");
+			byte[] name = System.Text.Encoding.ASCII.GetBytes("b.dat\0");
+			int matched = 0;
+			((WinsockPort)ps[1].Port).ReadDataFilter += (s, e) =>
+			{
+				// damage the end of the second file's name in its block zero, once: it is NAKed
+				byte[] d = (byte[])e.UnfilteredData.Clone();
+				for (int i = 0; i < d.Length && matched < name.Length; i++)
+				{
+					matched = d[i] == name[matched] ? matched + 1 : d[i] == name[0] ? 1 : 0;
+					if (matched == name.Length)
+						d[i] ^= 0x55;
+				}
+				e.FilteredData = d;
+			};
+			Assert.Equal(new[] { ProtocolError.None, ProtocolError.None }, RunPair(ps[0], ps[1]));
+			Assert.Equal(a, File.ReadAllBytes(Out("a.dat")));
+			Assert.Equal(b, File.ReadAllBytes(Out("b.dat")));
+		}
+
+		[Fact]
 		public void YModemGSendsBatchToItselfOverComPorts()
 		{
 			byte[] a = MakeFile(In("a.dat"), 3000, 13), b = MakeFile(In("b.dat"), 100, 14);
