@@ -243,14 +243,14 @@ namespace DraraTix.TransPort
 			StringBuilder text = new StringBuilder(2048);
 			string  header = null;
 			int length;
-			bool myUpper;
-			bool zapToWide;
+			bool allHex;
+			bool hexLiteral;
 			string output;
 			int innerUB;
 			int firstPrintable;
 			int inx;
 			byte x;
-			int watchMy;
+			int translatedLength;
 
 			// timestamp,type,subtype,data + ...
 			string fmt = "{0}{1,-14:G}{2,-12:G}  {3:D8}  ";
@@ -269,11 +269,11 @@ namespace DraraTix.TransPort
 			if (_OtherData != null)
 			{
 				length = header.Length;
-				myUpper = format.Equals("X");
-				zapToWide =  format.Equals("x");
+				allHex = format.Equals("X");
+				hexLiteral =  format.Equals("x");
 				innerUB = _OtherData.GetUpperBound(0);
 				firstPrintable = FIRST_PRINTABLE_CHAR[(int)_Subtype];
-				watchMy = 0;
+				translatedLength = 0;
 				for (inx = 0; inx <= innerUB; inx++)
 				{
 					x = (byte)_OtherData[inx];
@@ -284,7 +284,7 @@ namespace DraraTix.TransPort
 					}
 					else
 					{
-						if (myUpper == true)
+						if (allHex == true)
 						{
 							output = string.Format("[{0:X2}]", (int)(x));
 						}
@@ -296,7 +296,7 @@ namespace DraraTix.TransPort
 							}
 							else
 							{
-								if (zapToWide == true)
+								if (hexLiteral == true)
 								{
 									output = string.Format("[{0:X2}]", (int)(x));
 								}
@@ -307,19 +307,19 @@ namespace DraraTix.TransPort
 							}
 						}
 					}
-					watchMy = output.Length;
+					translatedLength = output.Length;
 					// When an entry would pass maxLineLen, it starts a new line indented by 50
 					// spaces, and the count restarts from that indent. For example, with a limit
 					// of 80, up to 30 single-character bytes fit on each continuation line.
-					if ((length + watchMy) > maxLineLen)
+					if ((length + translatedLength) > maxLineLen)
 					{
 						text.Append("\r\n" + pad + output);
-						length = padding + watchMy;
+						length = padding + translatedLength;
 					}
 					else
 					{
 						text.Append(output);
-						length += watchMy;
+						length += translatedLength;
 					}
 				}
 			}
