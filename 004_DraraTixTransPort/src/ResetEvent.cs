@@ -114,8 +114,7 @@ namespace DraraTix.TransPort
 			for (int i =0 ; i < resetEvents.Length; i ++)
 			{
 				// set up the array of IntPtrs to be passed to the _W32 API call
-				ref IntPtr doItRight = ref innerHandles[i];
-				doItRight = resetEvents[i].Handle;
+				innerHandles[i] = resetEvents[i].Handle;
 			}
 
 			// The raw Win32 result is returned: an object index offset from WAIT_OBJECT_0,
