@@ -95,17 +95,17 @@ namespace DraraTix.TransPort {
 				return new byte[0];
 			}
 
-			byte[] b1; 
+			byte[] bytes; 
             // Takes bytes from the front block only, so a single call never spans two blocks.
-            bool finished = ((DynamicByteArray) outQueue.Peek()).Read(num, out b1);
-            _Size -= b1.Length;
+            bool finished = ((DynamicByteArray) outQueue.Peek()).Read(num, out bytes);
+            _Size -= bytes.Length;
             if (finished)
             {
                 DynamicByteArray d = (DynamicByteArray) outQueue.Dequeue();
                 // Completion is signalled only once a block's last byte has been handed out.
                 d.NotifySent();
             }
-			return b1;
+			return bytes;
 		}
 
 		/// <summary>
