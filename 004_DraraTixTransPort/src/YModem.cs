@@ -439,29 +439,29 @@ namespace DraraTix.TransPort
 		/// <param name="Block"></param>
 		protected void ProcessReceiveBlockZero(XModemDataBlock Block)
 		{
-			BlockZeroParseState parse1 = BlockZeroParseState.GetFilename;
-			StringBuilder temp1 = new StringBuilder();
+			BlockZeroParseState parseState = BlockZeroParseState.GetFilename;
+			StringBuilder field = new StringBuilder();
 
 			ReceiveFile = string.Empty;
 			receiveFileLen = 0;
 			receiveFileDate = DateTime.MinValue;
 
 			long x;
-			for (x = 0; x < Block.BlockSize && parse1 != BlockZeroParseState.None; x++)
+			for (x = 0; x < Block.BlockSize && parseState != BlockZeroParseState.None; x++)
 			{
-				switch (parse1)
+				switch (parseState)
 				{
 					case BlockZeroParseState.GetFilename:
 					{
 						if ((char)Block.Data[x] == '\0')
 						{
-							ReceiveFile = FixReceiveFilename(temp1.ToString());
-							temp1 = new StringBuilder();
-							parse1 = BlockZeroParseState.GetLength;
+							ReceiveFile = FixReceiveFilename(field.ToString());
+							field = new StringBuilder();
+							parseState = BlockZeroParseState.GetLength;
 						}
 						else
 						{
-							temp1.Append((char)Block.Data[x]);
+							field.Append((char)Block.Data[x]);
 						}
 						break;
 					}
@@ -472,12 +472,12 @@ namespace DraraTix.TransPort
 						{
 							try
 							{
-								while (temp1.Length > 0 && (temp1[0] <= '0' || temp1[0] > '9'))
+								while (field.Length > 0 && (field[0] <= '0' || field[0] > '9'))
 								{
-									temp1.Remove(0, 1);
+									field.Remove(0, 1);
 								}
 					
-								receiveFileLen = Int64.Parse(temp1.ToString(), CultureInfo.InvariantCulture);
+								receiveFileLen = Int64.Parse(field.ToString(), CultureInfo.InvariantCulture);
 							}
 							catch (FormatException)
 							{
@@ -492,12 +492,12 @@ namespace DraraTix.TransPort
 							{
 							}
 
-							temp1 = new StringBuilder();
-							parse1 = ((char)Block.Data[x] == '\0') ? BlockZeroParseState.None : BlockZeroParseState.GetDate;
+							field = new StringBuilder();
+							parseState = ((char)Block.Data[x] == '\0') ? BlockZeroParseState.None : BlockZeroParseState.GetDate;
 						}
 						else
 						{
-							temp1.Append((char)Block.Data[x]);
+							field.Append((char)Block.Data[x]);
 						}
 						break;
 					}
@@ -508,12 +508,12 @@ namespace DraraTix.TransPort
 						{
 							try
 							{
-								while (temp1.Length > 0 && (temp1[0] <= '0' || temp1[0] > '9'))
+								while (field.Length > 0 && (field[0] <= '0' || field[0] > '9'))
 								{
-									temp1.Remove(0, 1);
+									field.Remove(0, 1);
 								}
 					
-								long unixTime = Misc.OctalStringToLong(temp1.ToString());
+								long unixTime = Misc.OctalStringToLong(field.ToString());
 								DateTime unixStart = new DateTime(1970, 1, 1, 0, 0, 0, 0);
 								long startTicks = unixStart.Ticks;
 								receiveFileDate = new DateTime(startTicks + unixTime * 10000000);
@@ -531,11 +531,11 @@ namespace DraraTix.TransPort
 							{
 							}
 
-							parse1 = BlockZeroParseState.None;
+							parseState = BlockZeroParseState.None;
 						}
 						else
 						{
-							temp1.Append((char)Block.Data[x]);
+							field.Append((char)Block.Data[x]);
 						}
 						break;
 					}
