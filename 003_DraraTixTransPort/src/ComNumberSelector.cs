@@ -156,14 +156,14 @@ namespace DraraTix.TransPort
 		/// <returns>The selected port NUMBER.</returns>
 		public static int Show()
 		{
-			ComNumberSelector tp = null;
+			ComNumberSelector dlg = null;
 			try
 			{
-				tp = new DraraTix.TransPort.ComNumberSelector();
+				dlg = new DraraTix.TransPort.ComNumberSelector();
 				// Returns 0 on Cancel; 0 is never a listed port because probing starts at 1.
-				if( tp.ShowDialog() == System.Windows.Forms.DialogResult.OK )
+				if( dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK )
 				{
-					return tp._comNumber;
+					return dlg._comNumber;
 				}
 				else
 				{
@@ -173,7 +173,7 @@ namespace DraraTix.TransPort
 			}
 			finally
 			{
-				tp.Dispose();
+				dlg.Dispose();
 			}
 		}
 		/// <summary>Static method to show the dialog.</summary>
@@ -181,15 +181,15 @@ namespace DraraTix.TransPort
 		/// <returns>The selected port NUMBER.</returns>
 		public static int Show(int defaultPort)
 		{
-			ComNumberSelector tp = null;
+			ComNumberSelector dlg = null;
 			try
 			{
-				tp = new DraraTix.TransPort.ComNumberSelector();
+				dlg = new DraraTix.TransPort.ComNumberSelector();
 				// Set before ShowDialog so the Load handler shows it as the initial text.
-				tp._comNumber = defaultPort;
-				if( tp.ShowDialog() == System.Windows.Forms.DialogResult.OK )
+				dlg._comNumber = defaultPort;
+				if( dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK )
 				{
-					return tp._comNumber;
+					return dlg._comNumber;
 				}
 				else
 				{
@@ -198,7 +198,7 @@ namespace DraraTix.TransPort
 			}
 			finally
 			{
-				tp.Dispose();
+				dlg.Dispose();
 			}
 		}
 	}
