@@ -310,25 +310,25 @@ namespace DraraTix.TransPort
                         {
 
                             // Flow control flags: CTS/DSR output flow, XOn/XOff out and in
-                            int fctFlags = 0x0004 | 0x0008 | 0x0100 | 0x0200;
+                            int flowControlFlags = DCB_fbOutxCtsFlow | DCB_fbOutxDsrFlow | DCB_fOutX | DCB_fInX;
 
-                            if (Misc.FlagIsSet(dcb.Flags, fctFlags))
+                            if (Misc.FlagIsSet(dcb.Flags, flowControlFlags))
                             {
                                 fState = FlowControlState.On;
 
-                                if (Misc.FlagIsSet((int)comStat.Flags, 0x02))
+                                if (Misc.FlagIsSet((int)comStat.Flags, (int)ComStatFlags.DsrHold))
                                 {
                                     fState |= FlowControlState.DsrHold;
                                 }
-                                if (Misc.FlagIsSet((int)comStat.Flags, 0x01))
+                                if (Misc.FlagIsSet((int)comStat.Flags, (int)ComStatFlags.CtsHold))
                                 {
                                     fState |= FlowControlState.CtsHold;
                                 }
-                                if (Misc.FlagIsSet((int)comStat.Flags, 0x08))
+                                if (Misc.FlagIsSet((int)comStat.Flags, (int)ComStatFlags.XOffHold))
                                 {
                                     fState |= FlowControlState.XOffHold;
                                 }
-                                if (Misc.FlagIsSet((int)comStat.Flags, 0x10))
+                                if (Misc.FlagIsSet((int)comStat.Flags, (int)ComStatFlags.XOffSent))
                                 {
                                     fState |= FlowControlState.XOffSent;
                                 }
@@ -1434,7 +1434,7 @@ namespace DraraTix.TransPort
                 {
                     throw new ComPortException(ErrorCodes.DeviceNotExist);
                 }
-                else if ((int)error != 0)
+                else if (error != Structs.Constants.ErrorCodes.ERROR_SUCCESS)
                 {
                     throw new ComPortException(ErrorCodes.Unspecified);
                 }
@@ -1546,7 +1546,7 @@ namespace DraraTix.TransPort
                 // retval with 1460.
                 if (!SetupComm(_InputBufferSize, _OutputBufferSize) && !this.Tweaks.BoolValue(TweakKey.IgnoreBufferSizeError, false))
                 {
-                    retval = 1784; // ERROR_INVALID_USER_BUFFER
+                    retval = (int)Structs.Constants.ErrorCodes.ERROR_INVALID_USER_BUFFER;
                 }
             }
 
@@ -1555,7 +1555,7 @@ namespace DraraTix.TransPort
 
             if (!DLLImports.SetCommTimeouts(_PortHandle, ref comTimeOut))
             {
-                retval = 1460; // ERROR_TIMEOUT
+                retval = (int)Structs.Constants.ErrorCodes.ERROR_TIMEOUT;
             }
 
             this.killThreads = !(retval == 0);
@@ -1799,7 +1799,7 @@ namespace DraraTix.TransPort
 							// closed from another thread. In that case the loop only closes the
 							// port itself if close has not already started, and exits at the
 							// StillValid check below.
-							if (retval == ERROR_INVALID_HANDLE || retval == 31)
+							if (retval == ERROR_INVALID_HANDLE || retval == (int)Structs.Constants.ErrorCodes.ERROR_GEN_FAILURE)
 							{
 								if (StillValid())
 								{
@@ -1928,7 +1928,7 @@ namespace DraraTix.TransPort
 							{
 								Marshal.GetLastWin32Error();
 
-								if (retval == ERROR_INVALID_HANDLE || retval == 31)
+								if (retval == ERROR_INVALID_HANDLE || retval == (int)Structs.Constants.ErrorCodes.ERROR_GEN_FAILURE)
 								{
 									killThreads = true;
 								}
