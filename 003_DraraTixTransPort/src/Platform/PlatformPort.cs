@@ -76,11 +76,11 @@ namespace DraraTix.TransPort.Platform
 			// unchecked.
 			IntPtr openFileRet = DLLImports.CreateFile(
 				port,
-				0xC0000000u,	// GENERIC_READ | GENERIC_WRITE
+				SerialConstants.GENERIC_READ | SerialConstants.GENERIC_WRITE,
 				0,
 				IntPtr.Zero,
-				3u,				// OPEN_EXISTING
-				0x40000000u,	// FILE_FLAG_OVERLAPPED
+				SerialConstants.OPEN_EXISTING,
+				SerialConstants.FILE_FLAG_OVERLAPPED,
 				IntPtr.Zero
 				);
 
@@ -115,7 +115,7 @@ namespace DraraTix.TransPort.Platform
 
 				Marshal.StructureToPtr(overlap, pOverlap, true);
 				
-				if (!DLLImports.ReadFile(portHandle, buffer, (int)readCount, out readCount, pOverlap))
+				if (!DLLImports.ReadFile(portHandle, buffer, readCount, out readCount, pOverlap))
 				{
 					lastResult = Marshal.GetLastWin32Error();
 					if (lastResult == (int)ErrorHandling.ErrorArguments.ERROR_IO_PENDING)
@@ -240,9 +240,9 @@ namespace DraraTix.TransPort.Platform
 			int nativeOverlappedLen = Misc.RoundToNext16(Marshal.SizeOf(overlapped));
 			IntPtr pinnedOverlapped = IntPtr.Zero;
 
-			// 0x40 asks LocalAlloc for fixed, zero-filled memory, so fields not set below start at
+			// LPTR asks LocalAlloc for fixed, zero-filled memory, so fields not set below start at
 			// zero.
-			pinnedOverlapped = DLLImports.LocalAlloc(0x40, nativeOverlappedLen);	// GPTR
+			pinnedOverlapped = DLLImports.LocalAlloc(DLLImports.LPTR, nativeOverlappedLen);
 
 			overlapped.OffsetLow = 0;
 			overlapped.OffsetHigh = 0;
