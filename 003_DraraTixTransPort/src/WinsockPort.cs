@@ -791,7 +791,7 @@ namespace DraraTix.TransPort
 						epRemote = new IPEndPoint(ipAddrEntry.AddressList[0], _RemoteAddress.Port);
 					else
 					{
-						DoWinsockError(11001);
+						DoWinsockError((int)ErrorCodes.BadAddress);
 						return;
 					}
 				}
