@@ -121,7 +121,7 @@ namespace DraraTix.TransPort
                         }
                         else
                         {
-                            buffer[length++] = 255;
+                            buffer[length++] = (byte)TelnetCommands.IAC;
                             buffer[length++] = current;
                             telnetCommandState = TelnetCommandState.Normal;
                         }
