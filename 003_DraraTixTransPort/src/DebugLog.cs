@@ -276,7 +276,7 @@ namespace DraraTix.TransPort
 				translatedLength = 0;
 				for (inx = 0; inx <= innerUB; inx++)
 				{
-					x = (byte)_OtherData[inx];
+					x = _OtherData[inx];
 					// Literal records print every byte as a character, whatever the format.
 					if (_Literal == true)
 					{

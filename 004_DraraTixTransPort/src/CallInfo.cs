@@ -22,7 +22,7 @@ namespace DraraTix.TransPort
 		/// </summary>
 		private string ExtractString(int offset, int length)
 		{
-			int bufferShrink = (int)System.Runtime.InteropServices.Marshal.SizeOf(typeof(LINECALLINFO)) - _lineCallInfo.Data.Length;
+			int bufferShrink = System.Runtime.InteropServices.Marshal.SizeOf(typeof(LINECALLINFO)) - _lineCallInfo.Data.Length;
 			// An empty string is returned when there is no string (length 0 or negative) or when
 			// Data is larger than the struct.
 			if (bufferShrink < 0 || length < 1)

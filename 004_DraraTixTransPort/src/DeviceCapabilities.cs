@@ -34,7 +34,7 @@ namespace DraraTix.TransPort
 		/// </summary>
 		private string ExtractString (uint offset, uint length)
 		{
-			int bufferShrink = (int)System.Runtime.InteropServices.Marshal.SizeOf(typeof(LINEDEVCAPS)) - _devCaps.Data.Length;
+			int bufferShrink = System.Runtime.InteropServices.Marshal.SizeOf(typeof(LINEDEVCAPS)) - _devCaps.Data.Length;
 			// A negative shrink means Data is larger than the marshalled struct, so offsets cannot
 			// be mapped; a zero length means TAPI supplied no string.
 			if (bufferShrink < 0 || length < 1)

@@ -288,7 +288,7 @@ namespace DraraTix.TransPort
         /// </summary>
         protected void SendNextBlock()
         {
-            uint bs = (uint)(_Sending1KBlocks ? BLOCKSIZE_1024 : BLOCKSIZE_128);
+            uint bs = _Sending1KBlocks ? BLOCKSIZE_1024 : BLOCKSIZE_128;
             // The overhead passed here only affects completeness tracking; the transmit frame size
             // is taken from the mode inside FormatTransmitDataBlock.
             _DataBlock.StartNewBlock(bs, OVERHEAD_XMODEM);
@@ -1262,7 +1262,7 @@ namespace DraraTix.TransPort
                 byte cs = 0;
                 // The start byte follows the size: STX marks a 1024-byte block, SOH a 128-byte
                 // block.
-                BlockData[0] = (byte)((BlockSize > BLOCKSIZE_128) ? CpmControlCodes.STX : CpmControlCodes.SOH);
+                BlockData[0] = (BlockSize > BLOCKSIZE_128) ? CpmControlCodes.STX : CpmControlCodes.SOH;
                 BlockData[1] = BlockNumber;
                 // The complement lets the receiver reject a corrupted header; for block 3 the
                 // second byte is 252.

@@ -359,7 +359,7 @@ namespace DraraTix.TransPort
 
 			if (offset < (SOH_BLOCK_SIZE - 2))
 			{
-				Port.Put((byte)SOH);
+				Port.Put(SOH);
 				Port.Put((byte)0);
 				Port.Put((byte)255);
 
@@ -384,7 +384,7 @@ namespace DraraTix.TransPort
 			}
 			else
 			{
-				Port.Put((byte)STX);
+				Port.Put(STX);
 				Port.Put((byte)0);
 				Port.Put((byte)255);
 
