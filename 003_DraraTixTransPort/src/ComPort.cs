@@ -238,8 +238,7 @@ namespace DraraTix.TransPort
         {
             get
             {
-                HardwareFlowControlOptions hfc = new HardwareFlowControlOptions(this);
-                return hfc;
+                return new HardwareFlowControlOptions(this);
             }
         }
 
@@ -252,8 +251,7 @@ namespace DraraTix.TransPort
         {
             get
             {
-                LineSettingsType lineSettings = new LineSettingsType(this);
-                return lineSettings;
+                return new LineSettingsType(this);
             }
         }
 		

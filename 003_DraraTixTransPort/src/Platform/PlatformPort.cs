@@ -21,14 +21,12 @@ namespace DraraTix.TransPort.Platform
 
 		internal static bool CancelIo(IntPtr portHandle)
 		{
-			bool success = DLLImports.CancelIo(portHandle);
-			return success;
+			return DLLImports.CancelIo(portHandle);
 		}
 
 		internal static bool PurgeComm(IntPtr portHandle, uint flags)
 		{
-			bool success = DLLImports.PurgeComm(portHandle, flags);
-			return success;
+			return DLLImports.PurgeComm(portHandle, flags);
 		}
 
 		/// <summary>
@@ -41,16 +39,14 @@ namespace DraraTix.TransPort.Platform
 			// The size passed is the marshalled size of the managed class, so the native call sees
 			// a buffer exactly as large as the marshalled layout.
 			uint size = (uint)Marshal.SizeOf(config);
-			bool success = DLLImports.GetDefaultCommConfig(commName, config, ref size);
-			return success;
+			return DLLImports.GetDefaultCommConfig(commName, config, ref size);
 		}
 
 		internal static bool SetDefaultConfig(int comNumber, Structs.COMMCONFIG config)
 		{
 			string commName = PlatformPort.MakeCommName(comNumber);
 			uint size = (uint)Marshal.SizeOf(config);
-			bool success = DLLImports.SetDefaultCommConfig(commName, config, size);
-			return success;
+			return DLLImports.SetDefaultCommConfig(commName, config, size);
 		}
 
 		#region utility methods
@@ -74,7 +70,7 @@ namespace DraraTix.TransPort.Platform
 			// Share mode 0 opens the port exclusively, so a second open of the same port fails
 			// while this handle lives; on failure the raw invalid-handle value is returned
 			// unchecked.
-			IntPtr openFileRet = DLLImports.CreateFile(
+			return DLLImports.CreateFile(
 				port,
 				SerialConstants.GENERIC_READ | SerialConstants.GENERIC_WRITE,
 				0,
@@ -83,9 +79,6 @@ namespace DraraTix.TransPort.Platform
 				SerialConstants.FILE_FLAG_OVERLAPPED,
 				IntPtr.Zero
 				);
-
-			return openFileRet;
-
 		}
 
 		/// <summary>
