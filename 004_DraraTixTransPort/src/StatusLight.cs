@@ -215,7 +215,7 @@ namespace DraraTix.TransPort
 						}
 					}
 					// Reassigning AutoText runs SetText, which sets the label to the new type
-					// name.
+					// name when AutoText is true.
 					AutoText = _AutoText;
 				}
 			}
@@ -624,12 +624,12 @@ namespace DraraTix.TransPort
 		#endregion
 
 		/// <summary>
-		/// This always overwrites Text with the type name, such as "CTS", whatever the AutoText
-		/// value.
+		/// While AutoText is true this sets Text to the type name, such as "CTS".
 		/// </summary>
 		private void SetText()
 		{
-			Text = _StatusLightType.ToString();
+			if(_AutoText)
+				Text = _StatusLightType.ToString();
 			Invalidate();
 		}
 
