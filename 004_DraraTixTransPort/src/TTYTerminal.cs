@@ -218,8 +218,28 @@ namespace DraraTix.TransPort
 					this.buffer.Clear();
 					this.buffer = null;
 				}
+
+				if (this._Port != null)
+				{
+					this._Port.DataAvail -= new DataAvailEventHandler(this.DataAvailHandler);
+				}
 			}
 			base.Dispose( disposing );
+
+			// The timers go last: destroying the handle of a focused terminal raises LostFocus,
+			// whose HideCursor still uses them.
+			if( disposing )
+			{
+				if (this._BlinkTimer != null)
+				{
+					this._BlinkTimer.Dispose();
+				}
+
+				if (this._IdleTimer != null)
+				{
+					this._IdleTimer.Dispose();
+				}
+			}
 		}
 
 		/// <summary>
@@ -573,6 +593,10 @@ namespace DraraTix.TransPort
 		/// </summary>
 		private void RefreshCurrentLine()
 		{
+			// A call queued before Dispose can still run; the timers are gone by then.
+			if (this.IsDisposed)
+				return;
+
 			// The idle and blink timers call this on pool threads.
 			if (this.InvokeRequired)
 			{
