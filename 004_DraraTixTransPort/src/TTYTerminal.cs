@@ -718,12 +718,12 @@ namespace DraraTix.TransPort
 
 				// When the cursor is over a character, the caret shows that character inverted.
 				// Past the end of the line it is drawn as a solid block in the foreground color.
-				g.DrawImage(this._CharMap.Invert(c), this._Column * this._CharSize.Width + 2,
+				g.DrawImage(this._CharMap.Invert(c), (this._Column - this._LeftIndex) * this._CharSize.Width + 2,
 					(this._Row - this._TopIndex) * this._CharSize.Height);
 			}
 			else
 			{
-				Rectangle rc = new Rectangle(this._Column * this._CharSize.Width + 2, 
+				Rectangle rc = new Rectangle((this._Column - this._LeftIndex) * this._CharSize.Width + 2, 
 					    (this._Row - this._TopIndex) * this._CharSize.Height,
 							this._CharSize.Width, this._CharSize.Height);
 				
