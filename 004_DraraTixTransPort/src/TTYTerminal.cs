@@ -1781,9 +1781,8 @@ namespace DraraTix.TransPort
 		/// <returns></returns>
 		public bool RowInView(int row)
 		{
-			// The upper bound is inclusive, so the row one past the last visible row still counts
-			// as in view.
-			if (row < this._TopIndex || row > this._TopIndex + this._Rows)
+			// The visible rows are TopIndex to TopIndex + Rows - 1.
+			if (row < this._TopIndex || row >= this._TopIndex + this._Rows)
 				return false;
 
 			return true;
