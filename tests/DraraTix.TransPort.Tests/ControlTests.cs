@@ -155,6 +155,84 @@ namespace DraraTix.TransPort.Tests
 		}
 
 		[Fact]
+		public void TerminalEditsPastLineEnds()
+		{
+			using (var tty = new TTYTerminal { Active = true })
+			{
+				tty.Write("ab\r\n\r\n");
+				tty[0, 4] = 'x';
+				Assert.Equal("ab  x", tty.GetLine(0));
+				tty.Write("\bz");	// back onto the empty line above
+				Assert.Equal("z", tty.GetLine(1));
+				Assert.True(tty.RowInView(tty.TopIndex + tty.Rows - 1));
+				Assert.False(tty.RowInView(tty.TopIndex + tty.Rows));
+			}
+		}
+
+		[Fact]
+		public void TerminalStopsAtDispose()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			TcpClient peer;
+			using (var wp = Connect(listener, out peer))
+			using (peer)
+			{
+				var form = new Form();
+				var tty = new TTYTerminal { Active = true, BlinkRate = 250, Port = wp };
+				form.Controls.Add(tty);
+				form.Show();
+				tty.ShowCursor();
+				Until(() => false, 300);
+				form.Dispose();
+				Send(peer, "late\r\n");
+				Until(() => false, 1000);	// a blink tick or port data reaching it now throws on their threads
+				Assert.True(tty.IsDisposed);
+				wp.Disconnect();
+			}
+			listener.Stop();
+		}
+
+		[Fact]
+		public void StatusLightFollowsTypeChangeWhileActive()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			using (var form = new Form())
+			using (var wp = new WinsockPort())
+			{
+				var light = new StatusLight { StatusLightType = StatusLightType.TX, LitTimeout = 300, Port = wp, Active = true };
+				form.Controls.Add(light);
+				form.Show();
+				wp.RemoteAddress.Address = "127.0.0.1";
+				wp.RemoteAddress.Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+				wp.Connect();
+				using (var peer = listener.AcceptTcpClient())
+				{
+					light.StatusLightType = StatusLightType.RX;
+					Send(peer, "data");
+					bool lit = Until(() => light.Lit);
+					wp.Disconnect();
+					Assert.True(lit);
+				}
+			}
+			listener.Stop();
+		}
+
+		[Fact]
+		public void StatusLightKeepsTextWithoutAutoText()
+		{
+			using (var light = new StatusLight { StatusLightType = StatusLightType.RX })
+			{
+				Assert.Equal("RX", light.Text);
+				light.AutoText = false;
+				light.Text = "Receive";
+				light.StatusLightType = StatusLightType.TX;
+				Assert.Equal("Receive", light.Text);
+			}
+		}
+
+		[Fact]
 		public void ComNumberSelectorListsAndPicksPorts()
 		{
 			using (var one = new SerialPeer())
