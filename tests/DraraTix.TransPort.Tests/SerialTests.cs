@@ -72,8 +72,8 @@ namespace DraraTix.TransPort.Tests
 				Assert.True(port.Dsr && port.Dcd);
 				port.Rts = false;
 				Assert.False(port.Cts);
-				Assert.True(changes >= 3);
-				Assert.False(last.Cts);
+				// the events come from the dispatcher thread, so the last one may still be on its way
+				Assert.True(WaitUntil(() => changes >= 3 && !last.Cts));
 				port.Rts = true;
 				Assert.True(port.Cts);
 
