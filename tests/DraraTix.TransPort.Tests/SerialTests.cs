@@ -72,8 +72,8 @@ namespace DraraTix.TransPort.Tests
 				Assert.True(port.Dsr && port.Dcd);
 				port.Rts = false;
 				Assert.False(port.Cts);
-				Assert.True(changes >= 3);
-				Assert.False(last.Cts);
+				// the events come from the dispatcher thread, so the last one may still be on its way
+				Assert.True(WaitUntil(() => changes >= 3 && !last.Cts));
 				port.Rts = true;
 				Assert.True(port.Cts);
 
@@ -87,6 +87,46 @@ namespace DraraTix.TransPort.Tests
 				port.Put("data");
 				Assert.Equal("data", peer.Read(4));
 				Assert.True(WaitUntil(() => sending > 0 && empty > 0));
+			}
+		}
+
+		[Fact]
+		public void LinesSetByHandAndRS485ModeReachTheDriver()
+		{
+			using (var peer = new SerialPeer())
+			using (var port = new ComPort())
+			{
+				port.ComNumber = peer.ComNumber;
+				port.Open = true;
+				port.RS485Mode = true;
+				Assert.False(port.Cts);
+				port.RS485Mode = false;
+				Assert.True(port.Cts);
+
+				port.HardwareFlowControl.UseRts = true;
+				Assert.Contains(" crtscts", peer.Stty());
+				port.Rts = false;
+				Assert.Contains("-crtscts", peer.Stty());
+				Assert.False(port.Cts);
+			}
+		}
+
+		[Fact]
+		public void FailedOpenReleasesThePort()
+		{
+			using (var peer = new SerialPeer())
+			using (var port = new ComPort())
+			{
+				port.ComNumber = peer.ComNumber;
+				port.InputBufferSize = -1;
+				Assert.ThrowsAny<ComPortException>(() => port.Open = true);
+				Assert.False(port.Open);
+				Assert.True(port.PortAvailable(peer.ComNumber));
+				port.InputBufferSize = 4096;
+				port.Open = true;
+				Assert.True(port.Open);
+				port.Put("up");
+				Assert.Equal("up", peer.Read(2));
 			}
 		}
 
@@ -137,6 +177,18 @@ namespace DraraTix.TransPort.Tests
 				new Timer(_ => peer.Write("CONNECT 9600"), null, 200, Timeout.Infinite);
 				Assert.Equal(0, port.WaitFor(5000, "CONNECT [0-9]+"));
 				Assert.Equal("CONNECT 9600", port.WaitForLastMatch.Value);
+
+				// a packet enabled before it is added matches; a pattern that can match nothing moves on
+				port.DataPacket.Packets.Add(new DataMatchPacket.Packet { Expression = "BUSY", Enabled = true });
+				peer.Write("BUSY");
+				Assert.True(WaitUntil(() => matched == "BUSY"));
+				int fired = 0, digits = port.DataPacket.Packets.Add("[0-9]*", true);
+				string number = null;
+				port.DataPacketMatch += (s, e) => { if (e.Handle == digits && e.Match.Length > 0) number = e.Match.Value; if (e.Handle == digits && ++fired == 100) port.DataPacket.Packets.Remove(digits); };
+				peer.Write("ab12");
+				Assert.True(WaitUntil(() => number == "12"));
+				Assert.True(fired < 100);
+				port.DataPacket.Packets.Remove(digits);
 
 				int inDispatcher = 0;
 				Exception refused = null;

@@ -84,6 +84,51 @@ namespace DraraTix.TransPort.Tests
 			return results[0];
 		}
 
+		/// <summary>
+		/// Two WinsockPorts, each with a Protocol, joined through 127.0.0.1 by a relay that keeps
+		/// both far ends open until the ports are disposed.
+		/// </summary>
+		Protocol[] Pair(Protocol.ProtocolType type)
+		{
+			var l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			var ports = new[] { new WinsockPort(), new WinsockPort() };
+			var far = new TcpClient[2];
+			_Open.AddRange(ports);
+			for (int n = 0; n < 2; n++)
+			{
+				ports[n].RemoteAddress.Address = "127.0.0.1";
+				ports[n].RemoteAddress.Port = ((IPEndPoint)l.LocalEndpoint).Port;
+				ports[n].Connect();
+				Assert.True(ports[n].Connected);
+				far[n] = l.AcceptTcpClient();
+				_Open.Add(far[n]);
+			}
+			l.Stop();
+			for (int n = 0; n < 2; n++)
+			{
+				Stream from = far[n].GetStream(), to = far[1 - n].GetStream();
+				new Thread(() => { try { from.CopyTo(to); } catch (Exception) { } }) { IsBackground = true }.Start();
+			}
+			var ps = ports.Select(wp => new Protocol { Port = wp, TransferProtocol = type, ReplyTimeout = 3, HandshakeTimeout = 5 }).ToArray();
+			_Open.AddRange(ps);
+			return ps;
+		}
+
+		/// <summary>
+		/// Starts the sender, then the receiver, and returns their Completed results in that order.
+		/// </summary>
+		ProtocolError[] RunPair(Protocol sender, Protocol receiver)
+		{
+			var results = new List<ProtocolError>[] { new List<ProtocolError>(), new List<ProtocolError>() };
+			sender.Completed += (s, e) => { lock (results) results[0].Add(e.Error); };
+			receiver.Completed += (s, e) => { lock (results) results[1].Add(e.Error); };
+			Assert.True(sender.Transmit() && receiver.Receive());
+			Assert.True(WinsockTests.WaitUntil(() => { lock (results) return results[0].Count > 0 && results[1].Count > 0; }, 30000), "no Completed");
+			Thread.Sleep(200);
+			lock (results) return new[] { Assert.Single(results[0]), Assert.Single(results[1]) };
+		}
+
 		static void AssertPadded(byte[] expected, string path)
 		{
 			byte[] got = File.ReadAllBytes(path);
@@ -114,6 +159,30 @@ namespace DraraTix.TransPort.Tests
 		}
 
 		[Fact]
+		public void XModemFallsBackTo128ByteBlocksWithoutRepeatingData()
+		{
+			byte[] data = MakeFile(In("x.bin"), 3000, 17);
+			Protocol[] ps = Pair(Protocol.ProtocolType.XModem);
+			ps[0].XModem.Mode = ps[1].XModem.Mode = XModemMode.XModem1K;
+			ps[0].Filename = In("x.bin");
+			ps[1].Filename = Out("x.bin");
+			int total = 0;
+			((WinsockPort)ps[1].Port).ReadDataFilter += (s, e) =>
+			{
+				// damage the first six sendings of the 1029-byte block 1: the sixth NAK drops the
+				// sender to 128-byte blocks
+				byte[] d = (byte[])e.UnfilteredData.Clone();
+				for (int i = 0; i < d.Length; i++)
+					if ((total + i) % 1029 == 500 && (total + i) < 6 * 1029)
+						d[i] ^= 0x55;
+				total += d.Length;
+				e.FilteredData = d;
+			};
+			Assert.Equal(new[] { ProtocolError.None, ProtocolError.None }, RunPair(ps[0], ps[1]));
+			AssertPadded(data, Out("x.bin"));
+		}
+
+		[Fact]
 		public void XModemFailsWhenFileCannotBeOpened()
 		{
 			var p = Connect("sleep 1", Protocol.ProtocolType.XModem);
@@ -123,6 +192,16 @@ namespace DraraTix.TransPort.Tests
 			p = Connect("sleep 1", Protocol.ProtocolType.XModem);
 			p.Filename = Out("");
 			Assert.Equal(ProtocolError.Cancelled, Run(p, false));
+		}
+
+		[Fact]
+		public void XModemSkippedDownloadEndsCancelled()
+		{
+			var p = Connect("sleep 5", Protocol.ProtocolType.XModem);
+			p.Filename = In("x.bin");
+			p.AllowFileDownload += (s, e) => e.Skip = true;
+			Assert.Equal(ProtocolError.Cancelled, Run(p, false));
+			Assert.False(File.Exists(In("x.bin")));
 		}
 
 		[Fact]
@@ -150,6 +229,50 @@ namespace DraraTix.TransPort.Tests
 			Assert.Equal(a, File.ReadAllBytes(In("a.txt")));
 			Assert.Equal(b, File.ReadAllBytes(In("b.txt")));
 			Assert.Equal(File.GetLastWriteTimeUtc(Out("a.txt")), File.GetLastWriteTimeUtc(In("a.txt")));
+		}
+
+		[Fact]
+		public void YModemReceivesBlockZeroAgainAfterBadCrc()
+		{
+			byte[] a = MakeFile(Out("a.txt"), 5000, 16);
+			var p = Connect("sb a.txt", Protocol.ProtocolType.YModem);
+			p.YModem.ReceiveDirectory = Path.Combine(_Dir, "in");
+			int total = 0;
+			((WinsockPort)p.Port).ReadDataFilter += (s, e) =>
+			{
+				// damage one byte of the 128-byte file name block: sb sends it again on the NAK
+				byte[] d = e.UnfilteredData;
+				if (total <= 10 && total + d.Length > 10) { d = (byte[])d.Clone(); d[10 - total] ^= 0x55; e.FilteredData = d; }
+				total += d.Length;
+			};
+			Assert.Equal(ProtocolError.None, Run(p, false));
+			Assert.Equal(a, File.ReadAllBytes(In("a.txt")));
+		}
+
+		[Fact]
+		public void YModemSendsNakedBlockZeroAgainForTheSameFile()
+		{
+			byte[] a = MakeFile(In("a.dat"), 3000, 18), b = MakeFile(In("b.dat"), 100, 19);
+			Protocol[] ps = Pair(Protocol.ProtocolType.YModem);
+			ps[0].Filename = In("*.dat");
+			ps[1].YModem.ReceiveDirectory = Path.Combine(_Dir, "out");
+			byte[] name = System.Text.Encoding.ASCII.GetBytes("b.dat\0");
+			int matched = 0;
+			((WinsockPort)ps[1].Port).ReadDataFilter += (s, e) =>
+			{
+				// damage the end of the second file's name in its block zero, once: it is NAKed
+				byte[] d = (byte[])e.UnfilteredData.Clone();
+				for (int i = 0; i < d.Length && matched < name.Length; i++)
+				{
+					matched = d[i] == name[matched] ? matched + 1 : d[i] == name[0] ? 1 : 0;
+					if (matched == name.Length)
+						d[i] ^= 0x55;
+				}
+				e.FilteredData = d;
+			};
+			Assert.Equal(new[] { ProtocolError.None, ProtocolError.None }, RunPair(ps[0], ps[1]));
+			Assert.Equal(a, File.ReadAllBytes(Out("a.dat")));
+			Assert.Equal(b, File.ReadAllBytes(Out("b.dat")));
 		}
 
 		[Fact]

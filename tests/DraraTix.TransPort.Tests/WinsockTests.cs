@@ -140,9 +140,55 @@ namespace DraraTix.TransPort.Tests
 				wp.Connect(new IPEndPoint(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port));
 				using (var peer = listener.AcceptTcpClient())
 				{
-					// IAC DO ECHO, "a", IAC IAC (a literal 255), "b", IAC WILL SGA, "c"
-					Write(peer.GetStream(), 255, 253, 1, (byte)'a', 255, 255, (byte)'b', 255, 251, 3, (byte)'c');
-					Assert.True(WaitUntil(() => received.ToString() == "a\u00ffbc"), received.ToString());
+					// IAC DO ECHO, "a", IAC IAC (a literal 255), "b", IAC WILL SGA, "c",
+					// IAC SB TERMINAL-TYPE SEND IAC SE, "d"
+					Write(peer.GetStream(), 255, 253, 1, (byte)'a', 255, 255, (byte)'b', 255, 251, 3, (byte)'c',
+						255, 250, 24, 1, 255, 240, (byte)'d');
+					Assert.True(WaitUntil(() => received.ToString() == "a\u00ffbcd"), received.ToString());
+				}
+			}
+			listener.Stop();
+		}
+
+		[Fact]
+		public void ReceiveThreadDisconnectsWhenPeerCloses()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int closed = 0;
+			using (var wp = new WinsockPort())
+			{
+				wp.UseReceiveThread = true;
+				var received = Collect(wp);
+				wp.PortOpenClose += (s, e) => { if (!e.Open) closed++; };
+				wp.Connect(new IPEndPoint(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port));
+				using (var peer = listener.AcceptTcpClient())
+				{
+					Write(peer.GetStream(), Encoding.ASCII.GetBytes("bye"));
+					Assert.True(WaitUntil(() => received.ToString() == "bye"));
+				}
+				Assert.True(WaitUntil(() => !wp.Connected));
+				Assert.Equal(1, closed);
+			}
+			listener.Stop();
+		}
+
+		[Fact]
+		public void NegativeInterCharDelaySendsWholeBlocks()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			using (var wp = new WinsockPort())
+			{
+				Exception error = null;
+				wp.PortException += (s, e) => error = e.Exception;
+				wp.InterCharDelay = -1;
+				wp.Connect(new IPEndPoint(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port));
+				using (var peer = listener.AcceptTcpClient())
+				{
+					wp.Put("ping");
+					Assert.Equal("ping", ReadAll(peer.GetStream(), 4));
+					Assert.Null(error);
 				}
 			}
 			listener.Stop();
@@ -186,6 +232,30 @@ namespace DraraTix.TransPort.Tests
 			Assert.Contains("START", log);
 			Assert.Contains("END", log);
 			File.Delete(logFile);
+		}
+
+		[Fact]
+		public void ServerAcceptsUpToALimitRaisedWhileListening()
+		{
+			int port = FreePort();
+			int accepted = 0;
+			using (var server = new WinsockServer())
+			{
+				server.LocalAddress.Address = "127.0.0.1";
+				server.LocalAddress.Port = port;
+				server.ConnectionLimit = 1;
+				server.ClientAccepted += (s, e) => Interlocked.Increment(ref accepted);
+				Assert.True(server.Listen());
+				server.ConnectionLimit = 3;
+				using (var a = new TcpClient("127.0.0.1", port))
+				using (var b = new TcpClient("127.0.0.1", port))
+				using (var c = new TcpClient("127.0.0.1", port))
+				{
+					Assert.True(WaitUntil(() => accepted == 3));
+					server.DisconnectAll();
+				}
+				server.StopListening();
+			}
 		}
 	}
 }

@@ -288,7 +288,7 @@ namespace DraraTix.TransPort
         /// </summary>
         protected void SendNextBlock()
         {
-            uint bs = (uint)(_Sending1KBlocks ? BLOCKSIZE_1024 : BLOCKSIZE_128);
+            uint bs = _Sending1KBlocks ? BLOCKSIZE_1024 : BLOCKSIZE_128;
             // The overhead passed here only affects completeness tracking; the transmit frame size
             // is taken from the mode inside FormatTransmitDataBlock.
             _DataBlock.StartNewBlock(bs, OVERHEAD_XMODEM);
@@ -634,6 +634,7 @@ namespace DraraTix.TransPort
                     {
                         Port.Log.AddDebugEntry(new DebugLogRecord("XModem Erroneous Cancel", DebugLogType.Protocol, DebugLogSubType.Status, 0));
                         SendNak();
+                        _ReceiveState = XModemReceiveState.WaitForBlock;
                         SetError(ProtocolError.BadCrc, TransferState.ReceivingData);
                         _Port.Timers[CommTimer].Enabled = true;
                     }
@@ -704,8 +705,10 @@ namespace DraraTix.TransPort
                     {
                         Port.Log.AddDebugEntry(new DebugLogRecord("Block transmission error. Resending", DebugLogType.Protocol, DebugLogSubType.Error, 0));
                         // The resend goes out before SetError, because SetError may cancel the
-                        // transfer once MaxErrors is passed.
-                        ResendThisBlock();
+                        // transfer once MaxErrors is passed. When this NAK brings the fall back
+                        // to 128-byte blocks below, only the fall back sends the data again.
+                        if (!(NumErrors >= 5 && _Sending1KBlocks))
+                            ResendThisBlock();
                         SetError(ProtocolError.BadCrc, TransferState.SendingData);
                         // After more than five errors in 1K mode the transmitter falls back to
                         // 128-byte blocks. It rewinds the stream by the bytes of the failed block
@@ -912,9 +915,12 @@ namespace DraraTix.TransPort
             try
             {
                 GetReceiveFile();
-                SendHandshake();
-                _Port.Timers[_HandshakeTimer].Enabled = true;
-                _ReceiveState = XModemReceiveState.WaitForBlock;
+                if (_ReceiveState != XModemReceiveState.CancelTransfer)
+                {
+                    SendHandshake();
+                    _Port.Timers[_HandshakeTimer].Enabled = true;
+                    _ReceiveState = XModemReceiveState.WaitForBlock;
+                }
                 while (_ReceiveState != XModemReceiveState.None)
                     System.Threading.Thread.Sleep(0);
             }
@@ -1256,7 +1262,7 @@ namespace DraraTix.TransPort
                 byte cs = 0;
                 // The start byte follows the size: STX marks a 1024-byte block, SOH a 128-byte
                 // block.
-                BlockData[0] = (byte)((BlockSize > BLOCKSIZE_128) ? CpmControlCodes.STX : CpmControlCodes.SOH);
+                BlockData[0] = (BlockSize > BLOCKSIZE_128) ? CpmControlCodes.STX : CpmControlCodes.SOH;
                 BlockData[1] = BlockNumber;
                 // The complement lets the receiver reject a corrupted header; for block 3 the
                 // second byte is 252.

@@ -120,6 +120,7 @@ namespace DraraTix.TransPort
 		private long receiveFileLen;
 		private string[] fileList;
 		private int fileNumber;
+		private bool blockZeroFromList;
 		private int yModemEndTimer;
 		private bool _stripPathsOnReceive = true;
 		private System.Threading.AutoResetEvent yModemTransferDoneEvent;
@@ -358,7 +359,7 @@ namespace DraraTix.TransPort
 
 			if (offset < (SOH_BLOCK_SIZE - 2))
 			{
-				Port.Put((byte)SOH);
+				Port.Put(SOH);
 				Port.Put((byte)0);
 				Port.Put((byte)255);
 
@@ -383,7 +384,7 @@ namespace DraraTix.TransPort
 			}
 			else
 			{
-				Port.Put((byte)STX);
+				Port.Put(STX);
 				Port.Put((byte)0);
 				Port.Put((byte)255);
 
@@ -438,29 +439,29 @@ namespace DraraTix.TransPort
 		/// <param name="Block"></param>
 		protected void ProcessReceiveBlockZero(XModemDataBlock Block)
 		{
-			BlockZeroParseState parse1 = BlockZeroParseState.GetFilename;
-			StringBuilder temp1 = new StringBuilder();
+			BlockZeroParseState parseState = BlockZeroParseState.GetFilename;
+			StringBuilder field = new StringBuilder();
 
 			ReceiveFile = string.Empty;
 			receiveFileLen = 0;
 			receiveFileDate = DateTime.MinValue;
 
 			long x;
-			for (x = 0; x < Block.BlockSize && parse1 != BlockZeroParseState.None; x++)
+			for (x = 0; x < Block.BlockSize && parseState != BlockZeroParseState.None; x++)
 			{
-				switch (parse1)
+				switch (parseState)
 				{
 					case BlockZeroParseState.GetFilename:
 					{
 						if ((char)Block.Data[x] == '\0')
 						{
-							ReceiveFile = FixReceiveFilename(temp1.ToString());
-							temp1 = new StringBuilder();
-							parse1 = BlockZeroParseState.GetLength;
+							ReceiveFile = FixReceiveFilename(field.ToString());
+							field = new StringBuilder();
+							parseState = BlockZeroParseState.GetLength;
 						}
 						else
 						{
-							temp1.Append((char)Block.Data[x]);
+							field.Append((char)Block.Data[x]);
 						}
 						break;
 					}
@@ -471,12 +472,12 @@ namespace DraraTix.TransPort
 						{
 							try
 							{
-								while (temp1.Length > 0 && (temp1[0] <= '0' || temp1[0] > '9'))
+								while (field.Length > 0 && (field[0] <= '0' || field[0] > '9'))
 								{
-									temp1.Remove(0, 1);
+									field.Remove(0, 1);
 								}
 					
-								receiveFileLen = Int64.Parse(temp1.ToString(), CultureInfo.InvariantCulture);
+								receiveFileLen = Int64.Parse(field.ToString(), CultureInfo.InvariantCulture);
 							}
 							catch (FormatException)
 							{
@@ -491,12 +492,12 @@ namespace DraraTix.TransPort
 							{
 							}
 
-							temp1 = new StringBuilder();
-							parse1 = ((char)Block.Data[x] == '\0') ? BlockZeroParseState.None : BlockZeroParseState.GetDate;
+							field = new StringBuilder();
+							parseState = ((char)Block.Data[x] == '\0') ? BlockZeroParseState.None : BlockZeroParseState.GetDate;
 						}
 						else
 						{
-							temp1.Append((char)Block.Data[x]);
+							field.Append((char)Block.Data[x]);
 						}
 						break;
 					}
@@ -507,12 +508,12 @@ namespace DraraTix.TransPort
 						{
 							try
 							{
-								while (temp1.Length > 0 && (temp1[0] <= '0' || temp1[0] > '9'))
+								while (field.Length > 0 && (field[0] <= '0' || field[0] > '9'))
 								{
-									temp1.Remove(0, 1);
+									field.Remove(0, 1);
 								}
 					
-								long unixTime = Misc.OctalStringToLong(temp1.ToString());
+								long unixTime = Misc.OctalStringToLong(field.ToString());
 								DateTime unixStart = new DateTime(1970, 1, 1, 0, 0, 0, 0);
 								long startTicks = unixStart.Ticks;
 								receiveFileDate = new DateTime(startTicks + unixTime * 10000000);
@@ -530,11 +531,11 @@ namespace DraraTix.TransPort
 							{
 							}
 
-							parse1 = BlockZeroParseState.None;
+							parseState = BlockZeroParseState.None;
 						}
 						else
 						{
-							temp1.Append((char)Block.Data[x]);
+							field.Append((char)Block.Data[x]);
 						}
 						break;
 					}
@@ -663,6 +664,7 @@ namespace DraraTix.TransPort
 			DateTime FileDate = DateTime.MinValue;
 
 			transmitFilename = string.Empty;
+			blockZeroFromList = false;
 
 			if (fileNumber < fileList.Length)
 			{
@@ -674,6 +676,7 @@ namespace DraraTix.TransPort
 					FileDate = fi.LastWriteTime;
 				}
 				fileNumber++;
+				blockZeroFromList = true;
 			}
 
 			if (GetTransmitFile(transmitFilename))
@@ -810,7 +813,7 @@ namespace DraraTix.TransPort
 							Port.Log.AddDebugEntry(new DebugLogRecord("Bad block", DebugLogType.Protocol, DebugLogSubType.Error));
 
 							SendNak();
-							ClearBlock((uint)((c == SOH) ? SOH_BLOCK_SIZE : STX_BLOCK_SIZE));
+							ClearBlock((uint)((DataBlock.FullBlock[0] == SOH) ? SOH_BLOCK_SIZE : STX_BLOCK_SIZE));
 							SetError(DataBlock.LastError, TransferState.ReceivingData);
 							Port.Timers[CommTimer].Enabled = true;
 						}
@@ -853,6 +856,7 @@ namespace DraraTix.TransPort
 					{
 						Port.Log.AddDebugEntry(new DebugLogRecord("Erroneous cancel received", DebugLogType.Protocol, DebugLogSubType.Error));
 						SendNak();
+						YReceiveState = YModemReceiveState.WaitForBlockZeroStart;
 						SetError(ProtocolError.BadCrc, TransferState.ReceivingData);
 						Port.Timers[CommTimer].Enabled = true;
 					}
@@ -932,6 +936,8 @@ namespace DraraTix.TransPort
 					else if (c == NAK)
 					{
 						Port.Log.AddDebugEntry(new DebugLogRecord("Block zero NAKed", DebugLogType.Protocol, DebugLogSubType.Error));
+						if (blockZeroFromList)
+							fileNumber--;
 						SendBlockZero();
 						Mode = XModemMode.XModem1K;
 						Port.Timers[CommTimer].Enabled = true;

@@ -21,14 +21,12 @@ namespace DraraTix.TransPort.Platform
 
 		internal static bool CancelIo(IntPtr portHandle)
 		{
-			bool success = DLLImports.CancelIo(portHandle);
-			return success;
+			return DLLImports.CancelIo(portHandle);
 		}
 
 		internal static bool PurgeComm(IntPtr portHandle, uint flags)
 		{
-			bool success = DLLImports.PurgeComm(portHandle, flags);
-			return success;
+			return DLLImports.PurgeComm(portHandle, flags);
 		}
 
 		/// <summary>
@@ -41,16 +39,14 @@ namespace DraraTix.TransPort.Platform
 			// The size passed is the marshalled size of the managed class, so the native call sees
 			// a buffer exactly as large as the marshalled layout.
 			uint size = (uint)Marshal.SizeOf(config);
-			bool success = DLLImports.GetDefaultCommConfig(commName, config, size);
-			return success;
+			return DLLImports.GetDefaultCommConfig(commName, config, ref size);
 		}
 
 		internal static bool SetDefaultConfig(int comNumber, Structs.COMMCONFIG config)
 		{
 			string commName = PlatformPort.MakeCommName(comNumber);
 			uint size = (uint)Marshal.SizeOf(config);
-			bool success = DLLImports.SetDefaultCommConfig(commName, config, size);
-			return success;
+			return DLLImports.SetDefaultCommConfig(commName, config, size);
 		}
 
 		#region utility methods
@@ -74,23 +70,20 @@ namespace DraraTix.TransPort.Platform
 			// Share mode 0 opens the port exclusively, so a second open of the same port fails
 			// while this handle lives; on failure the raw invalid-handle value is returned
 			// unchecked.
-			IntPtr openFileRet = DLLImports.CreateFile(
+			return DLLImports.CreateFile(
 				port,
-				0xC0000000u,	// GENERIC_READ | GENERIC_WRITE
+				SerialConstants.GENERIC_READ | SerialConstants.GENERIC_WRITE,
 				0,
 				IntPtr.Zero,
-				3u,				// OPEN_EXISTING
-				0x40000000u,	// FILE_FLAG_OVERLAPPED
+				SerialConstants.OPEN_EXISTING,
+				SerialConstants.FILE_FLAG_OVERLAPPED,
 				IntPtr.Zero
 				);
-
-			return openFileRet;
-
 		}
 
 		/// <summary>
-		/// On entry readCount is the number of bytes to ask for; on return it holds the bytes read
-		/// by a synchronous completion, or 0 when the read went pending.
+		/// On entry readCount is the number of bytes to ask for; on return it holds the bytes read,
+		/// whether the read completed at once or went pending.
 		/// </summary>
 		internal static int ReadFile(IntPtr portHandle, 
 			ref int readCount, byte[] buffer, 
@@ -115,7 +108,7 @@ namespace DraraTix.TransPort.Platform
 
 				Marshal.StructureToPtr(overlap, pOverlap, true);
 				
-				if (!DLLImports.ReadFile(portHandle, buffer, (int)readCount, out readCount, pOverlap))
+				if (!DLLImports.ReadFile(portHandle, buffer, readCount, out readCount, pOverlap))
 				{
 					lastResult = Marshal.GetLastWin32Error();
 					if (lastResult == (int)ErrorHandling.ErrorArguments.ERROR_IO_PENDING)
@@ -123,9 +116,9 @@ namespace DraraTix.TransPort.Platform
 						// Blocks with no timeout until the event is signalled, so this call does
 						// not return while the read is still outstanding.
 						overlapResetEvent.WaitOne();
-						// After a pending read the byte count is not fetched, so the caller always
-						// sees 0 bytes for that path.
-						readCount = 0;
+						// After a pending read the byte count is taken from the InternalHigh field
+						// of the native overlapped structure, which follows the pointer-sized Internal.
+						readCount = Marshal.ReadIntPtr(pOverlap, IntPtr.Size).ToInt32();
 						lastResult = 0;
 					}
 				}
@@ -240,9 +233,9 @@ namespace DraraTix.TransPort.Platform
 			int nativeOverlappedLen = Misc.RoundToNext16(Marshal.SizeOf(overlapped));
 			IntPtr pinnedOverlapped = IntPtr.Zero;
 
-			// 0x40 asks LocalAlloc for fixed, zero-filled memory, so fields not set below start at
+			// LPTR asks LocalAlloc for fixed, zero-filled memory, so fields not set below start at
 			// zero.
-			pinnedOverlapped = DLLImports.LocalAlloc(0x40, nativeOverlappedLen);	// GPTR
+			pinnedOverlapped = DLLImports.LocalAlloc(DLLImports.LPTR, nativeOverlappedLen);
 
 			overlapped.OffsetLow = 0;
 			overlapped.OffsetHigh = 0;

@@ -238,8 +238,7 @@ namespace DraraTix.TransPort
         {
             get
             {
-                HardwareFlowControlOptions hfc = new HardwareFlowControlOptions(this);
-                return hfc;
+                return new HardwareFlowControlOptions(this);
             }
         }
 
@@ -252,8 +251,7 @@ namespace DraraTix.TransPort
         {
             get
             {
-                LineSettingsType lineSettings = new LineSettingsType(this);
-                return lineSettings;
+                return new LineSettingsType(this);
             }
         }
 		
@@ -310,25 +308,25 @@ namespace DraraTix.TransPort
                         {
 
                             // Flow control flags: CTS/DSR output flow, XOn/XOff out and in
-                            int fctFlags = 0x0004 | 0x0008 | 0x0100 | 0x0200;
+                            int flowControlFlags = DCB_fbOutxCtsFlow | DCB_fbOutxDsrFlow | DCB_fOutX | DCB_fInX;
 
-                            if (Misc.FlagIsSet(dcb.Flags, fctFlags))
+                            if (Misc.FlagIsSet(dcb.Flags, flowControlFlags))
                             {
                                 fState = FlowControlState.On;
 
-                                if (Misc.FlagIsSet((int)comStat.Flags, 0x02))
+                                if (Misc.FlagIsSet((int)comStat.Flags, (int)ComStatFlags.DsrHold))
                                 {
                                     fState |= FlowControlState.DsrHold;
                                 }
-                                if (Misc.FlagIsSet((int)comStat.Flags, 0x01))
+                                if (Misc.FlagIsSet((int)comStat.Flags, (int)ComStatFlags.CtsHold))
                                 {
                                     fState |= FlowControlState.CtsHold;
                                 }
-                                if (Misc.FlagIsSet((int)comStat.Flags, 0x08))
+                                if (Misc.FlagIsSet((int)comStat.Flags, (int)ComStatFlags.XOffHold))
                                 {
                                     fState |= FlowControlState.XOffHold;
                                 }
-                                if (Misc.FlagIsSet((int)comStat.Flags, 0x10))
+                                if (Misc.FlagIsSet((int)comStat.Flags, (int)ComStatFlags.XOffSent))
                                 {
                                     fState |= FlowControlState.XOffSent;
                                 }
@@ -374,7 +372,7 @@ namespace DraraTix.TransPort
 						debugLog.AddDebugEntry(DebugLogType.None, DebugLogSubType.Verbose, "Setting RTS-{0}", value);
 						this._RTS = value;
 				
-						if (_UseRTS) _UseRTS = false;
+						if (_UseRTS) { _UseRTS = false; SetDCB(); }
 				
 						if (Open)
 						{
@@ -414,7 +412,7 @@ namespace DraraTix.TransPort
 				debugLog.AddDebugEntry(DebugLogType.None, DebugLogSubType.Verbose, "Setting DTR-{0}", value);
 				this._DTR = value;
 				
-				if (_UseDTR) _UseDTR = false;
+				if (_UseDTR) { _UseDTR = false; SetDCB(); }
 				
 				if (Open)
 				{
@@ -530,6 +528,7 @@ namespace DraraTix.TransPort
 						debugLog.AddDebugEntry(DebugLogType.None, DebugLogSubType.Verbose, "Setting RS485Mode-{0}", value);
 						HardwareFlowControl.AllOff();
 						this._RS485Mode = value;
+						SetDCB();
 					}
 					else
 					{
@@ -1433,7 +1432,7 @@ namespace DraraTix.TransPort
                 {
                     throw new ComPortException(ErrorCodes.DeviceNotExist);
                 }
-                else if ((int)error != 0)
+                else if (error != Structs.Constants.ErrorCodes.ERROR_SUCCESS)
                 {
                     throw new ComPortException(ErrorCodes.Unspecified);
                 }
@@ -1453,7 +1452,7 @@ namespace DraraTix.TransPort
             }
             catch (Exception e)
             {
-                if (this._PortHandle != IntPtr.Zero) this.ClosePort();
+                if (this._PortHandle != IntPtr.Zero) { this.ClosePort(); this.ClosePortPrim(); }
                 throw e;
             }
         }
@@ -1506,6 +1505,7 @@ namespace DraraTix.TransPort
             {
                 this._PortHandle = IntPtr.Zero;
                 retval = Marshal.GetLastWin32Error();
+                if (restoreDefault) PlatformPort.SetDefaultConfig(_ComNumber, CommConfig);
                 return retval;
             }
 
@@ -1544,7 +1544,7 @@ namespace DraraTix.TransPort
                 // retval with 1460.
                 if (!SetupComm(_InputBufferSize, _OutputBufferSize) && !this.Tweaks.BoolValue(TweakKey.IgnoreBufferSizeError, false))
                 {
-                    retval = 1784; // ERROR_INVALID_USER_BUFFER
+                    retval = (int)Structs.Constants.ErrorCodes.ERROR_INVALID_USER_BUFFER;
                 }
             }
 
@@ -1553,7 +1553,7 @@ namespace DraraTix.TransPort
 
             if (!DLLImports.SetCommTimeouts(_PortHandle, ref comTimeOut))
             {
-                retval = 1460; // ERROR_TIMEOUT
+                retval = (int)Structs.Constants.ErrorCodes.ERROR_TIMEOUT;
             }
 
             this.killThreads = !(retval == 0);
@@ -1797,9 +1797,9 @@ namespace DraraTix.TransPort
 							// closed from another thread. In that case the loop only closes the
 							// port itself if close has not already started, and exits at the
 							// StillValid check below.
-							if (retval == ERROR_INVALID_HANDLE || retval == 31)
+							if (retval == ERROR_INVALID_HANDLE || retval == (int)Structs.Constants.ErrorCodes.ERROR_GEN_FAILURE)
 							{
-								if (!StillValid())
+								if (StillValid())
 								{
 									ClosePort();
 								}
@@ -1872,7 +1872,7 @@ namespace DraraTix.TransPort
 						// break or line error
 						if ((rc & 0x0040) != 0 || (rc & 0x0080) != 0)
 						{
-							ClearCommError(out eventMask);
+							DLLImports.ClearCommError(_PortHandle, out eventMask, IntPtr.Zero);
 							debugLog.AddDebugEntry(DebugLogType.Dispatch, DebugLogSubType.Verbose, "LineError {0}", eventMask);
 							if (eventMask != 0)
 							{
@@ -1926,7 +1926,7 @@ namespace DraraTix.TransPort
 							{
 								Marshal.GetLastWin32Error();
 
-								if (retval == ERROR_INVALID_HANDLE || retval == 31)
+								if (retval == ERROR_INVALID_HANDLE || retval == (int)Structs.Constants.ErrorCodes.ERROR_GEN_FAILURE)
 								{
 									killThreads = true;
 								}

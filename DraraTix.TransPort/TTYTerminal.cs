@@ -218,8 +218,28 @@ namespace DraraTix.TransPort
 					this.buffer.Clear();
 					this.buffer = null;
 				}
+
+				if (this._Port != null)
+				{
+					this._Port.DataAvail -= new DataAvailEventHandler(this.DataAvailHandler);
+				}
 			}
 			base.Dispose( disposing );
+
+			// The timers go last: destroying the handle of a focused terminal raises LostFocus,
+			// whose HideCursor still uses them.
+			if( disposing )
+			{
+				if (this._BlinkTimer != null)
+				{
+					this._BlinkTimer.Dispose();
+				}
+
+				if (this._IdleTimer != null)
+				{
+					this._IdleTimer.Dispose();
+				}
+			}
 		}
 
 		/// <summary>
@@ -227,7 +247,7 @@ namespace DraraTix.TransPort
 		/// </summary>
 		~TTYTerminal()
 		{
-			this.Dispose();
+			this.Dispose(false);
 		}
 
 		/// <summary>
@@ -517,8 +537,8 @@ namespace DraraTix.TransPort
 					this._Row--;
 					// After backing onto the previous line, the column becomes that line's length
 					// minus one, which is the last character. If that line is empty, the column
-					// becomes -1.
-					this._Column = (this.buffer[this._Row] as StringBuilder).Length - 1;
+					// becomes 0.
+					this._Column = Math.Max(0, (this.buffer[this._Row] as StringBuilder).Length - 1);
 				}
 			}
 
@@ -573,6 +593,10 @@ namespace DraraTix.TransPort
 		/// </summary>
 		private void RefreshCurrentLine()
 		{
+			// A call queued before Dispose can still run; the timers are gone by then.
+			if (this.IsDisposed)
+				return;
+
 			// The idle and blink timers call this on pool threads.
 			if (this.InvokeRequired)
 			{
@@ -583,6 +607,7 @@ namespace DraraTix.TransPort
 			// Any explicit line refresh also cancels a pending idle refresh, since this repaint
 			// already shows the new characters.
 			this._IdleTimer.Change(Timeout.Infinite, Timeout.Infinite);
+			this._IdleTimerOn = false;
 
 			// The rectangle is placed relative to TopIndex, so a cursor row scrolled out of view
 			// gives a y outside the client area.
@@ -693,12 +718,12 @@ namespace DraraTix.TransPort
 
 				// When the cursor is over a character, the caret shows that character inverted.
 				// Past the end of the line it is drawn as a solid block in the foreground color.
-				g.DrawImage(this._CharMap.Invert(c), this._Column * this._CharSize.Width + 2,
+				g.DrawImage(this._CharMap.Invert(c), (this._Column - this._LeftIndex) * this._CharSize.Width + 2,
 					(this._Row - this._TopIndex) * this._CharSize.Height);
 			}
 			else
 			{
-				Rectangle rc = new Rectangle(this._Column * this._CharSize.Width + 2, 
+				Rectangle rc = new Rectangle((this._Column - this._LeftIndex) * this._CharSize.Width + 2, 
 					    (this._Row - this._TopIndex) * this._CharSize.Height,
 							this._CharSize.Width, this._CharSize.Height);
 				
@@ -1537,8 +1562,10 @@ namespace DraraTix.TransPort
 					throw new IndexOutOfRangeException();
 				}
 
-				// Setting beyond the line's current length can throw from StringBuilder, even when
-				// y is inside Columns.
+				// Setting beyond the line's current length first pads the line with spaces up to
+				// y, matching what the getter returns there.
+				if (y >= sb.Length)
+					sb.Append(' ', y - sb.Length + 1);
 				sb[y]	= value;
 
 				this.Invalidate();
@@ -1754,9 +1781,8 @@ namespace DraraTix.TransPort
 		/// <returns></returns>
 		public bool RowInView(int row)
 		{
-			// The upper bound is inclusive, so the row one past the last visible row still counts
-			// as in view.
-			if (row < this._TopIndex || row > this._TopIndex + this._Rows)
+			// The visible rows are TopIndex to TopIndex + Rows - 1.
+			if (row < this._TopIndex || row >= this._TopIndex + this._Rows)
 				return false;
 
 			return true;

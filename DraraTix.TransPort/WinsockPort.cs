@@ -790,7 +790,10 @@ namespace DraraTix.TransPort
 					if (ipAddrEntry.AddressList.Length > 0)
 						epRemote = new IPEndPoint(ipAddrEntry.AddressList[0], _RemoteAddress.Port);
 					else
-						DoWinsockError(11001);
+					{
+						DoWinsockError((int)ErrorCodes.BadAddress);
+						return;
+					}
 				}
 
 				Connect(epRemote);
@@ -1579,7 +1582,7 @@ namespace DraraTix.TransPort
 
 							if(outputBufferContent.Length > 0 && _socket != null)
 							{
-								if (_InterCharDelay == 0)
+								if (_InterCharDelay <= 0)
 								{
 									_socket.Send(outputBufferContent);
 									_DebugLog.AddDebugEntry(DebugLogType.Dispatch, DebugLogSubType.WriteCom, outputBufferContent.GetLength(0), outputBufferContent);
@@ -1727,9 +1730,8 @@ namespace DraraTix.TransPort
 			{
 				try
 				{
-					// Receive blocks. A return of zero bytes is not signalled to the dispatcher,
-					// so a remote close on this path only ends the loop through the Connected
-					// check.
+					// Receive blocks. A return of zero bytes means the remote side closed, so the
+					// port is disconnected unless a close is already under way.
 					int bytesRead = _socket.Receive(_InputBuffer, _InputBufferSize, SocketFlags.None);
 
 					if (bytesRead > 0)
@@ -1745,6 +1747,12 @@ namespace DraraTix.TransPort
 						// This blocks until the dispatcher has copied _InputBuffer. A new Receive
 						// into the same buffer would otherwise overwrite data not yet dispatched.
 						_ReceiveCompleteEvent.WaitOne();
+					}
+					else
+					{
+						if (!_killThreads)
+							Disconnect();
+						break;
 					}
 				}
 				catch(SocketException e)
