@@ -91,14 +91,8 @@ namespace DraraTix.TransPort
 						return;
 					}
 
-					// A WinsockPort supports only the DCD, RX, TX and None types. Any other type
-					// leaves the light inactive, because the casts to ComPort in
-					// AddToDelegateChain would fail for such a port.
-					if(_Port is WinsockPort &&
-						_StatusLightType != StatusLightType.DCD &&
-						_StatusLightType != StatusLightType.RX &&
-						_StatusLightType != StatusLightType.TX &&
-						_StatusLightType != StatusLightType.None)
+					// A type the port lacks leaves the light inactive.
+					if(PortLacksType())
 					{
 						_Active = false;
 						return;
@@ -173,11 +167,7 @@ namespace DraraTix.TransPort
 					bool added = _AddedToDelegateChain;
 					RemoveFromDelegateChain();
 					_StatusLightType = value;
-					if(_Port is WinsockPort &&
-						_StatusLightType != StatusLightType.DCD &&
-						_StatusLightType != StatusLightType.RX &&
-						_StatusLightType != StatusLightType.TX &&
-						_StatusLightType != StatusLightType.None)
+					if(PortLacksType())
 						_Active = false;
 					else if(added)
 						AddToDelegateChain();
@@ -495,6 +485,19 @@ namespace DraraTix.TransPort
 				if(!e.Open)
 					InvokeLit(false);
 			}
+		}
+
+		/// <summary>
+		/// A WinsockPort supports only the DCD, RX, TX and None types; the casts to ComPort in
+		/// AddToDelegateChain would fail for any other.
+		/// </summary>
+		private bool PortLacksType()
+		{
+			return _Port is WinsockPort &&
+				_StatusLightType != StatusLightType.DCD &&
+				_StatusLightType != StatusLightType.RX &&
+				_StatusLightType != StatusLightType.TX &&
+				_StatusLightType != StatusLightType.None;
 		}
 
 		private void AddToDelegateChain()
