@@ -1872,12 +1872,9 @@ namespace DraraTix.TransPort
 						// break or line error
 						if ((rc & 0x0040) != 0 || (rc & 0x0080) != 0)
 						{
-							DLLImports.ClearCommError(_PortHandle, out eventMask, IntPtr.Zero);
+							// The wrapper raises LineError for any error bits it reads.
+							ClearCommError(out eventMask);
 							debugLog.AddDebugEntry(DebugLogType.Dispatch, DebugLogSubType.Verbose, "LineError {0}", eventMask);
-							if (eventMask != 0)
-							{
-								DoLineError(new LineErrorEventArgs((int)eventMask));
-							}
 						}
 
 						if (!StillValid())
