@@ -570,9 +570,9 @@ namespace DraraTix.TransPort {
                 // or thrown on this thread.
                 if (se.ErrorCode != 10004) {
                     DoWinsockError(se.ErrorCode);
-                }
-                if (se.ErrorCode != 10004 && _Listening) {
-                    goto restart;
+                    if (_Listening) {
+                        goto restart;
+                    }
                 }
             }
             catch (ObjectDisposedException) {
