@@ -1005,16 +1005,15 @@ namespace DraraTix.TransPort
                 if (logQueue.Count > 0)
                 {
                     FlushQueue();
+                }
 
-                    // The stream is closed only if this call had records to flush; otherwise a
-                    // stream already opened stays open.
-                    if (_debugLogStream != null)
-                    {
-                        // Flush the final bits
-                        _debugLogStream.BaseStream.Flush();
-                        _debugLogStream.Close();
-                        _debugLogStream = null;
-                    }
+                // The stream is closed even when an idle flush has already emptied the queue.
+                if (_debugLogStream != null)
+                {
+                    // Flush the final bits
+                    _debugLogStream.BaseStream.Flush();
+                    _debugLogStream.Close();
+                    _debugLogStream = null;
                 }
             }
 		}

@@ -225,9 +225,11 @@ namespace DraraTix.TransPort.Tests
 					server.DisconnectAll();
 					Assert.True(WaitUntil(() => disconnected == 2));
 				}
+				Thread.Sleep(300);	// the idle timer flushes the log before StopListening writes it
 				server.StopListening();
 				server.Log.WriteLog();
 			}
+			using (File.Open(logFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }	// the log let go of its file
 			string log = File.ReadAllText(logFile);
 			Assert.Contains("START", log);
 			Assert.Contains("END", log);
