@@ -882,17 +882,16 @@ namespace DraraTix.TransPort
 				KillTimer();
 				_LogWritten = true;
 
-				// The stream is only closed when records were pending. If the queue is empty, an
-				// open stream stays open.
+				// The stream is closed even when an idle flush has already emptied the queue.
 				if (logQueue.Count > 0)
 				{
 					this.FlushQueue();
-					if(_debugLogStream != null)
-					{ 
-						_debugLogStream.BaseStream.Flush();
-						_debugLogStream.Close();
-						_debugLogStream = null;
-					}
+				}
+				if(_debugLogStream != null)
+				{ 
+					_debugLogStream.BaseStream.Flush();
+					_debugLogStream.Close();
+					_debugLogStream = null;
 				}
 			}
 		}
