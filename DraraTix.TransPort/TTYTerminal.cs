@@ -443,10 +443,11 @@ namespace DraraTix.TransPort
 			if (sender is VScrollBar)
 			{
 				// The top index is capped so that the last page never goes past VScroll.Maximum.
-				// For example, with Maximum 30 and 10 rows, a value of 25 gives a TopIndex of 20.
+				// For example, with Maximum 30 and 10 rows, a value of 25 gives a TopIndex of 20;
+				// with fewer lines than rows it stays at Minimum.
 				if (((VScrollBar)sender).Value > this._VScroll.Maximum - this._Rows)
 				{
-					this._TopIndex = this._VScroll.Maximum - this._Rows;
+					this._TopIndex = Math.Max(this._VScroll.Minimum, this._VScroll.Maximum - this._Rows);
 				}
 				else
 				{

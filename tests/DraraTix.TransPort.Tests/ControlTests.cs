@@ -79,6 +79,9 @@ namespace DraraTix.TransPort.Tests
 					Assert.Equal("abc", tty.GetLine(0));
 					Assert.Equal("XYW", tty.GetLine(1));
 					Assert.Equal("abcXYW", tty.Text);
+					var bar = tty.Controls.OfType<VScrollBar>().Single();
+					bar.Value = bar.Maximum;	// a click on the bar while fewer lines than rows are held
+					Assert.Equal(0, tty.TopIndex);
 
 					tty.Key('k');
 					var buf = new byte[1];
