@@ -731,8 +731,8 @@ namespace DraraTix.TransPort
 				if (((VScrollBar)sender).Value > (_VScroll.Maximum - _Rows))
 				{
 					//	tweak the value upwards so we display a full screenful
-					//	of data
-					_TopIndex = _VScroll.Maximum - _Rows;
+					//	of data, but never above the first line
+					_TopIndex = Math.Max(_VScroll.Minimum, _VScroll.Maximum - _Rows);
 				}
 				else
 				{
