@@ -62,11 +62,13 @@ namespace DraraTix.TransPort
         [DllImport(Kernel32, SetLastError = true)]
         internal static extern IntPtr CreateEvent(IntPtr securityAttributes, bool manualReset, bool initialState, string name);
 
-        [DllImport(Kernel32, SetLastError = true)]
-        internal static extern bool SetEvent(IntPtr eventHandle);
+        /// <summary>
+        /// Windows CE exports no SetEvent or ResetEvent; both go through EventModify with
+        /// EVENT_SET (3) or EVENT_RESET (2).
+        /// </summary>
+        internal static bool SetEvent(IntPtr eventHandle) { return EventModify(eventHandle, 3) != 0; }
 
-        [DllImport(Kernel32, SetLastError = true)]
-        internal static extern bool ResetEvent(IntPtr eventHandle);
+        internal static bool ResetEvent(IntPtr eventHandle) { return EventModify(eventHandle, 2) != 0; }
 
         /// <summary>
         /// On Windows CE, SetEvent, ResetEvent and PulseEvent are all carried out through this
@@ -240,7 +242,7 @@ namespace DraraTix.TransPort
         /// the caller.
         /// </summary>
         [DllImport(Kernel32, SetLastError = true)]
-        internal static extern bool GetDefaultCommConfig([In]string name, [Out]COMMCONFIG cc, [In, Out]uint size);
+        internal static extern bool GetDefaultCommConfig([In]string name, [Out]COMMCONFIG cc, [In, Out]ref uint size);
 
         [DllImport(Kernel32, SetLastError = true)]
         internal static extern bool SetDefaultCommConfig([In]string name, [In]COMMCONFIG cc, [In]uint size);
@@ -297,13 +299,12 @@ namespace DraraTix.TransPort
             [In,Out] RASCONNSTATUS lpRASCONNState);
 
         /// <summary>
-        /// A string is immutable in .NET, so the native side writing into lpszErrorString does not
-        /// return the text through this signature.
+        /// The native side writes the text into lpszErrorString, which holds cBufSize characters.
         /// </summary>
         [DllImport(RasDll)]
         internal static extern uint RasGetErrorString(
             uint uErrorValue,
-            string lpszErrorString,
+            System.Text.StringBuilder lpszErrorString,
             [In] int cBufSize);
 
         [DllImport(RasDll)]
