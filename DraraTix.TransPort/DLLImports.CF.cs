@@ -195,13 +195,13 @@ namespace DraraTix.TransPort
 			[In, Out] RASCONNSTATUS lpRASCONNState);
 
 		/// <summary>
-		/// The error text buffer is a plain string here, so the text written by the native call is
-		/// not returned to the caller.
+		/// The native call writes the error text into lpszErrorString, which holds cBufSize
+		/// characters.
 		/// </summary>
 		[DllImport(RasDll, CharSet=CharSet.Auto)]
 		internal static extern uint  RasGetErrorString(
 			uint uErrorValue,
-			string lpszErrorString,
+			System.Text.StringBuilder lpszErrorString,
 			[In] int cBufSize
 			);
 
