@@ -125,11 +125,11 @@ namespace DraraTix.TransPort
 					_Handles[i] = _Port.DataPacket.Packets.Add( values[i], true);
 				}
 				((ILoggable)_Port).Log.AddDebugEntry(DebugLogType.Wait, DebugLogSubType.WaitTimeout, "Timeout={0}", this._Timeout );
+				// Reset comes before the thread starts, so a Set from a thread that finishes at
+				// once is not lost.
+				_WaitForResponseEvent.Reset();
 				_WaitThread.Start();
 				Thread.Sleep(0);
-				// Reset comes after the thread starts; if the thread finishes first, its Set is
-				// lost and this wait does not return.
-				_WaitForResponseEvent.Reset();
 				_WaitForResponseEvent.WaitOne();
 			}
 			finally
@@ -183,9 +183,9 @@ namespace DraraTix.TransPort
 					_Handles[i-1] = _Port.DataPacket.Packets.Add( values[i], true );
 				}
 				((ILoggable)_Port).Log.AddDebugEntry(DebugLogType.Wait, DebugLogSubType.WaitTimeout, "Timeout={0}", this._Timeout );
+				_WaitForResponseEvent.Reset();
 				_WaitThread.Start();
 				Thread.Sleep(0);
-				_WaitForResponseEvent.Reset();
 				_Port.Put(values[0]);
 				_WaitForResponseEvent.WaitOne();
 			}
