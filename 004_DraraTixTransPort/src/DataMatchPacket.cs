@@ -88,7 +88,7 @@ namespace DraraTix.TransPort
 
 		protected bool ShouldSerializeBufferSize()
 		{
-			return BufferSize != DEFAULT_BUFFER_SIZE;
+			return BufferSize != DEFAULT_BUFFER_SIZE - CLEAR_BUF_SIZE;
 		}
 
 
@@ -164,12 +164,16 @@ namespace DraraTix.TransPort
 						{
 							match = true;
 							p._lastMatch = m.Index + m.Length;
+							// An empty match steps one place on, and at the end of the text the
+							// scan moves to the next packet.
+							if (m.Length == 0 && m.Index < s.Length) p._lastMatch++;
 							_Port.Log.AddDebugEntry(DebugLogType.DataPacket, DebugLogSubType.Match, p.Handle, Misc.StringToBytes(m.Value));
 							// The position is published before the event so packets enabled inside
 							// the handler begin after this match.
 							BeginDataPacketMatch (m);
 							_Port.DoDataPacketMatch(new DataMatchEventArgs(ref p, p.Handle, m ));
 							EndDataPacketMatch();					
+							if (m.Length == 0 && m.Index >= s.Length) i++;
 						}
 						else i++;
 					}
@@ -212,11 +216,13 @@ namespace DraraTix.TransPort
 				pNew = new Packet(dmp);
 				pNew._expression = string.Copy(p._expression);
 				pNew._options = p._options;
+				pNew.SetName(p._name);
 				pNew.Enabled = p._enabled;
 				dmp.dataPackets.Add(pNew);
 				// Set after Add because Add hands out a new handle.
 				pNew._handle = p._handle;
 			}
+			dmp.dataPackets._nextHandle = dataPackets._nextHandle;
 			dmp.BufferSize = this.BufferSize;
 			return dmp;
 		}
