@@ -100,11 +100,11 @@ namespace DraraTix.TransPort
         }
 
         /// <summary>
-        /// Returns the flag passed to Complete as asyncCompletion, as it stands.
+        /// The opposite of the flag passed to Complete as asyncCompletion.
         /// </summary>
         public bool CompletedSynchronously {
             get {
-                return _CompletedAsynchronously;
+                return !_CompletedAsynchronously;
             }
         }
 

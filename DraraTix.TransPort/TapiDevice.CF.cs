@@ -1168,7 +1168,7 @@ namespace DraraTix.TransPort {
 		private class HangupAsyncRequest : AsyncRequest {
 			public HangupAsyncRequest(TapiDevice owner, AsyncCallback asyncCallback, object stateObject) : base(owner, asyncCallback, stateObject) {}
 			public override void Execute() {
-				InvokeCallback(false, ((TapiDevice)Owner).HangupPrim());
+				InvokeCallback(true, ((TapiDevice)Owner).HangupPrim());
 			}
 			public override void ExecuteO(object o) {Execute();}
 		}

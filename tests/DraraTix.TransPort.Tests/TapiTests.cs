@@ -70,6 +70,7 @@ namespace DraraTix.TransPort.Tests
 				IAsyncResult ar = m.Tapi.BeginHangup(r => called.Set(), "state");
 				Assert.True(ar.AsyncWaitHandle.WaitOne(5000) && called.WaitOne(5000));
 				Assert.True(ar.IsCompleted);
+				Assert.False(ar.CompletedSynchronously);	// it ran on a pool thread
 				Assert.Equal("state", ar.AsyncState);
 				Assert.True(WaitUntil(() => m.Disconnected == 2 && !m.Port.Open));
 			}
